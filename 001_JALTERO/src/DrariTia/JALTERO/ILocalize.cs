@@ -1,0 +1,10 @@
+using System.Globalization;
+
+namespace JALTERO
+{
+    public interface ILocalize
+    {
+        CultureInfo GetCurrentCultureInfo();
+        void SetLocale();
+    }
+}

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using JALTERO.Business;
+using JALTERO.Model;
+using JALTERO.ServiceAccess;
+using JALTERO.UiControls;
+using Xamarin.Forms;
+
+namespace JALTERO.ControlPages
+{
+	///TipsPage is a gui element which shows all available gui elements for tips, has api access and filtering mechanisms
+	public partial class TipsPage : ContentPage, ICloudServiceCaller
+	{
+		private List<TipsTestCsvComma> displayedTipsList;
+		private List<TipsTestCsvComma> downloadedTipsList;
+
+		///Constructor of Tipspage
+		public TipsPage()
+		{
+			InitializeComponent();
+			CloudServiceAccess tipsUiUtility = new CloudServiceAccess();
+		}
+
+		///Callback function from iCloudservicecaller interface, called when cloud service access is done
+		public void OnCloudServiceTipsLoaded(List<TipsTestCsvComma> tipsItems)
+		{
+			downloadedTipsList = tipsItems;
+			displayedTipsList = tipsItems;
+			Device.BeginInvokeOnMainThread(() =>
+			{
+				SyncingTipsIndicator.IsRunning = false;
+				SyncingTipsIndicator.IsVisible = false;
+				ActivtyIndicatorStatus.IsVisible = false;
+			});
+
+			if (tipsItems.Count > 0)
+			{
+				Device.BeginInvokeOnMainThread(() =>
+				{
+					TipsListStackLayout.Children.Clear();
+					List<TipsItemUi> tipsUiItemList = GenerateTipsUiListFromTipsList(tipsItems);
+					foreach (TipsItemUi t in tipsUiItemList)
+					{
+						TipsListStackLayout.Children.Add(t);
+					}
+				});
+			}
+		}
+
+		///interpreting the list of tipstestcsvcomma and creating a list of tipsitemui
+		private List<TipsItemUi> GenerateTipsUiListFromTipsList(List<TipsTestCsvComma> tipsList)
+		{
+			List<TipsItemUi> newUiItemList = new List<TipsItemUi>();
+
+			foreach (TipsTestCsvComma item in tipsList)
+			{
+				TipsItemUi newUiItem = new TipsItemUi();
+				newUiItem.Header.Text = "# " + item.Number + " " + item.Header;
+				newUiItem.ShortText.Text = "... " + item.ShortText;
+				newUiItem.FullText.Text = item.FullText;
+				if (item.Favourite.Equals("true"))
+				{
+					newUiItem.SetIsFavourite(true);
+				}
+				else if (item.Favourite.Equals("True"))
+				{
+					newUiItem.SetIsFavourite(true);
+				}
+				else
+				{
+					newUiItem.SetIsFavourite(false);
+				}
+				newUiItemList.Add(newUiItem);
+			}
+			return newUiItemList;
+		}
+
+		///callback when picker index has changed
+		public void OnFilterPickerIndexChanged(object sender, System.EventArgs args)
+		{
+			List<TipsTestCsvComma> tipsToFilterList;
+
+			if (SortPicker.SelectedIndex != 0)
+			{
+				tipsToFilterList = displayedTipsList;
+			}
+			else
+			{
+				tipsToFilterList = downloadedTipsList;
+			}
+
+			PainRegion paintRegion = (PainRegion)(((Picker)sender).SelectedIndex - 1);
+
+			TipsListStackLayout.Children.Clear();
+			List<TipsTestCsvComma> filteredTips = new List<TipsTestCsvComma>();
+			foreach (TipsTestCsvComma item in tipsToFilterList)
+			{
+				if (item.PainRegion.Equals(paintRegion.ToString()))
+				{
+					filteredTips.Add(item);
+				}
+			}
+			displayedTipsList = filteredTips;
+			List<TipsItemUi> tipsUiItemList = GenerateTipsUiListFromTipsList(filteredTips);
+			foreach (TipsItemUi t in tipsUiItemList)
+			{
+				TipsListStackLayout.Children.Add(t);
+			}
+		}
+
+		///callback when sorter has changed value 
+		public void OnSortingPickerIndexChanged(object sender, System.EventArgs args)
+		{
+			List<TipsTestCsvComma> tipsToFilterList;
+
+			if (FilterPicker.SelectedIndex != 0)
+			{
+				tipsToFilterList = displayedTipsList;
+			}
+			else
+			{
+				tipsToFilterList = downloadedTipsList;
+			}
+
+			int selectedIndex = ((Picker)sender).SelectedIndex;
+
+			TipsListStackLayout.Children.Clear();
+			List<TipsTestCsvComma> filteredTips = new List<TipsTestCsvComma>();
+			switch (selectedIndex)
+			{
+				case 0:
+					foreach (TipsTestCsvComma item in tipsToFilterList)
+					{
+						filteredTips.Add(item);
+					}
+					break;
+				case 1:
+					foreach (TipsTestCsvComma item in tipsToFilterList)
+					{
+						filteredTips.Insert(0, item);
+					}
+					break;
+				case 2:
+					foreach (TipsTestCsvComma item in tipsToFilterList)
+					{
+						filteredTips.Add(item);
+					}
+					break;
+				case 3:
+					foreach (TipsTestCsvComma item in tipsToFilterList)
+					{
+						filteredTips.Insert(0, item);
+					}
+					break;
+				case 4:
+					foreach (TipsTestCsvComma item in tipsToFilterList)
+					{
+						filteredTips.Add(item);
+					}
+					break;
+				default:
+					break;
+			}
+			displayedTipsList = filteredTips;
+			List<TipsItemUi> tipsUiItemList = GenerateTipsUiListFromTipsList(filteredTips);
+			foreach (TipsItemUi t in tipsUiItemList)
+			{
+				TipsListStackLayout.Children.Add(t);
+			}
+		}
+	}
+}

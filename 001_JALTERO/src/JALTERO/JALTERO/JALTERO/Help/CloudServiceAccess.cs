@@ -1,0 +1,26 @@
+using JALTERO.Helpers;
+using JALTERO.Model;
+using Microsoft.WindowsAzure.MobileServices;
+
+namespace JALTERO.ServiceAccess
+{
+	internal class CloudServiceAccess
+    {
+        public CloudServiceAccess()
+		{
+		}
+
+        public async void LoadCloudTipsList(MobileServiceClient cloudService, ICloudServiceCaller caller)
+        {
+
+            await cloudService.GetSyncTable<TipsTestCsvComma>().CreateQuery().ToListAsync().ContinueWith(t =>
+            {
+               var tips = t.Result;
+
+                caller.OnCloudServiceTipsLoaded(tips);
+
+            });
+
+        }
+    }
+}
