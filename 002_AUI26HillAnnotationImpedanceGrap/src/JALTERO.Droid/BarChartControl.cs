@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JALTERO.ControlPages;
 using Xamarin.Forms;
+[assembly: Xamarin.Forms.Dependency(typeof(JALTERO.Droid.BarChartControl))]
 
 namespace JALTERO.Droid
 {

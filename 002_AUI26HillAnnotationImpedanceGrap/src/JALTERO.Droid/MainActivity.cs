@@ -7,13 +7,10 @@ using Android;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Net;
 using Android.OS;
 using Android.Runtime;
 using Android.Support.V4.App;
-using Android.Util;
 using Android.Views;
-using Android.Widget;
 using JALTERO.Bluetooth;
 using JALTERO.Droid.Bluetooth;
 using JALTERO.Model;
@@ -168,6 +165,7 @@ namespace JALTERO.Droid
             commonStore.DefineTable<DeviceDbItem>();
             commonStore.DefineTable<MuscleActivityAlert>();
             commonStore.DefineTable<DeviceUsageDbItem>();
+            commonStore.DefineTable<TipsTestCsvComma>();
 
             syncHandler = new MobileServiceSyncHandler();
             await commonClient.SyncContext.InitializeAsync(commonStore, syncHandler);

@@ -1,6 +1,7 @@
 using Java.Util;
 using JALTERO.DataAccess;
 using System;
+[assembly: Xamarin.Forms.Dependency(typeof(JALTERO.Droid.Localize))]
 
 namespace JALTERO.Droid
 {

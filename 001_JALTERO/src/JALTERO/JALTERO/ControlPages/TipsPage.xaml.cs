@@ -19,7 +19,17 @@ namespace JALTERO.ControlPages
 		public TipsPage()
 		{
 			InitializeComponent();
+			FilterPicker.Items.Add("All");
+			foreach (PainRegion region in Enum.GetValues(typeof(PainRegion)))
+			{
+				FilterPicker.Items.Add(region.ToFriendlyString());
+			}
+			foreach (string sorting in new[] { "Number ascending", "Number descending", "Region ascending", "Region descending", "Favourites" })
+			{
+				SortPicker.Items.Add(sorting);
+			}
 			CloudServiceAccess tipsUiUtility = new CloudServiceAccess();
+			tipsUiUtility.LoadCloudTipsList(App.CommonServiceClient, this);
 		}
 
 		///Callback function from iCloudservicecaller interface, called when cloud service access is done

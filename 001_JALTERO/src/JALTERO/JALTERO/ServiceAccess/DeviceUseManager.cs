@@ -1,6 +1,5 @@
 using JALTERO.DataAccess;
 using JALTERO.Model;
-using HelperClasses;
 using Microsoft.WindowsAzure.MobileServices;
 using Microsoft.WindowsAzure.MobileServices.Sync;
 using System;

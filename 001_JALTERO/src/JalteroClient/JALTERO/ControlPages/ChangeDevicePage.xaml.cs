@@ -63,6 +63,7 @@ namespace JALTERO.ControlPages
                 });
             }, ToolbarItemOrder.Default, 0);
             ToolbarItems.Add(infoTapGestureRecognizer);
+            ToolbarItems.Add(new ToolbarItem("Settings", null, OnToggleSettingsClicked, ToolbarItemOrder.Default, 1));
 
             if (SHOW_ACTIVITY_INDICATOR_AND_BATTERY)
             {
@@ -222,12 +223,12 @@ namespace JALTERO.ControlPages
         public void SetPanelData(PanelSyncItem panelData)
         {
             this.panelData = panelData;
-            if (panelData.DeviceTypeCode == (int)DeviceType.change_neck)
+            if (panelData.DeviceTypeCode == (int)DeviceType.ChangeNeck)
             {
                 alertTime = AppConstants.DEVICE_CHANGE_NECK_ALERT_TIME_LIMIT_SEC;
 
             }
-            else if (panelData.DeviceTypeCode == (int)DeviceType.change_arm)
+            else if (panelData.DeviceTypeCode == (int)DeviceType.ChangeArm)
             {
                 alertTime = AppConstants.DEVICE_CHANGE_ARM_ALERT_TIME_LIMIT_SEC;
 
@@ -805,11 +806,11 @@ namespace JALTERO.ControlPages
 								item.timeStamp = item.timeStamp + unixTimeAtLastPackage;
 							}
 							var ma = new MuscleActivityAlert();
-							if (panelData.DeviceTypeCode == (int)DeviceType.change_neck)
+							if (panelData.DeviceTypeCode == (int)DeviceType.ChangeNeck)
 							{
 								ma.AlertLimitSec = AppConstants.DEVICE_CHANGE_NECK_ALERT_TIME_LIMIT_SEC;
 							}
-							else if (panelData.DeviceTypeCode == (int)DeviceType.change_arm)
+							else if (panelData.DeviceTypeCode == (int)DeviceType.ChangeArm)
 							{
 								ma.AlertLimitSec = AppConstants.DEVICE_CHANGE_ARM_ALERT_TIME_LIMIT_SEC;
 							}

@@ -12,6 +12,13 @@ namespace JALTERO.ServiceAccess
 
         public async void LoadCloudTipsList(MobileServiceClient cloudService, ICloudServiceCaller caller)
         {
+            try
+            {
+                await cloudService.GetSyncTable<TipsTestCsvComma>().PullAsync(null, cloudService.GetSyncTable<TipsTestCsvComma>().CreateQuery());
+            }
+            catch (System.Exception)
+            {
+            }
 
             await cloudService.GetSyncTable<TipsTestCsvComma>().CreateQuery().ToListAsync().ContinueWith(t =>
             {

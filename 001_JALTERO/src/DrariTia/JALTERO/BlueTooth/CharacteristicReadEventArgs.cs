@@ -1,0 +1,9 @@
+using System;
+
+namespace JALTERO.Bluetooth
+{
+    public class CharacteristicReadEventArgs : EventArgs
+    {
+        public IBluetoothCharacteristic Characteristic { get; set; }
+    }
+}

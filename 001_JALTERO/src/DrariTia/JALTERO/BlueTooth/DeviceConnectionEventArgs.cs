@@ -1,0 +1,9 @@
+using System;
+
+namespace JALTERO.Bluetooth
+{
+    public class DeviceConnectionEventArgs : EventArgs
+    {
+        public IBluetoothDevice Device { get; set; }
+    }
+}

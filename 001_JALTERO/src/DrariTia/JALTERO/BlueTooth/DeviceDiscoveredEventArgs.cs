@@ -1,0 +1,9 @@
+using System;
+
+namespace JALTERO.Bluetooth
+{
+    public class DeviceDiscoveredEventArgs : EventArgs
+    {
+        public IBluetoothDevice Device { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace JALTERO.Bluetooth
+{
+    public class DeviceGattChangedEventArgs : EventArgs
+    {
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace JALTERO.Bluetooth
+{
+    public interface IBluetoothDescriptor
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace JALTERO.DataAccess
+{
+    public interface AlertDbQueryCaller
+    {
+        Task DatabaseAlertSaveItemCompleteAsync(string ID);
+
+        Task DatabaseAlertChangedAsync();
+    }
+}

@@ -1,0 +1,331 @@
+// Stand-in for Mono.Android's Android.Bluetooth: the radio, remote devices and GATT client, over the simulated peripherals of the device file.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.Bluetooth.LE;
+using Android.Content;
+using Java.Util;
+
+namespace Android.Bluetooth
+{
+    public class BluetoothAdapter
+    {
+        internal readonly List<SimulatedPeripheral> Peripherals;
+        volatile bool enabled;
+
+        BluetoothAdapter()
+        {
+            Peripherals = SimulatedPeripheral.Load(out bool bluetoothEnabled);
+            enabled = bluetoothEnabled;
+            BluetoothLeScanner = new BluetoothLeScanner(this);
+        }
+
+        // Each call is a fresh radio over the devices now in the device file.
+        public static BluetoothAdapter DefaultAdapter
+        {
+            get { return new BluetoothAdapter(); }
+        }
+
+        public bool IsEnabled
+        {
+            get { return enabled; }
+        }
+
+        public BluetoothLeScanner BluetoothLeScanner { get; }
+
+        public bool Enable()
+        {
+            enabled = true;
+            return true;
+        }
+    }
+
+    public class BluetoothDevice
+    {
+        readonly SimulatedPeripheral peripheral;
+
+        internal BluetoothDevice(SimulatedPeripheral peripheral)
+        {
+            this.peripheral = peripheral;
+        }
+
+        public string Name
+        {
+            get { return peripheral.Name; }
+        }
+
+        public string Address
+        {
+            get { return peripheral.Address; }
+        }
+
+        public BluetoothGatt ConnectGatt(Context context, bool autoConnect, BluetoothGattCallback callback)
+        {
+            var gatt = new BluetoothGatt(this, peripheral, callback);
+            gatt.Connect();
+            return gatt;
+        }
+    }
+
+    public enum GattStatus
+    {
+        Success = 0,
+        Failure = 257
+    }
+
+    public enum ProfileState
+    {
+        Disconnected = 0,
+        Connecting = 1,
+        Connected = 2,
+        Disconnecting = 3
+    }
+
+    [Flags]
+    public enum GattProperty
+    {
+        Read = 2,
+        Write = 8,
+        Notify = 16
+    }
+
+    public abstract class BluetoothGattCallback
+    {
+        public virtual void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState) { }
+        public virtual void OnServicesDiscovered(BluetoothGatt gatt, GattStatus status) { }
+        public virtual void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status) { }
+        public virtual void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status) { }
+        public virtual void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic) { }
+        public virtual void OnDescriptorWrite(BluetoothGatt gatt, BluetoothGattDescriptor descriptor, GattStatus status) { }
+    }
+
+    public class BluetoothGatt
+    {
+        readonly SimulatedPeripheral peripheral;
+        readonly BluetoothGattCallback callback;
+        readonly HashSet<SimulatedCharacteristic> subscribed = new HashSet<SimulatedCharacteristic>();
+        List<BluetoothGattService> services = new List<BluetoothGattService>();
+        Task callbacks = Task.CompletedTask;
+        volatile bool connected;
+        volatile bool closed;
+
+        internal BluetoothGatt(BluetoothDevice device, SimulatedPeripheral peripheral, BluetoothGattCallback callback)
+        {
+            Device = device;
+            this.peripheral = peripheral;
+            this.callback = callback;
+        }
+
+        public BluetoothDevice Device { get; }
+
+        public IList<BluetoothGattService> Services
+        {
+            get { return services; }
+        }
+
+        // As on Android, a connection's callbacks come later, in order, on another thread.
+        void Post(Action<BluetoothGattCallback> call)
+        {
+            lock (this)
+                callbacks = callbacks.ContinueWith(t => { if (!closed) call(callback); }, TaskScheduler.Default);
+        }
+
+        internal void Connect()
+        {
+            lock (peripheral.Connections)
+                peripheral.Connections.Add(this);
+            connected = true;
+            Post(c => c.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Connected));
+        }
+
+        public void Disconnect()
+        {
+            if (!connected)
+                return;
+            connected = false;
+            lock (peripheral.Connections)
+                peripheral.Connections.Remove(this);
+            lock (subscribed)
+                subscribed.Clear();
+            Post(c => c.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Disconnected));
+        }
+
+        public void Close()
+        {
+            Disconnect();
+            closed = true;
+        }
+
+        public bool DiscoverServices()
+        {
+            if (!connected)
+                return false;
+            Post(c =>
+            {
+                services = peripheral.Services.Select(s => new BluetoothGattService(s)).ToList();
+                c.OnServicesDiscovered(this, GattStatus.Success);
+            });
+            return true;
+        }
+
+        public bool ReadCharacteristic(BluetoothGattCharacteristic characteristic)
+        {
+            if (!connected || (characteristic.Properties & GattProperty.Read) == 0)
+                return false;
+            Post(c =>
+            {
+                characteristic.SetValue(characteristic.Peripheral.Value);
+                c.OnCharacteristicRead(this, characteristic, GattStatus.Success);
+            });
+            return true;
+        }
+
+        public bool WriteCharacteristic(BluetoothGattCharacteristic characteristic)
+        {
+            if (!connected || (characteristic.Properties & GattProperty.Write) == 0)
+                return false;
+            byte[] value = characteristic.GetValue();
+            Post(c =>
+            {
+                characteristic.Peripheral.Value = value;
+                c.OnCharacteristicWrite(this, characteristic, GattStatus.Success);
+                List<BluetoothGatt> connections;
+                lock (peripheral.Connections)
+                    connections = peripheral.Connections.ToList();
+                foreach (BluetoothGatt gatt in connections)
+                    gatt.Notify(characteristic.Peripheral);
+            });
+            return true;
+        }
+
+        public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable)
+        {
+            characteristic.NotificationsOn = enable;
+            return true;
+        }
+
+        // Every descriptor here is a characteristic's Client Characteristic Configuration (0x2902).
+        public bool WriteDescriptor(BluetoothGattDescriptor descriptor)
+        {
+            if (!connected)
+                return false;
+            byte[] value = descriptor.GetValue();
+            SimulatedCharacteristic characteristic = descriptor.Characteristic.Peripheral;
+            Post(c =>
+            {
+                bool enable = value.Length > 0 && value[0] != 0;
+                lock (subscribed)
+                {
+                    if (enable)
+                        subscribed.Add(characteristic);
+                    else
+                        subscribed.Remove(characteristic);
+                }
+                c.OnDescriptorWrite(this, descriptor, GattStatus.Success);
+                if (enable)
+                    Notify(characteristic);
+            });
+            return true;
+        }
+
+        void Notify(SimulatedCharacteristic characteristic)
+        {
+            Post(c =>
+            {
+                BluetoothGattCharacteristic local = services.SelectMany(s => s.Characteristics).FirstOrDefault(ch => ch.Peripheral == characteristic);
+                bool on;
+                lock (subscribed)
+                    on = subscribed.Contains(characteristic);
+                if (on && local != null && local.NotificationsOn)
+                {
+                    local.SetValue(characteristic.Value);
+                    c.OnCharacteristicChanged(this, local);
+                }
+            });
+        }
+    }
+
+    public class BluetoothGattService
+    {
+        internal BluetoothGattService(SimulatedService service)
+        {
+            Uuid = service.Uuid;
+            Characteristics = service.Characteristics.Select(c => new BluetoothGattCharacteristic(c)).ToList();
+        }
+
+        public UUID Uuid { get; }
+
+        public IList<BluetoothGattCharacteristic> Characteristics { get; }
+    }
+
+    public class BluetoothGattCharacteristic
+    {
+        internal readonly SimulatedCharacteristic Peripheral;
+        internal volatile bool NotificationsOn;
+        readonly List<BluetoothGattDescriptor> descriptors = new List<BluetoothGattDescriptor>();
+        byte[] value;
+
+        internal BluetoothGattCharacteristic(SimulatedCharacteristic characteristic)
+        {
+            Peripheral = characteristic;
+            if ((characteristic.Properties & GattProperty.Notify) != 0)
+                descriptors.Add(new BluetoothGattDescriptor(this, UUID.FromString("00002902-0000-1000-8000-00805f9b34fb")));
+        }
+
+        public UUID Uuid
+        {
+            get { return Peripheral.Uuid; }
+        }
+
+        public GattProperty Properties
+        {
+            get { return Peripheral.Properties; }
+        }
+
+        public byte[] GetValue()
+        {
+            return value;
+        }
+
+        public bool SetValue(byte[] value)
+        {
+            this.value = value == null ? null : (byte[])value.Clone();
+            return true;
+        }
+
+        public BluetoothGattDescriptor GetDescriptor(UUID uuid)
+        {
+            return descriptors.FirstOrDefault(d => d.Uuid.Equals(uuid));
+        }
+    }
+
+    public class BluetoothGattDescriptor
+    {
+        byte[] value;
+
+        internal BluetoothGattDescriptor(BluetoothGattCharacteristic characteristic, UUID uuid)
+        {
+            Characteristic = characteristic;
+            Uuid = uuid;
+        }
+
+        public static IList<byte> EnableNotificationValue { get; } = new byte[] { 0x01, 0x00 };
+        public static IList<byte> DisableNotificationValue { get; } = new byte[] { 0x00, 0x00 };
+
+        public BluetoothGattCharacteristic Characteristic { get; }
+
+        public UUID Uuid { get; }
+
+        public byte[] GetValue()
+        {
+            return value;
+        }
+
+        public bool SetValue(byte[] value)
+        {
+            this.value = (byte[])value.Clone();
+            return true;
+        }
+    }
+}

@@ -1,0 +1,278 @@
+// Stand-in for Xamarin.Forms: the controls (label, button, picker, slider, entry, switch, ...), gestures and toolbar items, with the ways to drive them.
+using System;
+using System.Collections.Generic;
+using System.Windows.Input;
+
+namespace Xamarin.Forms
+{
+    [ContentProperty("Text")]
+    public class Label : View
+    {
+        string text;
+        FormattedString formattedText;
+        double fontSize = -1;
+
+        public string Text { get => text; set => SetField(ref text, value); }
+        public FormattedString FormattedText { get => formattedText; set => SetField(ref formattedText, value); }
+        public double FontSize { get => fontSize; set => SetField(ref fontSize, value); }
+    }
+
+    [ContentProperty("Spans")]
+    public class FormattedString : BindableObject
+    {
+        public IList<Span> Spans { get; } = new List<Span>();
+
+        public override string ToString() => string.Concat(Spans);
+    }
+
+    public class Span : BindableObject
+    {
+        string text;
+
+        public string Text { get => text; set => SetField(ref text, value); }
+
+        public override string ToString() => Text;
+    }
+
+    public class Button : View
+    {
+        string text;
+
+        public string Text { get => text; set => SetField(ref text, value); }
+        public ICommand Command { get; set; }
+        public object CommandParameter { get; set; }
+
+        public event EventHandler Clicked;
+
+        // A press with a finger.
+        public void SendClicked()
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                Command?.Execute(CommandParameter);
+                Clicked?.Invoke(this, EventArgs.Empty);
+            });
+        }
+    }
+
+    public class InputView : View
+    {
+        string text;
+
+        public string Text
+        {
+            get => text;
+            set
+            {
+                string old = text;
+                if (SetField(ref text, value))
+                    TextChanged?.Invoke(this, new TextChangedEventArgs(old, value));
+            }
+        }
+
+        public event EventHandler<TextChangedEventArgs> TextChanged;
+    }
+
+    public class Entry : InputView
+    {
+    }
+
+    public class Editor : InputView
+    {
+    }
+
+    public class TextChangedEventArgs : EventArgs
+    {
+        public TextChangedEventArgs(string oldTextValue, string newTextValue)
+        {
+            OldTextValue = oldTextValue;
+            NewTextValue = newTextValue;
+        }
+
+        public string OldTextValue { get; }
+        public string NewTextValue { get; }
+    }
+
+    public class Picker : View
+    {
+        int selectedIndex = -1;
+
+        public IList<string> Items { get; } = new List<string>();
+
+        public int SelectedIndex
+        {
+            get => selectedIndex;
+            set
+            {
+                if (SetField(ref selectedIndex, Math.Max(-1, value)))
+                {
+                    OnPropertyChanged(nameof(SelectedItem));
+                    SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
+                }
+            }
+        }
+
+        public object SelectedItem => selectedIndex >= 0 && selectedIndex < Items.Count ? Items[selectedIndex] : null;
+
+        public event EventHandler SelectedIndexChanged;
+    }
+
+    public class Slider : View
+    {
+        double minimum;
+        double maximum = 1;
+        double value;
+
+        public double Minimum { get => minimum; set { SetField(ref minimum, value); Value = Value; } }
+        public double Maximum { get => maximum; set { SetField(ref maximum, value); Value = Value; } }
+
+        public double Value
+        {
+            get => value;
+            set
+            {
+                double old = this.value;
+                if (SetField(ref this.value, Math.Min(maximum, Math.Max(minimum, value))))
+                    ValueChanged?.Invoke(this, new ValueChangedEventArgs(old, this.value));
+            }
+        }
+
+        public event EventHandler<ValueChangedEventArgs> ValueChanged;
+    }
+
+    public class ValueChangedEventArgs : EventArgs
+    {
+        public ValueChangedEventArgs(double oldValue, double newValue)
+        {
+            OldValue = oldValue;
+            NewValue = newValue;
+        }
+
+        public double OldValue { get; }
+        public double NewValue { get; }
+    }
+
+    public class Switch : View
+    {
+        bool isToggled;
+
+        public bool IsToggled
+        {
+            get => isToggled;
+            set
+            {
+                if (SetField(ref isToggled, value))
+                    Toggled?.Invoke(this, new ToggledEventArgs(value));
+            }
+        }
+
+        public event EventHandler<ToggledEventArgs> Toggled;
+    }
+
+    public class ToggledEventArgs : EventArgs
+    {
+        public ToggledEventArgs(bool value)
+        {
+            Value = value;
+        }
+
+        public bool Value { get; }
+    }
+
+    public class ActivityIndicator : View
+    {
+        bool isRunning;
+
+        public bool IsRunning { get => isRunning; set => SetField(ref isRunning, value); }
+    }
+
+    public class Image : View
+    {
+        ImageSource source;
+
+        public ImageSource Source { get => source; set => SetField(ref source, value); }
+    }
+
+    public class ImageSource
+    {
+        public string File { get; set; }
+
+        public static ImageSource FromFile(string file) => new ImageSource { File = file };
+
+        public static implicit operator ImageSource(string file) => FromFile(file);
+    }
+
+    public class BoxView : View
+    {
+        Color color = Color.Default;
+
+        public Color Color { get => color; set => SetField(ref color, value); }
+    }
+
+    public interface IGestureRecognizer
+    {
+    }
+
+    public class TapGestureRecognizer : Element, IGestureRecognizer
+    {
+        public int NumberOfTapsRequired { get; set; } = 1;
+        public ICommand Command { get; set; }
+        public object CommandParameter { get; set; }
+
+        public event EventHandler Tapped;
+
+        // A tap on the view that holds this recognizer (sender = that view).
+        public void SendTapped(View sender)
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                Command?.Execute(CommandParameter);
+                Tapped?.Invoke(sender, EventArgs.Empty);
+            });
+        }
+    }
+
+    public enum ToolbarItemOrder
+    {
+        Default,
+        Primary,
+        Secondary
+    }
+
+    public class ToolbarItem : Element
+    {
+        string text;
+
+        public ToolbarItem()
+        {
+        }
+
+        public ToolbarItem(string name, string icon, Action activated, ToolbarItemOrder order = ToolbarItemOrder.Default, int priority = 0)
+        {
+            Text = name;
+            Icon = icon;
+            Command = new Command(activated);
+            Order = order;
+            Priority = priority;
+        }
+
+        public string Text { get => text; set => SetField(ref text, value); }
+        public string Icon { get; set; }
+        public ToolbarItemOrder Order { get; set; }
+        public int Priority { get; set; }
+        public ICommand Command { get; set; }
+        public object CommandParameter { get; set; }
+
+        public event EventHandler Clicked;
+
+        // A press on the item in the toolbar.
+        public void Activate()
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                Command?.Execute(CommandParameter);
+                Clicked?.Invoke(this, EventArgs.Empty);
+            });
+        }
+    }
+}
