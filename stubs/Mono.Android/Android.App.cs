@@ -12,9 +12,10 @@ namespace Android.App
     {
         public Window Window { get; } = new Window();
 
-        // What Android does when it launches an activity: create it and call OnCreate (no saved state).
+        // What Android does when it launches an activity: the app's files folder (Personal) exists, the activity is created and OnCreate called (no saved state).
         public static T Start<T>() where T : Activity, new()
         {
+            Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
             T activity = new T();
             activity.OnCreate(null);
             return activity;
