@@ -39,6 +39,7 @@ namespace Android.Content
 
     class SharedPreferences : ISharedPreferences
     {
+        static readonly object writing = new object();
         readonly string path;
 
         public SharedPreferences(string path)
@@ -92,7 +93,7 @@ namespace Android.Content
 
             public bool Commit()
             {
-                lock (typeof(SharedPreferences))
+                lock (writing)
                 {
                     Dictionary<string, string> values = preferences.Read();
                     changes.ForEach(change => change(values));

@@ -62,7 +62,7 @@ namespace Android.Bluetooth
 
         public BluetoothGatt ConnectGatt(Context context, bool autoConnect, BluetoothGattCallback callback)
         {
-            var gatt = new BluetoothGatt(this, peripheral, callback);
+            var gatt = new BluetoothGatt(peripheral, callback);
             gatt.Connect();
             return gatt;
         }
@@ -105,30 +105,39 @@ namespace Android.Bluetooth
         readonly SimulatedPeripheral peripheral;
         readonly BluetoothGattCallback callback;
         readonly HashSet<SimulatedCharacteristic> subscribed = new HashSet<SimulatedCharacteristic>();
+        readonly HashSet<SimulatedCharacteristic> registered = new HashSet<SimulatedCharacteristic>();
         List<BluetoothGattService> services = new List<BluetoothGattService>();
         Task callbacks = Task.CompletedTask;
         volatile bool connected;
         volatile bool closed;
 
-        internal BluetoothGatt(BluetoothDevice device, SimulatedPeripheral peripheral, BluetoothGattCallback callback)
+        internal BluetoothGatt(SimulatedPeripheral peripheral, BluetoothGattCallback callback)
         {
-            Device = device;
             this.peripheral = peripheral;
             this.callback = callback;
         }
-
-        public BluetoothDevice Device { get; }
 
         public IList<BluetoothGattService> Services
         {
             get { return services; }
         }
 
-        // As on Android, a connection's callbacks come later, in order, on another thread.
+        // As on Android, a connection's callbacks come later, in order, on another thread; none after Close.
         void Post(Action<BluetoothGattCallback> call)
         {
             lock (this)
-                callbacks = callbacks.ContinueWith(t => { if (!closed) call(callback); }, TaskScheduler.Default);
+                callbacks = callbacks.ContinueWith(t =>
+                {
+                    try
+                    {
+                        if (!closed)
+                            call(callback);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine("Bluetooth callback failed: " + e);
+                    }
+                }, TaskScheduler.Default);
         }
 
         internal void Connect()
@@ -173,10 +182,12 @@ namespace Android.Bluetooth
         {
             if (!connected || (characteristic.Properties & GattProperty.Read) == 0)
                 return false;
+            SimulatedCharacteristic remote = characteristic.Peripheral;
             Post(c =>
             {
-                characteristic.SetValue(characteristic.Peripheral.Value);
-                c.OnCharacteristicRead(this, characteristic, GattStatus.Success);
+                BluetoothGattCharacteristic local = Local(remote);
+                local.SetValue(remote.Value);
+                c.OnCharacteristicRead(this, local, GattStatus.Success);
             });
             return true;
         }
@@ -186,22 +197,30 @@ namespace Android.Bluetooth
             if (!connected || (characteristic.Properties & GattProperty.Write) == 0)
                 return false;
             byte[] value = characteristic.GetValue();
+            SimulatedCharacteristic remote = characteristic.Peripheral;
             Post(c =>
             {
-                characteristic.Peripheral.Value = value;
-                c.OnCharacteristicWrite(this, characteristic, GattStatus.Success);
+                remote.Value = value;
+                c.OnCharacteristicWrite(this, Local(remote), GattStatus.Success);
                 List<BluetoothGatt> connections;
                 lock (peripheral.Connections)
                     connections = peripheral.Connections.ToList();
                 foreach (BluetoothGatt gatt in connections)
-                    gatt.Notify(characteristic.Peripheral);
+                    gatt.Notify(remote);
             });
             return true;
         }
 
+        // Local routing of notifications, kept per characteristic of the device (as Android keeps it per handle).
         public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable)
         {
-            characteristic.NotificationsOn = enable;
+            lock (registered)
+            {
+                if (enable)
+                    registered.Add(characteristic.Peripheral);
+                else
+                    registered.Remove(characteristic.Peripheral);
+            }
             return true;
         }
 
@@ -233,16 +252,23 @@ namespace Android.Bluetooth
         {
             Post(c =>
             {
-                BluetoothGattCharacteristic local = services.SelectMany(s => s.Characteristics).FirstOrDefault(ch => ch.Peripheral == characteristic);
                 bool on;
                 lock (subscribed)
-                    on = subscribed.Contains(characteristic);
-                if (on && local != null && local.NotificationsOn)
+                    lock (registered)
+                        on = subscribed.Contains(characteristic) && registered.Contains(characteristic);
+                if (on)
                 {
+                    BluetoothGattCharacteristic local = Local(characteristic);
                     local.SetValue(characteristic.Value);
                     c.OnCharacteristicChanged(this, local);
                 }
             });
+        }
+
+        // The app's object for a device characteristic: the one from the latest service discovery.
+        BluetoothGattCharacteristic Local(SimulatedCharacteristic characteristic)
+        {
+            return services.SelectMany(s => s.Characteristics).First(ch => ch.Peripheral == characteristic);
         }
     }
 
@@ -262,7 +288,6 @@ namespace Android.Bluetooth
     public class BluetoothGattCharacteristic
     {
         internal readonly SimulatedCharacteristic Peripheral;
-        internal volatile bool NotificationsOn;
         readonly List<BluetoothGattDescriptor> descriptors = new List<BluetoothGattDescriptor>();
         byte[] value;
 

@@ -18,11 +18,18 @@ namespace JALTERO.Droid.Bluetooth
         private readonly BluetoothGatt gatt;
         private volatile TaskCompletionSource<IBluetoothCharacteristic> read;
 
-        public Characteristic(BluetoothGattCharacteristic nativeCharacteristic, BluetoothGatt gatt)
+        public Characteristic(BluetoothGattCharacteristic nativeCharacteristic, Device device)
         {
             NativeCharacteristic = nativeCharacteristic;
-            this.gatt = gatt;
+            gatt = device.Gatt;
             Uuid = Guid.Parse(nativeCharacteristic.Uuid.ToString());
+            device.CharacteristicUpdated += (current, wasRead) =>
+            {
+                if (current.Uuid == Uuid)
+                {
+                    OnValueUpdated(current, wasRead);
+                }
+            };
         }
 
         public BluetoothGattCharacteristic NativeCharacteristic { get; }
@@ -74,12 +81,12 @@ namespace JALTERO.Droid.Bluetooth
             return pending.Task;
         }
 
-        internal void OnValueUpdated(bool wasRead)
+        private void OnValueUpdated(Characteristic current, bool wasRead)
         {
-            ValueUpdated(this, new CharacteristicReadEventArgs { Characteristic = this });
+            ValueUpdated(this, new CharacteristicReadEventArgs { Characteristic = current });
             if (wasRead)
             {
-                read?.TrySetResult(this);
+                read?.TrySetResult(current);
             }
         }
     }

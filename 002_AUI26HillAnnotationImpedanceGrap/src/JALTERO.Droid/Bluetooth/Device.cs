@@ -14,8 +14,9 @@ namespace JALTERO.Droid.Bluetooth
         public event EventHandler ServicesDiscovered = delegate { };
         public event EventHandler<DeviceGattChangedEventArgs> GattStateChange = delegate { };
 
+        internal event Action<Characteristic, bool> CharacteristicUpdated = delegate { };
+
         private readonly Adapter adapter;
-        private volatile BluetoothGatt gatt;
 
         public Device(Adapter adapter, BluetoothDevice nativeDevice)
         {
@@ -32,24 +33,26 @@ namespace JALTERO.Droid.Bluetooth
 
         public IList<IBluetoothService> Services { get; private set; } = new List<IBluetoothService>();
 
+        internal BluetoothGatt Gatt { get; private set; }
+
         public void DiscoverServices()
         {
-            gatt.DiscoverServices();
+            Gatt.DiscoverServices();
         }
 
         internal void Connect()
         {
-            gatt = NativeDevice.ConnectGatt(Android.App.Application.Context, false, this);
+            Gatt = NativeDevice.ConnectGatt(Android.App.Application.Context, false, this);
         }
 
         internal void Disconnect()
         {
-            gatt.Disconnect();
+            Gatt.Disconnect();
         }
 
         public override void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState)
         {
-            this.gatt = gatt;
+            Gatt = gatt;
             GattStateChange(this, new DeviceGattChangedEventArgs { ErrorMessage = status == GattStatus.Success ? "GATT_SUCCESS" : "GATT_STATUS_FAILURE" });
             if (newState == ProfileState.Connected)
             {
@@ -64,23 +67,30 @@ namespace JALTERO.Droid.Bluetooth
 
         public override void OnServicesDiscovered(BluetoothGatt gatt, GattStatus status)
         {
-            Services = gatt.Services.Select(s => (IBluetoothService)new Service(s, gatt)).ToList();
+            Services = gatt.Services.Select(s => (IBluetoothService)new Service(s, this)).ToList();
             ServicesDiscovered(this, EventArgs.Empty);
         }
 
         public override void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
         {
-            FindCharacteristic(characteristic)?.OnValueUpdated(true);
+            OnCharacteristicUpdated(characteristic, true);
         }
 
         public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic)
         {
-            FindCharacteristic(characteristic)?.OnValueUpdated(false);
+            OnCharacteristicUpdated(characteristic, false);
         }
 
-        private Characteristic FindCharacteristic(BluetoothGattCharacteristic characteristic)
+        // Android hands over the characteristic of the latest service discovery; characteristics
+        // kept from an earlier discovery hear of it by UUID.
+        private void OnCharacteristicUpdated(BluetoothGattCharacteristic nativeCharacteristic, bool wasRead)
         {
-            return Services.SelectMany(s => s.Characteristics).Cast<Characteristic>().FirstOrDefault(c => c.NativeCharacteristic == characteristic);
+            Characteristic current = Services.SelectMany(s => s.Characteristics).Cast<Characteristic>()
+                .FirstOrDefault(c => c.NativeCharacteristic == nativeCharacteristic);
+            if (current != null)
+            {
+                CharacteristicUpdated(current, wasRead);
+            }
         }
     }
 }

@@ -9,10 +9,10 @@ namespace JALTERO.Droid.Bluetooth
 {
     public class Service : IBluetoothService
     {
-        public Service(BluetoothGattService nativeService, BluetoothGatt gatt)
+        public Service(BluetoothGattService nativeService, Device device)
         {
             ID = Guid.Parse(nativeService.Uuid.ToString());
-            Characteristics = nativeService.Characteristics.Select(c => (IBluetoothCharacteristic)new Characteristic(c, gatt)).ToList();
+            Characteristics = nativeService.Characteristics.Select(c => (IBluetoothCharacteristic)new Characteristic(c, device)).ToList();
         }
 
         public Guid ID { get; }
