@@ -188,16 +188,9 @@ namespace Xamarin.Forms
         public double A { get; }
 
         public static Color Default => new Color(-1, -1, -1, -1);
-        public static Color Transparent => new Color(1, 1, 1, 0);
         public static Color Black => FromRgb(0, 0, 0);
-        public static Color White => FromRgb(255, 255, 255);
-        public static Color Gray => FromRgb(128, 128, 128);
-        public static Color LightGray => FromRgb(211, 211, 211);
-        public static Color DarkGray => FromRgb(169, 169, 169);
         public static Color Red => FromRgb(255, 0, 0);
-        public static Color Green => FromRgb(0, 128, 0);
         public static Color Blue => FromRgb(0, 0, 255);
-        public static Color Yellow => FromRgb(255, 255, 0);
         public static Color Orange => FromRgb(255, 165, 0);
 
         public static Color FromRgb(int r, int g, int b)
@@ -213,18 +206,6 @@ namespace Xamarin.Forms
         public static Color FromRgb(double r, double g, double b)
         {
             return new Color(r, g, b);
-        }
-
-        // #RGB, #ARGB, #RRGGBB, #AARRGGBB
-        public static Color FromHex(string hex)
-        {
-            string digits = hex.TrimStart('#');
-            if (digits.Length <= 4)
-                digits = string.Concat(digits.Select(c => new string(c, 2)));
-            if (digits.Length == 6)
-                digits = "FF" + digits;
-            uint argb = uint.Parse(digits, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            return FromRgba((int)(argb >> 16) & 0xFF, (int)(argb >> 8) & 0xFF, (int)argb & 0xFF, (int)(argb >> 24));
         }
 
         public static bool operator ==(Color a, Color b) => a.Equals(b);
@@ -257,9 +238,7 @@ namespace Xamarin.Forms
         public static LayoutOptions Center => new LayoutOptions(LayoutAlignment.Center, false);
         public static LayoutOptions End => new LayoutOptions(LayoutAlignment.End, false);
         public static LayoutOptions Fill => new LayoutOptions(LayoutAlignment.Fill, false);
-        public static LayoutOptions StartAndExpand => new LayoutOptions(LayoutAlignment.Start, true);
         public static LayoutOptions CenterAndExpand => new LayoutOptions(LayoutAlignment.Center, true);
-        public static LayoutOptions EndAndExpand => new LayoutOptions(LayoutAlignment.End, true);
         public static LayoutOptions FillAndExpand => new LayoutOptions(LayoutAlignment.Fill, true);
     }
 

@@ -161,24 +161,7 @@ namespace Xamarin.Forms
     {
     }
 
-    [ContentProperty("Content")]
-    public class ScrollView : Layout
+    public class ScrollView : ContentView
     {
-        View content;
-
-        public View Content
-        {
-            get => content;
-            set
-            {
-                if (content != null)
-                    content.Parent = null;
-                if (value != null)
-                    value.Parent = this;
-                SetField(ref content, value);
-            }
-        }
-
-        public override IEnumerable<Element> LogicalChildren => content == null ? Enumerable.Empty<Element>() : new Element[] { content };
     }
 }

@@ -30,7 +30,7 @@ namespace JALTERO.Droid
         MobileServiceUser user;
 
         MobileServiceSQLiteStore commonStore;
-        MobileServiceSyncHandler syncHandler;
+        IMobileServiceSyncHandler syncHandler;
         IMobileServiceSyncTable<PainSyncItem> painTable;
         IMobileServiceSyncTable<PanelSyncItem> panelTable;
         IMobileServiceSyncTable<MuscleActivityAlert> alertTable;
@@ -167,7 +167,7 @@ namespace JALTERO.Droid
             commonStore.DefineTable<DeviceUsageDbItem>();
             commonStore.DefineTable<TipsTestCsvComma>();
 
-            syncHandler = new MobileServiceSyncHandler();
+            syncHandler = new SyncHandler();
             await commonClient.SyncContext.InitializeAsync(commonStore, syncHandler);
 
             painTable = commonClient.GetSyncTable<PainSyncItem>();

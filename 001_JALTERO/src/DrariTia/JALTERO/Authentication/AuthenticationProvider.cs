@@ -82,6 +82,7 @@ namespace JALTERO.Authentication
                 {
                     var cloudClient = App.PanelItemManager.client;
                     cloudClient.CurrentUser = await cloudClient.LoginAsync (Microsoft.WindowsAzure.MobileServices.MobileServiceAuthenticationProvider.WindowsAzureActiveDirectory, payload);
+                    User = cloudClient.CurrentUser;
                     cloudClient = null;
 
                     App.PanelItemManager.SetUserAuthId(uniqueUserId);

@@ -91,7 +91,7 @@ namespace JALTERO.ControlPages
 		{
 			List<TipsTestCsvComma> tipsToFilterList;
 
-			if (SortPicker.SelectedIndex != 0)
+			if (SortPicker.SelectedIndex > 0)
 			{
 				tipsToFilterList = displayedTipsList;
 			}
@@ -106,7 +106,7 @@ namespace JALTERO.ControlPages
 			List<TipsTestCsvComma> filteredTips = new List<TipsTestCsvComma>();
 			foreach (TipsTestCsvComma item in tipsToFilterList)
 			{
-				if (item.PainRegion.Equals(paintRegion.ToString()))
+				if (((Picker)sender).SelectedIndex == 0 || item.PainRegion.Equals(paintRegion.ToString()))
 				{
 					filteredTips.Add(item);
 				}
