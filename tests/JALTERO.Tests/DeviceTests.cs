@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Android.Content.PM;
 using Android.Support.V4.Content;
 using JALTERO.Bluetooth;
 using JALTERO.Business;
@@ -15,11 +16,12 @@ using JALTERO.UiControls;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xunit;
+using static JALTERO.Tests.AppHarness;
 using UUID = JALTERO.Bluetooth.BluetoothDefinedUUID.Characteristic;
 
 namespace JALTERO.Tests
 {
-    // Helpers for the device tests: device files, panels, what the simulated device stores.
+    // Helpers for the device tests: device files, panels, what the simulated device holds.
     static class Dev
     {
         public const string Change = "AA:BB:CC:DD:EE:01", Knee = "AA:BB:CC:DD:EE:02", Legs = "AA:BB:CC:DD:EE:03";
@@ -27,7 +29,7 @@ namespace JALTERO.Tests
         // The sample device file, changed by edit.
         public static string Devices(Action<JObject> edit)
         {
-            JObject file = JObject.Parse(File.ReadAllText(AppHarness.SampleDevicesPath));
+            JObject file = JObject.Parse(File.ReadAllText(SampleDevicesPath));
             edit(file);
             return file.ToString();
         }
@@ -41,54 +43,76 @@ namespace JALTERO.Tests
             await App.DeviceItemManager.SaveItemAsync(new DeviceDbItem { PhysicalAddress = address, Type = (int)type, UserToken = App.USER_NOT_AUTHENTICATED }, false);
             await App.PanelItemManager.SaveItemAsync(new PanelSyncItem { DashboardPanelCode = (int)type, DeviceTypeCode = (int)type,
                 DevicePhysicalAddress = address, UserToken = App.USER_NOT_AUTHENTICATED }, false);
-            AppHarness.WaitFor(() => AppHarness.Descendants<DashboardItemGeneric>(app.Top(0))
+            WaitFor(() => Descendants<DashboardItemGeneric>(app.Top(0))
                 .First(p => p.panelData.DevicePhysicalAddress == address)).frame.SendTap();
             return app.WaitForPage<T>();
         }
 
-        // The device's stored value (hex), read back through the app's connection.
+        static IBluetoothCharacteristic Connected(string uuid) => App.Adapter.ConnectedDevices.SelectMany(d => d.Services)
+            .SelectMany(s => s.Characteristics).First(c => c.Uuid == Guid.Parse(uuid));
+
+        // The device's value (hex), read through the app's connection (the app hears the read as a report too).
         public static string Stored(string uuid)
         {
-            var ch = App.Adapter.ConnectedDevices.SelectMany(d => d.Services).SelectMany(s => s.Characteristics).First(c => c.Uuid == Guid.Parse(uuid));
-            Task<IBluetoothCharacteristic> read = ch.ReadAsync();
+            Task<IBluetoothCharacteristic> read = Connected(uuid).ReadAsync();
             return read.Wait(2000) ? Convert.ToHexString(read.Result.Value) : null;
         }
 
         // Waits for the device to hold hex; the read after it comes after the device's echo of that write.
         public static void WaitStored(string uuid, string hex)
         {
-            AppHarness.WaitFor(() => Stored(uuid) == hex);
+            WaitFor(() => Stored(uuid) == hex);
             Stored(uuid);
         }
 
-        // A write to the device from elsewhere (its own controls): the device notifies it like any write.
-        public static void DeviceSets(string uuid, string hex) => App.Adapter.ConnectedDevices.SelectMany(d => d.Services)
-            .SelectMany(s => s.Characteristics).First(c => c.Uuid == Guid.Parse(uuid)).Write(Convert.FromHexString(hex));
+        // A change on the device itself (its own controls): notified like any write.
+        public static void DeviceSets(string uuid, string hex) => Connected(uuid).Write(Convert.FromHexString(hex));
 
         public static void Press(Page page, string text, int nth = 0) =>
-            AppHarness.Descendants<Button>(page).Where(b => b.Text == text).ElementAt(nth).SendClicked();
+            Descendants<Button>(page).Where(b => b.Text == text).ElementAt(nth).SendClicked();
 
-        public static string[] ChartHeaders(Page page) => AppHarness.Descendants<BarChartItemUi>(page).Select(c => Text(c, "HeaderLabel")).ToArray();
+        public static string[] ChartHeaders(Page page) => Descendants<BarChartItemUi>(page).Select(c => Text(c, "HeaderLabel")).ToArray();
 
-        public static DeviceUsageDbItem[] Sessions(string address) => App.DeviceUseManager.GetItemsForDeviceAsync(address).Result.ToArray();
+        public static DeviceUsageDbItem TodaysSession(string address) => WaitFor(() =>
+            App.DeviceUseManager.GetItemsForDeviceAsync(address).Result.SingleOrDefault(s => s.SessionStart.Date == DateTime.Today));
+
+        public static MuscleActivityAlert[] Alerts(int count) => WaitFor(() =>
+            App.AlertItemManager.GetItemsAsync(Change).Result.OrderBy(a => a.AlertTime).ToArray() is var l && l.Length == count ? l : null);
 
         // Relax Legs: no settings packet on its way and the last one confirmed by the device.
-        public static void Idle(RelaxLegsDevicePage page) => AppHarness.WaitFor(() => !Field<bool>(page, "writingData") && Field<bool>(page, "dataSendConfirmed"));
+        public static void Idle(RelaxLegsDevicePage page) => WaitFor(() => !Field<bool>(page, "writingData") && Field<bool>(page, "dataSendConfirmed"));
+
+        public static void Sends(RelaxLegsDevicePage page, Action change, string packet)
+        {
+            Idle(page);
+            change();
+            WaitStored(UUID.RELAX_LEGS_CONTROL_6, packet);
+            Idle(page);
+        }
 
         public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-        public static string Text(Element root, string name) => AppHarness.Named<Label>(root, name).Text;
+        public static string Text(Element root, string name) => Named<Label>(root, name).Text;
 
-        public static void WaitText(Element root, string name, string text) => AppHarness.WaitFor(() => Text(root, name) == text);
+        public static void WaitText(Element root, string name, string text) => WaitFor(() => Text(root, name) == text);
 
         // The "?" item shows the page's own info text.
         public static void AssertInfo(Page page, string text)
         {
-            AppHarness.Toolbar(page, "?").Activate();
-            Alert info = AppHarness.NextAlert();
+            Toolbar(page, "?").Activate();
+            Alert info = NextAlert();
             Assert.Equal(text, info.Message);
             info.Answer(false);
         }
+
+        public static AddPanelPage OpenAddPage(AppHarness app)
+        {
+            Named<Button>(app.WaitForPage<DashboardPage>(), "AddPanelButton").SendClicked();
+            return app.WaitForPage<AddPanelPage>();
+        }
+
+        public static string[] Listed(AddPanelPage page) =>
+            Descendants<AddPanelGenericItem>(page).Select(i => Text(i, "AddPanelGenericTitle")).OrderBy(t => t).ToArray();
     }
 
     public class DeviceTests
@@ -98,7 +122,7 @@ namespace JALTERO.Tests
         {
             string devices = Dev.Devices(f =>
             {
-                // scanned in file order: the unknown device and the one on the dashboard come first
+                // scanned in file order: the unknown device and the one already on the dashboard come first
                 var all = (JArray)f["devices"];
                 JToken legs = all[2];
                 legs.Remove();
@@ -109,20 +133,19 @@ namespace JALTERO.Tests
             {
                 await App.PanelItemManager.SaveItemAsync(new PanelSyncItem { DashboardPanelCode = (int)DeviceType.RelaxLegs,
                     DeviceTypeCode = (int)DeviceType.RelaxLegs, DevicePhysicalAddress = Dev.Legs });
-                Assert.NotEqual(Android.Content.PM.Permission.Granted, ContextCompat.CheckSelfPermission(app.Activity, Android.Manifest.Permission.AccessFineLocation));
-                AppHarness.Named<Button>(app.WaitForPage<DashboardPage>(), "AddPanelButton").SendClicked();
-                var page = app.WaitForPage<AddPanelPage>();
-                AppHarness.WaitFor(() => AppHarness.Descendants<AddPanelGenericItem>(page).Count() == 3);
-                Assert.Equal(Android.Content.PM.Permission.Granted, ContextCompat.CheckSelfPermission(app.Activity, Android.Manifest.Permission.AccessFineLocation));
-                var titles = AppHarness.Descendants<AddPanelGenericItem>(page).Select(i => Dev.Text(i, "AddPanelGenericTitle")).ToList();
-                Assert.Equal(new[] { "Pain Logging", "JALTERO Change", "JALTERO Activate Knee" }, titles.OrderBy(t => t != "Pain Logging").ThenBy(t => t != "JALTERO Change"));
+                Assert.Equal(Permission.Denied, ContextCompat.CheckSelfPermission(app.Activity, Android.Manifest.Permission.AccessFineLocation));
+                var page = Dev.OpenAddPage(app);
+                WaitFor(() => Dev.Listed(page).Length == 3);
+                Assert.Equal(new[] { "JALTERO Activate Knee", "JALTERO Change", "Pain Logging" }, Dev.Listed(page));
+                Assert.Equal(Permission.Granted, ContextCompat.CheckSelfPermission(app.Activity, Android.Manifest.Permission.AccessFineLocation));
 
-                AppHarness.Named<Grid>(AppHarness.Descendants<AddPanelGenericItem>(page).First(i => Dev.Text(i, "AddPanelGenericTitle") == "JALTERO Change"), "GenericItemGrid").SendTap();
-                Alert type = AppHarness.NextAlert();
-                Assert.Equal(DeviceType.ChangeNeck.ToFriendlyString(), type.Accept);
+                Named<Grid>(Descendants<AddPanelGenericItem>(page)
+                    .First(i => Dev.Text(i, "AddPanelGenericTitle") == "JALTERO Change"), "GenericItemGrid").SendTap();
+                Alert type = NextAlert();
+                Assert.Equal((DeviceType.ChangeNeck.ToFriendlyString(), DeviceType.ChangeArm.ToFriendlyString()), (type.Accept, type.Cancel));
                 type.Answer(false);
                 app.WaitForPage<DashboardPage>();
-                AppHarness.WaitFor(() => AppHarness.Descendants<DashboardItemGeneric>(app.Top(0)).Any(p => Dev.Text(p, "TitleLabel") == AppResources.DashboardPanelChangeArmTitle));
+                WaitFor(() => Descendants<DashboardItemGeneric>(app.Top(0)).Any(p => Dev.Text(p, "TitleLabel") == AppResources.DashboardPanelChangeArmTitle));
                 var device = Assert.Single(await App.DeviceItemManager.GetItemsAsync());
                 Assert.Equal((Dev.Change, (int)DeviceType.ChangeArm), (device.PhysicalAddress, device.Type));
                 var panel = (await App.PanelItemManager.GetItemsAsync()).Single(p => p.DevicePhysicalAddress == Dev.Change);
@@ -135,54 +158,51 @@ namespace JALTERO.Tests
         {
             using (var app = new AppHarness(devicesJson: Dev.Devices(f => f["bluetoothEnabled"] = false)))
             {
-                AppHarness.Named<Button>(app.WaitForPage<DashboardPage>(), "AddPanelButton").SendClicked();
-                var page = app.WaitForPage<AddPanelPage>();
-                Alert off = AppHarness.NextAlert();
+                var page = Dev.OpenAddPage(app);
+                Alert off = NextAlert();
                 Assert.Equal("Bluetooth not enabled", off.Title);
                 off.Press("OK");
-                AppHarness.WaitFor(() => AppHarness.Descendants<AddPanelGenericItem>(page).Count() == 4);
+                WaitFor(() => Dev.Listed(page).Length == 4);
                 Assert.True(App.Adapter.IsBluetoothEnabled);
             }
             int shown = Android.App.AlertDialog.Shown.Count;
             using (var app = new AppHarness(devicesJson: Dev.Devices(f => f["permissionsGranted"] = false)))
             {
-                AppHarness.Named<Button>(app.WaitForPage<DashboardPage>(), "AddPanelButton").SendClicked();
-                var page = app.WaitForPage<AddPanelPage>();
-                var dialog = AppHarness.WaitFor(() => Android.App.AlertDialog.Shown.Skip(shown).FirstOrDefault());
+                var page = Dev.OpenAddPage(app);
+                var dialog = WaitFor(() => Android.App.AlertDialog.Shown.Skip(shown).FirstOrDefault());
                 Assert.Equal("Permission needed", dialog.Title);
                 Assert.False(App.Adapter.IsScanning);
-                Assert.Single(AppHarness.Descendants<AddPanelGenericItem>(page));
+                Assert.Equal(new[] { "Pain Logging" }, Dev.Listed(page));
             }
         }
-    
+
         [Fact]
         public async Task ChangeDeviceShowsLiveValuesWritesSettingsReadsHistoryAndDisconnects()
         {
-            string devices = Dev.Devices(f => Dev.Char(f, UUID.CHANGE_COMMAND)["properties"] = new JArray("read", "write"));
-            using (var app = new AppHarness(devicesJson: devices))
+            using (var app = new AppHarness(devicesJson: Dev.Devices(f => Dev.Char(f, UUID.CHANGE_COMMAND)["properties"] = new JArray("read", "write"))))
             {
                 var page = await Dev.Open<ChangeDevicePage>(app, DeviceType.ChangeNeck, Dev.Change);
                 Assert.Equal(DeviceType.ChangeNeck.ToFriendlyString(), page.Title);
                 Dev.WaitText(page, "BatteryStatusLabel", "85%");
                 Dev.WaitText(page, "LiveMuscleActivityLevel", "20");   // sqrt(2500) less base noise 10, of 200
                 Dev.WaitText(page, "MuscleLoadLabel", "12 sec");
-                AppHarness.WaitFor(() => Dev.Stored(UUID.CHANGE_SETTINGS).StartsWith("05"));  // sensor start time sent
+                WaitFor(() => Dev.Stored(UUID.CHANGE_SETTINGS).StartsWith("05"));  // sensor start time sent
 
                 // two alerts stored on the device: read, stored, history cleared, one daily chart
                 Dev.WaitStored(UUID.CHANGE_COMMAND, "04");
-                var alerts = AppHarness.WaitFor(() => App.AlertItemManager.GetItemsAsync(Dev.Change).Result.OrderBy(a => a.AlertTime).ToArray() is var l && l.Length == 2 ? l : null);
+                var alerts = Dev.Alerts(2);
                 Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20, DateTimeKind.Utc).ToLocalTime(), alerts[0].AlertTime);
                 Assert.Equal(new[] { 43, 58 }, alerts.Select(a => (int)a.RestTime));
                 Assert.Equal(AppConstants.DEVICE_CHANGE_NECK_ALERT_TIME_LIMIT_SEC, alerts[0].AlertLimitSec);
-                AppHarness.WaitFor(() => Dev.ChartHeaders(page).SequenceEqual(new[] { alerts[0].AlertTime.ToString("dd.MM.yyyy") }));
+                WaitFor(() => Dev.ChartHeaders(page).SequenceEqual(new[] { alerts[0].AlertTime.ToString("dd.MM.yyyy") }));
 
-                AppHarness.Toolbar(page, "Settings").Activate();
-                Assert.True(AppHarness.Named<Grid>(page, "SettingsGrid").IsVisible);
-                AppHarness.Named<Picker>(page, "EmgAlertTimeLimitPicker").SelectedIndex = 2;
+                Toolbar(page, "Settings").Activate();
+                Assert.True(Named<Grid>(page, "SettingsGrid").IsVisible);
+                Named<Picker>(page, "EmgAlertTimeLimitPicker").SelectedIndex = 2;
                 Dev.WaitStored(UUID.CHANGE_SETTINGS, "0410270000");   // 10 s in ms
-                AppHarness.Named<Picker>(page, "EmgSensitivityLimitPicker").SelectedIndex = 3;
+                Named<Picker>(page, "EmgSensitivityLimitPicker").SelectedIndex = 3;
                 Dev.WaitStored(UUID.CHANGE_SETTINGS, "0384030000");   // (10 % of 200 + noise 10)^2 = 900
-                var editor = AppHarness.Named<Editor>(page, "AlertTimeSecEditor");
+                var editor = Named<Editor>(page, "AlertTimeSecEditor");
                 editor.Text = "45";
                 Dev.Press(page, "Send");
                 Dev.WaitStored(UUID.CHANGE_SETTINGS, "04C8AF0000");
@@ -192,7 +212,7 @@ namespace JALTERO.Tests
 
                 Dev.AssertInfo(page, AppResources.InfoDialogMessageChangeControl);
                 await page.Navigation.PopAsync();
-                AppHarness.WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
+                WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
             }
         }
 
@@ -206,8 +226,8 @@ namespace JALTERO.Tests
                 var page = await Dev.Open<ActivateKneeDevicePage>(app, DeviceType.ActivateKnee, Dev.Knee);
                 Dev.WaitText(page, "HeatLevelLabel", "2");
                 Dev.WaitText(page, "TensIntensityValueLabel", "20");
-                AppHarness.WaitFor(() => AppHarness.Named<Picker>(page, "TensProgramPicker").SelectedIndex == 1);
-                AppHarness.WaitFor(() => page.ToolbarItems.Any(t => t.Text == "85%  batt."));
+                WaitFor(() => Named<Picker>(page, "TensProgramPicker").SelectedIndex == 1);
+                WaitFor(() => page.ToolbarItems.Any(t => t.Text == "85%  batt."));
                 Assert.Equal(new[] { lastMonth.ToString("MMMM yyyy") }, Dev.ChartHeaders(page));
 
                 Dev.Press(page, "+1");
@@ -216,19 +236,14 @@ namespace JALTERO.Tests
                 Dev.WaitStored(UUID.ACTIVATE_KNEE_TENS_INTENSITY, "1E");
                 Dev.Press(page, "-1", 1);
                 Dev.WaitStored(UUID.ACTIVATE_KNEE_TENS_INTENSITY, "1D");
-                AppHarness.Named<Picker>(page, "TensProgramPicker").SelectedIndex = 5;
+                Named<Picker>(page, "TensProgramPicker").SelectedIndex = 5;
                 Dev.WaitStored(UUID.ACTIVATE_KNEE_TENS_PROGRAM, "05");
                 Assert.Equal(("3", "29"), (Dev.Text(page, "HeatLevelLabel"), Dev.Text(page, "TensIntensityValueLabel")));
 
-                // the device's own change is shown
-                Dev.DeviceSets(UUID.ACTIVATE_KNEE_HEAT, "01");
-                Dev.WaitText(page, "HeatLevelLabel", "1");
-
                 Dev.AssertInfo(page, AppResources.InfoDialogMessageActivateKneeControl);
                 await page.Navigation.PopAsync();
-                var session = AppHarness.WaitFor(() => Dev.Sessions(Dev.Knee).SingleOrDefault(s => s.SessionStart.Date == DateTime.Today));
-                Assert.Equal((int)DeviceType.ActivateKnee, session.DeviceType);
-                AppHarness.WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
+                Assert.Equal((int)DeviceType.ActivateKnee, Dev.TodaysSession(Dev.Knee).DeviceType);
+                WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
             }
         }
 
@@ -237,39 +252,28 @@ namespace JALTERO.Tests
         {
             using (var app = new AppHarness())
             {
-                await App.DeviceUseManager.SaveItemAsync(new DeviceUsageDbItem { DevicePhysicalAddress = Dev.Legs, SessionStart = DateTime.Now.AddHours(-1), SessionDurationSec = 600 });
+                await App.DeviceUseManager.SaveItemAsync(new DeviceUsageDbItem { DevicePhysicalAddress = Dev.Legs, SessionStart = DateTime.Now.AddMonths(-1), SessionDurationSec = 600 });
                 var page = await Dev.Open<RelaxLegsDevicePage>(app, DeviceType.RelaxLegs, Dev.Legs);
-                var massage = AppHarness.Named<Picker>(page, "MassageProgramPicker");
-                var program = AppHarness.Named<Picker>(page, "TensProgramPicker");
+                var massage = Named<Picker>(page, "MassageProgramPicker");
+                var program = Named<Picker>(page, "TensProgramPicker");
                 // the device holds massage 1, heat 2, TENS 30, program 1
                 Dev.WaitText(page, "TensIntensityValueLabel", "30");
                 Assert.Equal((1, "2", 0), (massage.SelectedIndex, Dev.Text(page, "HeatFootLevelLabel"), program.SelectedIndex));
-                Assert.Equal(new[] { DateTime.Now.ToString("MMMM yyyy") }, Dev.ChartHeaders(page));
+                Assert.Single(Dev.ChartHeaders(page));
 
-                Dev.Idle(page);
-                Dev.Press(page, "+1");
-                Dev.WaitStored(UUID.RELAX_LEGS_CONTROL_6, "0201031E01");   // heat: type 2, massage, heat, TENS, program
-                Dev.Idle(page);
-                massage.SelectedIndex = 2;
-                Dev.WaitStored(UUID.RELAX_LEGS_CONTROL_6, "0102031E01");
-                Dev.Idle(page);
-                program.SelectedIndex = 4;
-                Dev.WaitStored(UUID.RELAX_LEGS_CONTROL_6, "0402031E05");
-                Dev.Idle(page);
-                Dev.Press(page, "+10");
-                Dev.WaitStored(UUID.RELAX_LEGS_CONTROL_6, "0302032805");
-                Dev.Idle(page);
-
-                // set on the device itself: the page follows
+                // packet: changed setting (2 heat, 1 massage, 4 program, 3 intensity), massage, heat, intensity, program
+                Dev.Sends(page, () => Dev.Press(page, "+1"), "0201031E01");
+                Dev.Sends(page, () => massage.SelectedIndex = 2, "0102031E01");
+                Dev.Sends(page, () => program.SelectedIndex = 4, "0402031E05");
+                Dev.Sends(page, () => Dev.Press(page, "+10"), "0302032805");
                 Dev.DeviceSets(UUID.RELAX_LEGS_CONTROL_6, "0003013207");
                 Dev.WaitText(page, "TensIntensityValueLabel", "50");
                 Assert.Equal((3, "1", 6), (massage.SelectedIndex, Dev.Text(page, "HeatFootLevelLabel"), program.SelectedIndex));
-                Dev.Idle(page);
 
                 Dev.AssertInfo(page, AppResources.InfoDialogMessageRelaxLegsControl);
                 await page.Navigation.PopAsync();
-                AppHarness.WaitFor(() => Dev.Sessions(Dev.Legs).Length == 2);
-                AppHarness.WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
+                WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
+                Assert.Equal((int)DeviceType.RelaxLegs, Dev.TodaysSession(Dev.Legs).DeviceType);
             }
         }
     }

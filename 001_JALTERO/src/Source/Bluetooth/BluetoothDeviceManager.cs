@@ -126,6 +126,7 @@ namespace JALTERO.Bluetooth
 				UnregisterDescriptors ();
 				UnregisterCharacteristics ();
 				UnregisterServices ();
+				adapter.DeviceDisconnected -= BluetoothDeviceDisconnected;
 				adapter.DisconnectDevice (device);
 
 				mStreamEnabled = false;
@@ -135,7 +136,6 @@ namespace JALTERO.Bluetooth
 
 				adapter.DeviceDiscovered -= BluetoothKnownDeviceDiscovered;
 				adapter.DeviceConnected -= BluetoothDeviceConnected;
-				adapter.DeviceDisconnected -= BluetoothDeviceDisconnected;
 			}
 			else {
 				if (adapter.IsScanning) {
@@ -209,8 +209,6 @@ namespace JALTERO.Bluetooth
 				StopScanningForDevices();
 				adapter.DeviceDiscovered -= BluetoothKnownDeviceDiscovered;
 
-				adapter.DeviceConnected += BluetoothDeviceConnected;
-				adapter.DeviceDisconnected += BluetoothDeviceDisconnected;
 				e.Device.GattStateChange += BluetoothGattStateChanged;
 				adapter.ConnectToDevice(e.Device);
 
