@@ -95,7 +95,8 @@ namespace JALTERO.Tests
             foreach (Alert alert in Alert.Pending)
                 alert.Answer(false);
             Application.Current = null;
-            Thread.Sleep(200);
+            // the app's delayed work (e.g. the add page's scan stop 250 ms after it disappears) ends before the next start
+            Thread.Sleep(1000);
         }
     }
 }
