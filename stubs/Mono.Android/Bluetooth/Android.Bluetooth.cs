@@ -95,9 +95,7 @@ namespace Android.Bluetooth
         public virtual void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState) { }
         public virtual void OnServicesDiscovered(BluetoothGatt gatt, GattStatus status) { }
         public virtual void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status) { }
-        public virtual void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status) { }
         public virtual void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic) { }
-        public virtual void OnDescriptorWrite(BluetoothGatt gatt, BluetoothGattDescriptor descriptor, GattStatus status) { }
     }
 
     public class BluetoothGatt
@@ -201,7 +199,6 @@ namespace Android.Bluetooth
             Post(c =>
             {
                 remote.Value = value;
-                c.OnCharacteristicWrite(this, Local(remote), GattStatus.Success);
                 List<BluetoothGatt> connections;
                 lock (peripheral.Connections)
                     connections = peripheral.Connections.ToList();
@@ -241,7 +238,6 @@ namespace Android.Bluetooth
                     else
                         subscribed.Remove(characteristic);
                 }
-                c.OnDescriptorWrite(this, descriptor, GattStatus.Success);
                 if (enable)
                     Notify(characteristic);
             });
