@@ -277,15 +277,6 @@ namespace Xamarin.Forms
         Windows
     }
 
-    public enum NamedSize
-    {
-        Default,
-        Micro,
-        Small,
-        Medium,
-        Large
-    }
-
     public static class Device
     {
         static readonly object mainThread = new object();

@@ -117,8 +117,6 @@ namespace Xamarin.Forms
             }
         }
 
-        double rowSpacing = 6;
-        double columnSpacing = 6;
 
         public Grid() : base(new GridList())
         {
@@ -127,8 +125,6 @@ namespace Xamarin.Forms
         public new IGridList<View> Children => (IGridList<View>)base.Children;
         public RowDefinitionCollection RowDefinitions { get; set; } = new RowDefinitionCollection();
         public ColumnDefinitionCollection ColumnDefinitions { get; set; } = new ColumnDefinitionCollection();
-        public double RowSpacing { get => rowSpacing; set => SetField(ref rowSpacing, value); }
-        public double ColumnSpacing { get => columnSpacing; set => SetField(ref columnSpacing, value); }
 
         public static int GetRow(BindableObject bindable) => ((View)bindable).Row;
         public static void SetRow(BindableObject bindable, int value) => ((View)bindable).Row = value;

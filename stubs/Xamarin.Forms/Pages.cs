@@ -171,11 +171,6 @@ namespace Xamarin.Forms
             get { lock (stack) return stack.LastOrDefault(); }
         }
 
-        public Page RootPage
-        {
-            get { lock (stack) return stack.FirstOrDefault(); }
-        }
-
         internal override Page ShownChild => CurrentPage;
 
         public override IEnumerable<Element> LogicalChildren => NavigationStack;
@@ -255,13 +250,10 @@ namespace Xamarin.Forms
                     old?.SendDisappearing();
                 currentPage = value;
                 OnPropertyChanged();
-                CurrentPageChanged?.Invoke(this, EventArgs.Empty);
                 if (IsShown)
                     value?.SendAppearing();
             }
         }
-
-        public event EventHandler CurrentPageChanged;
 
         internal override Page ShownChild => CurrentPage;
 

@@ -4,13 +4,11 @@ namespace Xamarin.Forms
     public static class Forms
     {
         public static global::Android.Content.Context Context { get; private set; }
-        public static bool IsInitialized { get; private set; }
 
         public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
         {
             Context = activity;
             Device.OS = TargetPlatform.Android;
-            IsInitialized = true;
         }
     }
 }

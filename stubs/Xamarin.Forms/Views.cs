@@ -40,7 +40,6 @@ namespace Xamarin.Forms
 
         public string Text { get => text; set => SetField(ref text, value); }
         public ICommand Command { get; set; }
-        public object CommandParameter { get; set; }
 
         public event EventHandler Clicked;
 
@@ -49,7 +48,7 @@ namespace Xamarin.Forms
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                Command?.Execute(CommandParameter);
+                Command?.Execute(null);
                 Clicked?.Invoke(this, EventArgs.Empty);
             });
         }
@@ -106,13 +105,11 @@ namespace Xamarin.Forms
             {
                 if (SetField(ref selectedIndex, Math.Max(-1, value)))
                 {
-                    OnPropertyChanged(nameof(SelectedItem));
                     SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
                 }
             }
         }
 
-        public object SelectedItem => selectedIndex >= 0 && selectedIndex < Items.Count ? Items[selectedIndex] : null;
 
         public event EventHandler SelectedIndexChanged;
     }
@@ -217,7 +214,6 @@ namespace Xamarin.Forms
     {
         public int NumberOfTapsRequired { get; set; } = 1;
         public ICommand Command { get; set; }
-        public object CommandParameter { get; set; }
 
         public event EventHandler Tapped;
 
@@ -226,7 +222,7 @@ namespace Xamarin.Forms
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                Command?.Execute(CommandParameter);
+                Command?.Execute(null);
                 Tapped?.Invoke(sender, EventArgs.Empty);
             });
         }
@@ -261,7 +257,6 @@ namespace Xamarin.Forms
         public ToolbarItemOrder Order { get; set; }
         public int Priority { get; set; }
         public ICommand Command { get; set; }
-        public object CommandParameter { get; set; }
 
         public event EventHandler Clicked;
 
@@ -270,7 +265,7 @@ namespace Xamarin.Forms
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                Command?.Execute(CommandParameter);
+                Command?.Execute(null);
                 Clicked?.Invoke(this, EventArgs.Empty);
             });
         }
