@@ -31,6 +31,8 @@ namespace JALTERO.Tests
         static string[] Headers(TipsPage page) =>
             AppHarness.Named<StackLayout>(page, "TipsListStackLayout").Children.Cast<TipsItemUi>().Select(t => t.Header.Text).ToArray();
 
+        static string[] Tips(params int[] numbers) => numbers.Select(n => "# " + n + " Tip " + n).ToArray();
+
         static bool Starred(TipsItemUi tip) =>
             AppHarness.Named<Image>(tip, "TipsItemStarFilled").IsVisible && !AppHarness.Named<Image>(tip, "TipsItemStarEmpty").IsVisible;
 
@@ -41,24 +43,25 @@ namespace JALTERO.Tests
             try
             {
                 string url = server.Urls.First();
-                await PostTip(url, 1, "Knee", "true");
-                await PostTip(url, 2, "Neck", "false");
-                await PostTip(url, 3, "Knee", "False");
+                await PostTip(url, 12, "Neck", "True");
+                await PostTip(url, 5, "Knee", "false");
+                await PostTip(url, 9, "LowerBack", "true");
+                await PostTip(url, 3, "Knee", "no");
                 using (var app = new AppHarness(backendUrl: url))
                 {
                     var page = app.WaitForPage<TipsPage>(1);
-                    AppHarness.WaitFor(() => Headers(page).Length == 3);
-                    Assert.Equal(new[] { "# 1 Tip 1", "# 2 Tip 2", "# 3 Tip 3" }, Headers(page));
+                    AppHarness.WaitFor(() => Headers(page).Length == 4);
+                    Assert.Equal(Tips(12, 5, 9, 3), Headers(page));
 
                     var tips = AppHarness.Descendants<TipsItemUi>(page).ToList();
-                    Assert.Equal("... short 1", tips[0].ShortText.Text);
+                    Assert.Equal("... short 12", tips[0].ShortText.Text);
                     Assert.True(Starred(tips[0]));
                     Assert.False(Starred(tips[1]));
 
                     Assert.False(tips[0].FullText.IsVisible);
                     AppHarness.Named<Frame>(tips[0], "Frame").SendTap();
                     Assert.True(tips[0].FullText.IsVisible);
-                    Assert.Equal("full 1", tips[0].FullText.Text);
+                    Assert.Equal("full 12", tips[0].FullText.Text);
 
                     AppHarness.Named<Image>(tips[1], "TipsItemStarEmpty").SendTap();
                     Assert.True(Starred(tips[1]));
@@ -68,16 +71,22 @@ namespace JALTERO.Tests
                     var filter = AppHarness.Named<Picker>(page, "FilterPicker");
                     Assert.Equal("All", filter.Items[0]);
                     filter.SelectedIndex = (int)PainRegion.Knee + 1;
-                    Assert.Equal(new[] { "# 1 Tip 1", "# 3 Tip 3" }, Headers(page));
+                    Assert.Equal(Tips(5, 3), Headers(page));
                     filter.SelectedIndex = 0;
-                    Assert.Equal(3, Headers(page).Length);
+                    Assert.Equal(Tips(12, 5, 9, 3), Headers(page));
 
                     var sort = AppHarness.Named<Picker>(page, "SortPicker");
-                    Assert.Equal(5, sort.Items.Count);
-                    sort.SelectedIndex = 1;
-                    Assert.Equal(new[] { "# 3 Tip 3", "# 2 Tip 2", "# 1 Tip 1" }, Headers(page));
+                    var sorted = new[] { Tips(3, 5, 9, 12), Tips(12, 9, 5, 3), Tips(5, 3, 9, 12), Tips(12, 9, 3, 5), Tips(12, 9, 5, 3) };
+                    for (int entry = 0; entry < sorted.Length; entry++)
+                    {
+                        sort.SelectedIndex = entry;
+                        Assert.Equal(sorted[entry], Headers(page));
+                    }
                     sort.SelectedIndex = 0;
-                    Assert.Equal("# 1 Tip 1", Headers(page)[0]);
+                    filter.SelectedIndex = (int)PainRegion.Knee + 1;
+                    Assert.Equal(Tips(3, 5), Headers(page));
+                    filter.SelectedIndex = 0;
+                    Assert.Equal(Tips(3, 5, 9, 12), Headers(page));
                 }
             }
             finally

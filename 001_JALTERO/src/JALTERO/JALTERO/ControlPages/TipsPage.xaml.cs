@@ -91,14 +91,7 @@ namespace JALTERO.ControlPages
 		{
 			List<TipsTestCsvComma> tipsToFilterList;
 
-			if (SortPicker.SelectedIndex > 0)
-			{
-				tipsToFilterList = displayedTipsList;
-			}
-			else
-			{
-				tipsToFilterList = downloadedTipsList;
-			}
+			tipsToFilterList = downloadedTipsList;
 
 			PainRegion paintRegion = (PainRegion)(((Picker)sender).SelectedIndex - 1);
 
@@ -116,6 +109,10 @@ namespace JALTERO.ControlPages
 			foreach (TipsItemUi t in tipsUiItemList)
 			{
 				TipsListStackLayout.Children.Add(t);
+			}
+			if (SortPicker.SelectedIndex >= 0)
+			{
+				OnSortingPickerIndexChanged(SortPicker, args);
 			}
 		}
 
@@ -140,31 +137,31 @@ namespace JALTERO.ControlPages
 			switch (selectedIndex)
 			{
 				case 0:
-					foreach (TipsTestCsvComma item in tipsToFilterList)
+					foreach (TipsTestCsvComma item in tipsToFilterList.OrderBy(t => t.Number))
 					{
 						filteredTips.Add(item);
 					}
 					break;
 				case 1:
-					foreach (TipsTestCsvComma item in tipsToFilterList)
+					foreach (TipsTestCsvComma item in tipsToFilterList.OrderBy(t => t.Number))
 					{
 						filteredTips.Insert(0, item);
 					}
 					break;
 				case 2:
-					foreach (TipsTestCsvComma item in tipsToFilterList)
+					foreach (TipsTestCsvComma item in tipsToFilterList.OrderBy(t => t.PainRegion))
 					{
 						filteredTips.Add(item);
 					}
 					break;
 				case 3:
-					foreach (TipsTestCsvComma item in tipsToFilterList)
+					foreach (TipsTestCsvComma item in tipsToFilterList.OrderBy(t => t.PainRegion))
 					{
 						filteredTips.Insert(0, item);
 					}
 					break;
 				case 4:
-					foreach (TipsTestCsvComma item in tipsToFilterList)
+					foreach (TipsTestCsvComma item in tipsToFilterList.OrderByDescending(t => t.Favourite == "true" || t.Favourite == "True"))
 					{
 						filteredTips.Add(item);
 					}
