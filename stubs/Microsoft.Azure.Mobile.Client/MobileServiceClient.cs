@@ -40,6 +40,12 @@ namespace Microsoft.WindowsAzure.MobileServices
             return CurrentUser;
         }
 
+        public Task LogoutAsync()
+        {
+            CurrentUser = null;
+            return Task.CompletedTask;
+        }
+
         // One call to the backend; answers the parsed JSON (null for an empty body).
         internal async Task<JToken> SendAsync(HttpMethod method, string path, JObject body = null, string version = null)
         {

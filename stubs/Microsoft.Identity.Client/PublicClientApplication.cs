@@ -1,5 +1,7 @@
 // Stand-in for Microsoft.Identity.Client (old B2C preview API): signs in the account named by JALTERO_SIGNIN_USER; no account set means the user closed the sign-in page.
+// The signed-in account is kept in a file in the Personal folder, as MSAL keeps its token cache on the device.
 using System;
+using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -10,8 +12,11 @@ namespace Microsoft.Identity.Client
 {
     public class PublicClientApplication
     {
-        // The account signed in during this process (what the real token cache would hold).
-        internal static string SignedInUser;
+        // The account signed in before (what the real token cache holds).
+        internal static string CacheFile
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "msal_account.txt"); }
+        }
 
         public PublicClientApplication(string clientId)
         {
@@ -28,16 +33,15 @@ namespace Microsoft.Identity.Client
             string name = Environment.GetEnvironmentVariable("JALTERO_SIGNIN_USER");
             if (string.IsNullOrEmpty(name))
                 return Task.FromException<AuthenticationResult>(new MsalException("authentication_canceled", "User canceled authentication"));
-            SignedInUser = name;
+            File.WriteAllText(CacheFile, name);
             return Task.FromResult(new AuthenticationResult(name));
         }
 
         public Task<AuthenticationResult> AcquireTokenSilentAsync(string[] scope)
         {
-            string name = SignedInUser;
-            if (name == null)
+            if (!File.Exists(CacheFile))
                 return Task.FromException<AuthenticationResult>(new MsalException("user_interaction_required", "No account signed in; interactive sign-in is needed"));
-            return Task.FromResult(new AuthenticationResult(name));
+            return Task.FromResult(new AuthenticationResult(File.ReadAllText(CacheFile)));
         }
     }
 
@@ -45,7 +49,7 @@ namespace Microsoft.Identity.Client
     {
         public void Clear(string clientId)
         {
-            PublicClientApplication.SignedInUser = null;
+            File.Delete(PublicClientApplication.CacheFile);
         }
     }
 

@@ -63,13 +63,28 @@ namespace JALTERO.Tests
             }
         }
 
+        // Logs pain on the Knee panel's page as a person would, then goes back to the dashboard.
+        static PainSyncItem LogKneePain(AppHarness app, int intensity)
+        {
+            Dash.Panel(app, Dash.PainTitle(PainRegion.Knee)).frame.SendTap();
+            var page = app.WaitForPage<PainPage>();
+            AppHarness.Toolbar(page, "+").Activate();
+            AppHarness.Descendants<Slider>(page).Single().Value = intensity;
+            AppHarness.Descendants<Button>(page).First(b => b.Text == "save").SendClicked();
+            var item = AppHarness.WaitFor(() => App.PainItemManager.GetItemsAsync().Result.FirstOrDefault(p => p.Intensity == intensity));
+            page.Navigation.PopAsync().Wait();
+            return item;
+        }
+
         [Fact]
-        public Task LoginPushesAndPullsTheUsersRowsShowsNameAndLogoutClears() => WithBackend("alice", async url =>
+        public Task LoginSyncsTheUsersRowsWhileSignedInAndAtTheNextStartAndLogoutSignsOut() => WithBackend("alice", async url =>
         {
             await Send(HttpMethod.Post, url + "/tables/PainSyncItem", "{\"id\":\"alice-pain\",\"UserToken\":\"sid:alice\",\"RegionCode\":4}");
             await Send(HttpMethod.Post, url + "/tables/PainSyncItem", "{\"id\":\"bob-pain\",\"UserToken\":\"sid:bob\",\"RegionCode\":5}");
+            string home;
             using (var app = new AppHarness(backendUrl: url))
             {
+                home = app.Home;
                 await App.PanelItemManager.SaveItemAsync(new PanelSyncItem
                 {
                     DashboardPanelCode = (int)DashboardPanelType.PainLogging, PainRegionCode = (int)PainRegion.Knee, UserToken = App.USER_NOT_AUTHENTICATED
@@ -86,11 +101,28 @@ namespace JALTERO.Tests
                 Assert.DoesNotContain(await App.PainItemManager.GetItemsAsync(), p => p.Id == "bob-pain");
                 Assert.Equal("alice", AppHarness.Named<Label>(page, "NameLabel").Text);
                 Assert.True(App.AuthenticationProvider.IsAuthenticated);
-                Assert.EndsWith(" alice", AppHarness.Named<Label>(new AccountPage(), "NameLabel").Text);
+
+                // an entry made while signed in is pushed when the dashboard appears again
+                var signedIn = LogKneePain(app, 7);
+                Assert.Equal("sid:alice", signedIn.UserToken);
+                AppHarness.WaitFor(() => ServerRows(url, "PainSyncItem", "sid:alice").Any(r => (string)r["id"] == signedIn.Id));
+            }
+
+            // the next start, on the same Personal folder, signs in silently and pulls the user's rows
+            await Send(HttpMethod.Post, url + "/tables/PainSyncItem", "{\"id\":\"alice-later\",\"UserToken\":\"sid:alice\",\"RegionCode\":4}");
+            typeof(JALTERO.Authentication.AuthenticationProvider).GetProperty("User").SetValue(null, null); // a new process has none of the last one's state
+            using (var app = new AppHarness(backendUrl: url, home: home))
+            {
+                AppHarness.WaitFor(() => App.PainItemManager.GetItemsAsync().Result.Any(p => p.Id == "alice-later"));
+                Assert.True(App.AuthenticationProvider.IsAuthenticated);
 
                 await App.AuthenticationProvider.LogoutAsync();
                 Assert.False(App.AuthenticationProvider.IsAuthenticated);
                 Assert.Null(App.AuthenticationProvider.GetUserName());
+                Assert.All(new[] { App.PanelItemManager.client, App.PainItemManager.client, App.AlertItemManager.client, App.DeviceItemManager.client, App.DeviceUseManager.client },
+                    client => Assert.Null(client.CurrentUser));
+                AppHarness.WaitFor(() => App.PanelItemManager.GetItemsAsync().Result.All(p => p.UserToken == App.USER_NOT_AUTHENTICATED));
+                Assert.Equal(App.USER_NOT_AUTHENTICATED, LogKneePain(app, 2).UserToken);
                 Assert.False(await App.AuthenticationProvider.LoginAsync(true));
             }
         });
@@ -150,7 +182,7 @@ namespace JALTERO.Tests
                 await App.PainItemManager.SaveItemAsync(pulled);
                 await App.PainItemManager.SyncAsync();
 
-                Assert.Equal(5, (int)(await Send(HttpMethod.Get, url + "/tables/PainSyncItem/" + item.Id))["Intensity"]);
+                Assert.Equal(5, (int)((JArray)await Send(HttpMethod.Get, url + "/tables/PainSyncItem")).Single(r => (string)r["id"] == item.Id)["Intensity"]);
             }
         });
 

@@ -14,12 +14,14 @@ namespace JALTERO.Tests
     // Starts the app the way the host does: a fresh Personal folder, a device file, MainActivity.
     public sealed class AppHarness : IDisposable
     {
-        public readonly string Home = Path.Combine(Path.GetTempPath(), "jaltero-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string Home;
         public string Personal => Path.Combine(Home, "Documents");
         public MainActivity Activity;
 
-        public AppHarness(string devicesJson = null, string backendUrl = null, Action<string> preparePersonal = null)
+        // home: the folder of an earlier start, to start again on its Personal folder
+        public AppHarness(string devicesJson = null, string backendUrl = null, Action<string> preparePersonal = null, string home = null)
         {
+            Home = home ?? Path.Combine(Path.GetTempPath(), "jaltero-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Home, "Documents"));
             Environment.SetEnvironmentVariable("HOME", Home);
             string deviceFile = Path.Combine(Home, "devices.json");

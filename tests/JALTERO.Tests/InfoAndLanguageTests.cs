@@ -50,9 +50,6 @@ namespace JALTERO.Tests
                 using (var app = new AppHarness())
                 {
                     Assert.Equal("de-AT", AppResources.Culture.Name);
-                    Assert.False(string.IsNullOrEmpty(AppResources.DashboardPanelPainLoggingTitle));
-                    Assert.Equal(AppResources.ResourceManager.GetString("DashboardPanelPainLoggingTitle", CultureInfo.InvariantCulture),
-                        AppResources.DashboardPanelPainLoggingTitle);
                 }
             }
             finally

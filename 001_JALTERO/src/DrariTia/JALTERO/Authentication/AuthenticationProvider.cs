@@ -149,22 +149,28 @@ namespace JALTERO.Authentication
                 if (App.PanelItemManager != null && App.PanelItemManager.client != null)
                 {
                     var cloudClient = App.PanelItemManager.client;
+                    await cloudClient.LogoutAsync();
+                    await App.PanelItemManager.UserLoggedOutUpdateDbAndSync();
                 }
                 if (App.PainItemManager != null && App.PainItemManager.client != null)
                 {
                     var cloudClient = App.PainItemManager.client;
+                    await cloudClient.LogoutAsync();
                 }
                 if (App.AlertItemManager != null && App.AlertItemManager.client != null)
                 {
                     var cloudClient = App.AlertItemManager.client;
+                    await cloudClient.LogoutAsync();
                 }
                 if (App.DeviceItemManager != null && App.DeviceItemManager.client != null)
                 {
                     var cloudClient = App.DeviceItemManager.client;
+                    await cloudClient.LogoutAsync();
                 }
                 if (App.DeviceUseManager != null && App.DeviceUseManager.client != null)
                 {
                     var cloudClient = App.DeviceUseManager.client;
+                    await cloudClient.LogoutAsync();
                 }
             }
             catch (Exception e)

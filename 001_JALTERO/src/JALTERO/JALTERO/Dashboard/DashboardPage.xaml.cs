@@ -85,6 +85,10 @@ namespace JALTERO.Dashboard
                 await App.AuthenticationProvider.LoginAsync(true);
                 await LoadPanelData();
             }
+            else
+            {
+                await SyncAzureDataAsync();
+            }
             if (App.Adapter != null && App.Adapter.IsScanning)
             {
                 App.Adapter.StopScanningForDevices();
