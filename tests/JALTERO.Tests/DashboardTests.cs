@@ -50,19 +50,19 @@ namespace JALTERO.Tests
         public static string PainTitle(PainRegion region) =>
             AppResources.DashboardPanelPainLoggingTitle + ": " + region.ToFriendlyString();
 
-        // Dashboard -> ADD PANEL -> the add page, scanning.
+        // Dashboard -> ADD PANEL -> the add page (it starts scanning 250 ms later).
         public static AddPanelPage OpenAddPage(AppHarness app)
         {
             AppHarness.Named<Button>(app.WaitForPage<DashboardPage>(), "AddPanelButton").SendClicked();
-            var addPage = app.WaitForPage<AddPanelPage>();
-            AppHarness.WaitFor(() => AppHarness.Named<Label>(addPage, "ScanningLabel").IsVisible);
-            return addPage;
+            return app.WaitForPage<AddPanelPage>();
         }
 
-        // ... -> tap "Pain Logging" -> the first pain page, its list of pain panels loaded.
+        // ... -> the add page scanning -> tap "Pain Logging" -> the first pain page, its list of pain panels loaded.
         public static FistPainLoggingPage OpenFirstPain(AppHarness app, int existingPanels = 0, AddPanelPage addPage = null)
         {
-            AppHarness.Descendants<AddPanelGenericItem>(addPage ?? OpenAddPage(app))
+            addPage = addPage ?? OpenAddPage(app);
+            AppHarness.WaitFor(() => AppHarness.Named<Label>(addPage, "ScanningLabel").IsVisible);
+            AppHarness.Descendants<AddPanelGenericItem>(addPage)
                 .First(i => Text(i, "AddPanelGenericTitle") == "Pain Logging").SendTap();
             var page = app.WaitForPage<FistPainLoggingPage>();
             var field = typeof(FistPainLoggingPage).GetField("existingPanels", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -89,7 +89,7 @@ namespace JALTERO.Tests
                 Dev.Press(page, "+1");   // heat: held
                 Dev.WaitStored(UUID.RELAX_LEGS_CONTROL_6, "0301021F01");
                 Assert.False(Dev.Field<bool>(page, "waitForUpdatedData"));
-                Assert.Equal(("2", "31"), (Dev.Text(page, "HeatFootLevelLabel"), Dev.Text(page, "TensIntensityValueLabel")));
+                Assert.Equal(("2", "31"), (Dash.Text(page, "HeatFootLevelLabel"), Dash.Text(page, "TensIntensityValueLabel")));
             }
         }
 
@@ -111,7 +111,7 @@ namespace JALTERO.Tests
                 Assert.Equal(("03", "32"), (Dev.Stored(UUID.ACTIVATE_KNEE_HEAT), Dev.Stored(UUID.ACTIVATE_KNEE_TENS_INTENSITY)));
                 Dev.DeviceSets(UUID.ACTIVATE_KNEE_HEAT, "FF");
                 Assert.Equal("FF", Dev.Stored(UUID.ACTIVATE_KNEE_HEAT));
-                Assert.Equal("3", Dev.Text(page, "HeatLevelLabel"));
+                Assert.Equal("3", Dash.Text(page, "HeatLevelLabel"));
                 Dev.DeviceSets(UUID.ACTIVATE_KNEE_HEAT, "00");
                 Dev.DeviceSets(UUID.ACTIVATE_KNEE_TENS_INTENSITY, "05");
                 Dev.WaitText(page, "TensIntensityValueLabel", "5");

@@ -71,7 +71,7 @@ namespace JALTERO.Tests
         public static void Press(Page page, string text, int nth = 0) =>
             Descendants<Button>(page).Where(b => b.Text == text).ElementAt(nth).SendClicked();
 
-        public static string[] ChartHeaders(Page page) => Descendants<BarChartItemUi>(page).Select(c => Text(c, "HeaderLabel")).ToArray();
+        public static string[] ChartHeaders(Page page) => Descendants<BarChartItemUi>(page).Select(c => Dash.Text(c, "HeaderLabel")).ToArray();
 
         public static DeviceUsageDbItem TodaysSession(string address) => WaitFor(() =>
             App.DeviceUseManager.GetItemsForDeviceAsync(address).Result.SingleOrDefault(s => s.SessionStart.Date == DateTime.Today));
@@ -92,27 +92,10 @@ namespace JALTERO.Tests
 
         public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-        public static string Text(Element root, string name) => Named<Label>(root, name).Text;
-
-        public static void WaitText(Element root, string name, string text) => WaitFor(() => Text(root, name) == text);
-
-        // The "?" item shows the page's own info text.
-        public static void AssertInfo(Page page, string text)
-        {
-            Toolbar(page, "?").Activate();
-            Alert info = NextAlert();
-            Assert.Equal(text, info.Message);
-            info.Answer(false);
-        }
-
-        public static AddPanelPage OpenAddPage(AppHarness app)
-        {
-            Named<Button>(app.WaitForPage<DashboardPage>(), "AddPanelButton").SendClicked();
-            return app.WaitForPage<AddPanelPage>();
-        }
+        public static void WaitText(Element root, string name, string text) => WaitFor(() => Dash.Text(root, name) == text);
 
         public static string[] Listed(AddPanelPage page) =>
-            Descendants<AddPanelGenericItem>(page).Select(i => Text(i, "AddPanelGenericTitle")).OrderBy(t => t).ToArray();
+            Descendants<AddPanelGenericItem>(page).Select(i => Dash.Text(i, "AddPanelGenericTitle")).OrderBy(t => t).ToArray();
     }
 
     public class DeviceTests
@@ -134,18 +117,18 @@ namespace JALTERO.Tests
                 await App.PanelItemManager.SaveItemAsync(new PanelSyncItem { DashboardPanelCode = (int)DeviceType.RelaxLegs,
                     DeviceTypeCode = (int)DeviceType.RelaxLegs, DevicePhysicalAddress = Dev.Legs });
                 Assert.Equal(Permission.Denied, ContextCompat.CheckSelfPermission(app.Activity, Android.Manifest.Permission.AccessFineLocation));
-                var page = Dev.OpenAddPage(app);
+                var page = Dash.OpenAddPage(app);
                 WaitFor(() => Dev.Listed(page).Length == 3);
                 Assert.Equal(new[] { "JALTERO Activate Knee", "JALTERO Change", "Pain Logging" }, Dev.Listed(page));
                 Assert.Equal(Permission.Granted, ContextCompat.CheckSelfPermission(app.Activity, Android.Manifest.Permission.AccessFineLocation));
 
                 Named<Grid>(Descendants<AddPanelGenericItem>(page)
-                    .First(i => Dev.Text(i, "AddPanelGenericTitle") == "JALTERO Change"), "GenericItemGrid").SendTap();
+                    .First(i => Dash.Text(i, "AddPanelGenericTitle") == "JALTERO Change"), "GenericItemGrid").SendTap();
                 Alert type = NextAlert();
                 Assert.Equal((DeviceType.ChangeNeck.ToFriendlyString(), DeviceType.ChangeArm.ToFriendlyString()), (type.Accept, type.Cancel));
                 type.Answer(false);
                 app.WaitForPage<DashboardPage>();
-                WaitFor(() => Descendants<DashboardItemGeneric>(app.Top(0)).Any(p => Dev.Text(p, "TitleLabel") == AppResources.DashboardPanelChangeArmTitle));
+                WaitFor(() => Descendants<DashboardItemGeneric>(app.Top(0)).Any(p => Dash.Text(p, "TitleLabel") == AppResources.DashboardPanelChangeArmTitle));
                 var device = Assert.Single(await App.DeviceItemManager.GetItemsAsync());
                 Assert.Equal((Dev.Change, (int)DeviceType.ChangeArm), (device.PhysicalAddress, device.Type));
                 var panel = (await App.PanelItemManager.GetItemsAsync()).Single(p => p.DevicePhysicalAddress == Dev.Change);
@@ -158,7 +141,7 @@ namespace JALTERO.Tests
         {
             using (var app = new AppHarness(devicesJson: Dev.Devices(f => f["bluetoothEnabled"] = false)))
             {
-                var page = Dev.OpenAddPage(app);
+                var page = Dash.OpenAddPage(app);
                 Alert off = NextAlert();
                 Assert.Equal("Bluetooth not enabled", off.Title);
                 off.Press("OK");
@@ -168,7 +151,7 @@ namespace JALTERO.Tests
             int shown = Android.App.AlertDialog.Shown.Count;
             using (var app = new AppHarness(devicesJson: Dev.Devices(f => f["permissionsGranted"] = false)))
             {
-                var page = Dev.OpenAddPage(app);
+                var page = Dash.OpenAddPage(app);
                 var dialog = WaitFor(() => Android.App.AlertDialog.Shown.Skip(shown).FirstOrDefault());
                 Assert.Equal("Permission needed", dialog.Title);
                 Assert.False(App.Adapter.IsScanning);
@@ -210,7 +193,7 @@ namespace JALTERO.Tests
                 Dev.Press(page, "Send");
                 Assert.Equal("04C8AF0000", Dev.Stored(UUID.CHANGE_SETTINGS));
 
-                Dev.AssertInfo(page, AppResources.InfoDialogMessageChangeControl);
+                InfoAndLanguageTests.AssertInfo(page, AppResources.InfoDialogMessageChangeControl);
                 await page.Navigation.PopAsync();
                 WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
             }
@@ -238,9 +221,9 @@ namespace JALTERO.Tests
                 Dev.WaitStored(UUID.ACTIVATE_KNEE_TENS_INTENSITY, "1D");
                 Named<Picker>(page, "TensProgramPicker").SelectedIndex = 5;
                 Dev.WaitStored(UUID.ACTIVATE_KNEE_TENS_PROGRAM, "05");
-                Assert.Equal(("3", "29"), (Dev.Text(page, "HeatLevelLabel"), Dev.Text(page, "TensIntensityValueLabel")));
+                Assert.Equal(("3", "29"), (Dash.Text(page, "HeatLevelLabel"), Dash.Text(page, "TensIntensityValueLabel")));
 
-                Dev.AssertInfo(page, AppResources.InfoDialogMessageActivateKneeControl);
+                InfoAndLanguageTests.AssertInfo(page, AppResources.InfoDialogMessageActivateKneeControl);
                 await page.Navigation.PopAsync();
                 Assert.Equal((int)DeviceType.ActivateKnee, Dev.TodaysSession(Dev.Knee).DeviceType);
                 WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
@@ -258,7 +241,7 @@ namespace JALTERO.Tests
                 var program = Named<Picker>(page, "TensProgramPicker");
                 // the device holds massage 1, heat 2, TENS 30, program 1
                 Dev.WaitText(page, "TensIntensityValueLabel", "30");
-                Assert.Equal((1, "2", 0), (massage.SelectedIndex, Dev.Text(page, "HeatFootLevelLabel"), program.SelectedIndex));
+                Assert.Equal((1, "2", 0), (massage.SelectedIndex, Dash.Text(page, "HeatFootLevelLabel"), program.SelectedIndex));
                 Assert.Single(Dev.ChartHeaders(page));
 
                 // packet: changed setting (2 heat, 1 massage, 4 program, 3 intensity), massage, heat, intensity, program
@@ -268,9 +251,9 @@ namespace JALTERO.Tests
                 Dev.Sends(page, () => Dev.Press(page, "+10"), "0302032805");
                 Dev.DeviceSets(UUID.RELAX_LEGS_CONTROL_6, "0003013207");
                 Dev.WaitText(page, "TensIntensityValueLabel", "50");
-                Assert.Equal((3, "1", 6), (massage.SelectedIndex, Dev.Text(page, "HeatFootLevelLabel"), program.SelectedIndex));
+                Assert.Equal((3, "1", 6), (massage.SelectedIndex, Dash.Text(page, "HeatFootLevelLabel"), program.SelectedIndex));
 
-                Dev.AssertInfo(page, AppResources.InfoDialogMessageRelaxLegsControl);
+                InfoAndLanguageTests.AssertInfo(page, AppResources.InfoDialogMessageRelaxLegsControl);
                 await page.Navigation.PopAsync();
                 WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
                 Assert.Equal((int)DeviceType.RelaxLegs, Dev.TodaysSession(Dev.Legs).DeviceType);

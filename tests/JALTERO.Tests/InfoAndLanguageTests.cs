@@ -11,7 +11,7 @@ namespace JALTERO.Tests
 {
     public class InfoAndLanguageTests
     {
-        static void AssertInfo(Page page, string message)
+        internal static void AssertInfo(Page page, string message)
         {
             AppHarness.Toolbar(page, "?").Activate();
             var alert = AppHarness.NextAlert();
