@@ -97,12 +97,10 @@ namespace Xamarin.Forms
     {
         LayoutOptions horizontalOptions = LayoutOptions.Fill;
         LayoutOptions verticalOptions = LayoutOptions.Fill;
-        Thickness margin;
         internal int Row, Column;
 
         public LayoutOptions HorizontalOptions { get => horizontalOptions; set => SetField(ref horizontalOptions, value); }
         public LayoutOptions VerticalOptions { get => verticalOptions; set => SetField(ref verticalOptions, value); }
-        public Thickness Margin { get => margin; set => SetField(ref margin, value); }
         public IList<IGestureRecognizer> GestureRecognizers { get; } = new List<IGestureRecognizer>();
 
         // A single tap with a finger: fires every single-tap recognizer on this view.
@@ -170,10 +168,6 @@ namespace Xamarin.Forms
 
     public struct Color
     {
-        public Color(double r, double g, double b) : this(r, g, b, 1)
-        {
-        }
-
         public Color(double r, double g, double b, double a)
         {
             R = r;
@@ -189,7 +183,6 @@ namespace Xamarin.Forms
 
         public static Color Default => new Color(-1, -1, -1, -1);
         public static Color Black => FromRgb(0, 0, 0);
-        public static Color Red => FromRgb(255, 0, 0);
         public static Color Blue => FromRgb(0, 0, 255);
         public static Color Orange => FromRgb(255, 165, 0);
 
@@ -201,11 +194,6 @@ namespace Xamarin.Forms
         public static Color FromRgba(int r, int g, int b, int a)
         {
             return new Color(r / 255.0, g / 255.0, b / 255.0, a / 255.0);
-        }
-
-        public static Color FromRgb(double r, double g, double b)
-        {
-            return new Color(r, g, b);
         }
 
         public static bool operator ==(Color a, Color b) => a.Equals(b);
@@ -248,10 +236,6 @@ namespace Xamarin.Forms
         {
         }
 
-        public Thickness(double horizontalSize, double verticalSize) : this(horizontalSize, verticalSize, horizontalSize, verticalSize)
-        {
-        }
-
         public Thickness(double left, double top, double right, double bottom)
         {
             Left = left;
@@ -264,17 +248,13 @@ namespace Xamarin.Forms
         public double Top { get; }
         public double Right { get; }
         public double Bottom { get; }
-
-        public static implicit operator Thickness(double uniformSize) => new Thickness(uniformSize);
     }
 
     public enum TargetPlatform
     {
         Other,
         iOS,
-        Android,
-        WinPhone,
-        Windows
+        Android
     }
 
     public static class Device

@@ -79,16 +79,7 @@ namespace Xamarin.Forms
         public GridLength Height { get; set; } = GridLength.Star;
     }
 
-    public class ColumnDefinition
-    {
-        public GridLength Width { get; set; } = GridLength.Star;
-    }
-
     public class RowDefinitionCollection : List<RowDefinition>
-    {
-    }
-
-    public class ColumnDefinitionCollection : List<ColumnDefinition>
     {
     }
 
@@ -124,11 +115,8 @@ namespace Xamarin.Forms
 
         public new IGridList<View> Children => (IGridList<View>)base.Children;
         public RowDefinitionCollection RowDefinitions { get; set; } = new RowDefinitionCollection();
-        public ColumnDefinitionCollection ColumnDefinitions { get; set; } = new ColumnDefinitionCollection();
 
-        public static int GetRow(BindableObject bindable) => ((View)bindable).Row;
         public static void SetRow(BindableObject bindable, int value) => ((View)bindable).Row = value;
-        public static int GetColumn(BindableObject bindable) => ((View)bindable).Column;
         public static void SetColumn(BindableObject bindable, int value) => ((View)bindable).Column = value;
     }
 

@@ -15,7 +15,6 @@ namespace Xamarin.Forms
 
         string title;
         bool isBusy;
-        Thickness padding;
 
         public Page()
         {
@@ -24,7 +23,6 @@ namespace Xamarin.Forms
 
         public string Title { get => title; set => SetField(ref title, value); }
         public bool IsBusy { get => isBusy; set => SetField(ref isBusy, value); }
-        public Thickness Padding { get => padding; set => SetField(ref padding, value); }
         public IList<ToolbarItem> ToolbarItems { get; } = new ObservableCollection<ToolbarItem>();
         public INavigation Navigation { get; }
 
@@ -32,7 +30,6 @@ namespace Xamarin.Forms
         public bool IsShown { get; private set; }
 
         public event EventHandler Appearing;
-        public event EventHandler Disappearing;
 
         protected virtual void OnAppearing()
         {
@@ -73,7 +70,6 @@ namespace Xamarin.Forms
             ShownChild?.SendDisappearing();
             IsShown = false;
             OnDisappearing();
-            Disappearing?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -151,10 +147,6 @@ namespace Xamarin.Forms
     public class NavigationPage : Page
     {
         readonly List<Page> stack = new List<Page>();
-
-        public NavigationPage()
-        {
-        }
 
         public NavigationPage(Page root)
         {
@@ -295,17 +287,12 @@ namespace Xamarin.Forms
 
         public override IEnumerable<Element> LogicalChildren => mainPage == null ? Enumerable.Empty<Element>() : new Element[] { mainPage };
 
-        protected virtual void OnStart()
-        {
-        }
-
         // The platform has loaded the application: its main page is shown.
         internal void Load()
         {
             Current = this;
             loaded = true;
             MainPage?.SendAppearing();
-            OnStart();
         }
     }
 
@@ -329,10 +316,6 @@ namespace Xamarin.Forms
         public string Message { get; }
         public string Accept { get; }   // null for a one-button alert
         public string Cancel { get; }
-        public Task<bool> Answered => answer.Task;
-
-        // Raised (on the thread that displays it) for each alert displayed.
-        public static event Action<Alert> Shown;
 
         // The alerts not answered yet, oldest first.
         public static IReadOnlyList<Alert> Pending
@@ -371,8 +354,6 @@ namespace Xamarin.Forms
             Answer(button == Accept);
         }
 
-        public override string ToString() => $"{Title}: {Message} [{Accept}|{Cancel}]";
-
         internal static Task<bool> Show(Page page, string title, string message, string accept, string cancel)
         {
             Alert alert = new Alert(page, title, message, accept, cancel);
@@ -381,7 +362,6 @@ namespace Xamarin.Forms
                 pending.Add(alert);
                 Monitor.PulseAll(pending);
             }
-            Shown?.Invoke(alert);
             return alert.answer.Task;
         }
     }

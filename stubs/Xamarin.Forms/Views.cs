@@ -5,7 +5,6 @@ using System.Windows.Input;
 
 namespace Xamarin.Forms
 {
-    [ContentProperty("Text")]
     public class Label : View
     {
         string text;
@@ -21,8 +20,6 @@ namespace Xamarin.Forms
     public class FormattedString : BindableObject
     {
         public IList<Span> Spans { get; } = new List<Span>();
-
-        public override string ToString() => string.Concat(Spans);
     }
 
     public class Span : BindableObject
@@ -30,8 +27,6 @@ namespace Xamarin.Forms
         string text;
 
         public string Text { get => text; set => SetField(ref text, value); }
-
-        public override string ToString() => Text;
     }
 
     public class Button : View
@@ -39,7 +34,6 @@ namespace Xamarin.Forms
         string text;
 
         public string Text { get => text; set => SetField(ref text, value); }
-        public ICommand Command { get; set; }
 
         public event EventHandler Clicked;
 
@@ -48,7 +42,6 @@ namespace Xamarin.Forms
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                Command?.Execute(null);
                 Clicked?.Invoke(this, EventArgs.Empty);
             });
         }
@@ -58,18 +51,7 @@ namespace Xamarin.Forms
     {
         string text;
 
-        public string Text
-        {
-            get => text;
-            set
-            {
-                string old = text;
-                if (SetField(ref text, value))
-                    TextChanged?.Invoke(this, new TextChangedEventArgs(old, value));
-            }
-        }
-
-        public event EventHandler<TextChangedEventArgs> TextChanged;
+        public string Text { get => text; set => SetField(ref text, value); }
     }
 
     public class Entry : InputView
@@ -78,18 +60,6 @@ namespace Xamarin.Forms
 
     public class Editor : InputView
     {
-    }
-
-    public class TextChangedEventArgs : EventArgs
-    {
-        public TextChangedEventArgs(string oldTextValue, string newTextValue)
-        {
-            OldTextValue = oldTextValue;
-            NewTextValue = newTextValue;
-        }
-
-        public string OldTextValue { get; }
-        public string NewTextValue { get; }
     }
 
     public class Picker : View
@@ -153,27 +123,7 @@ namespace Xamarin.Forms
     {
         bool isToggled;
 
-        public bool IsToggled
-        {
-            get => isToggled;
-            set
-            {
-                if (SetField(ref isToggled, value))
-                    Toggled?.Invoke(this, new ToggledEventArgs(value));
-            }
-        }
-
-        public event EventHandler<ToggledEventArgs> Toggled;
-    }
-
-    public class ToggledEventArgs : EventArgs
-    {
-        public ToggledEventArgs(bool value)
-        {
-            Value = value;
-        }
-
-        public bool Value { get; }
+        public bool IsToggled { get => isToggled; set => SetField(ref isToggled, value); }
     }
 
     public class ActivityIndicator : View
@@ -185,18 +135,6 @@ namespace Xamarin.Forms
 
     public class Image : View
     {
-        ImageSource source;
-
-        public ImageSource Source { get => source; set => SetField(ref source, value); }
-    }
-
-    public class ImageSource
-    {
-        public string File { get; set; }
-
-        public static ImageSource FromFile(string file) => new ImageSource { File = file };
-
-        public static implicit operator ImageSource(string file) => FromFile(file);
     }
 
     public class BoxView : View
@@ -213,7 +151,6 @@ namespace Xamarin.Forms
     public class TapGestureRecognizer : Element, IGestureRecognizer
     {
         public int NumberOfTapsRequired { get; set; } = 1;
-        public ICommand Command { get; set; }
 
         public event EventHandler Tapped;
 
@@ -222,7 +159,6 @@ namespace Xamarin.Forms
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                Command?.Execute(null);
                 Tapped?.Invoke(sender, EventArgs.Empty);
             });
         }
@@ -231,8 +167,7 @@ namespace Xamarin.Forms
     public enum ToolbarItemOrder
     {
         Default,
-        Primary,
-        Secondary
+        Primary
     }
 
     public class ToolbarItem : Element
@@ -246,19 +181,15 @@ namespace Xamarin.Forms
         public ToolbarItem(string name, string icon, Action activated, ToolbarItemOrder order = ToolbarItemOrder.Default, int priority = 0)
         {
             Text = name;
-            Icon = icon;
             Command = new Command(activated);
             Order = order;
             Priority = priority;
         }
 
         public string Text { get => text; set => SetField(ref text, value); }
-        public string Icon { get; set; }
         public ToolbarItemOrder Order { get; set; }
         public int Priority { get; set; }
         public ICommand Command { get; set; }
-
-        public event EventHandler Clicked;
 
         // A press on the item in the toolbar.
         public void Activate()
@@ -266,7 +197,6 @@ namespace Xamarin.Forms
             Device.BeginInvokeOnMainThread(() =>
             {
                 Command?.Execute(null);
-                Clicked?.Invoke(this, EventArgs.Empty);
             });
         }
     }
