@@ -35,7 +35,6 @@ namespace MobileAppsServer
                     ? await next(context)
                     : Results.BadRequest("ZUMO-API-VERSION header required"));
             group.MapGet("/{table}", (string table, HttpRequest request) => tables.Read(table, request.Query["$filter"]));
-            group.MapGet("/{table}/{id}", (string table, string id) => tables.Lookup(table, id));
             group.MapPost("/{table}", async (string table, HttpRequest request) =>
                 tables.Insert(table, (JsonObject)await JsonNode.ParseAsync(request.Body)));
             group.MapMethods("/{table}/{id}", new[] { "PATCH" }, async (string table, string id, HttpRequest request) =>
@@ -105,15 +104,6 @@ namespace MobileAppsServer
                         if (Matches(row, filter))
                             result.Add(row.DeepClone());
                     return Json(result, 200);
-                }
-            }
-
-            public IResult Lookup(string table, string id)
-            {
-                lock (tables)
-                {
-                    var row = Rows(table).Find(r => (string)r["id"] == id);
-                    return row == null ? Results.NotFound() : Json(row, 200);
                 }
             }
 

@@ -150,7 +150,7 @@ namespace JALTERO.Tests
                 await App.PainItemManager.SaveItemAsync(pulled);
                 await App.PainItemManager.SyncAsync();
 
-                Assert.Equal(5, (int)(await Send(HttpMethod.Get, url + "/tables/PainSyncItem/" + item.Id))["Intensity"]);
+                Assert.Equal(5, (int)(await Send(HttpMethod.Get, url + "/tables/PainSyncItem?$filter=" + Uri.EscapeDataString("id eq '" + item.Id + "'")))[0]["Intensity"]);
             }
         });
 
