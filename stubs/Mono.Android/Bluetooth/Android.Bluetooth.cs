@@ -70,16 +70,13 @@ namespace Android.Bluetooth
 
     public enum GattStatus
     {
-        Success = 0,
-        Failure = 257
+        Success = 0
     }
 
     public enum ProfileState
     {
         Disconnected = 0,
-        Connecting = 1,
-        Connected = 2,
-        Disconnecting = 3
+        Connected = 2
     }
 
     [Flags]
