@@ -26,7 +26,6 @@ namespace JALTERO.Dashboard
         {
             InitializeComponent();
             frame = PanelFrame;
-            AddDataToPanel(panelItem);
         }
 
         /// <summary>
@@ -139,10 +138,7 @@ namespace JALTERO.Dashboard
             var days = new double[DAYS_SHOWN];
             foreach (var item in list)
             {
-                if (item.DevicePhysicalAddress == panelData.DevicePhysicalAddress)
-                {
-                    AddToDay(days, item.SessionStart, panelType == DashboardPanelType.ActivateKnee ? item.SessionDurationSec / 60 : 1);
-                }
+                AddToDay(days, item.SessionStart, panelType == DashboardPanelType.ActivateKnee ? item.SessionDurationSec / 60 : 1);
             }
             ShowData(days, days[DAYS_SHOWN - 1]);
         }
