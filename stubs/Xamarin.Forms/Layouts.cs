@@ -48,17 +48,12 @@ namespace Xamarin.Forms
 
     public enum GridUnitType
     {
-        Absolute,
         Star,
         Auto
     }
 
     public struct GridLength
     {
-        public GridLength(double value) : this(value, GridUnitType.Absolute)
-        {
-        }
-
         public GridLength(double value, GridUnitType type)
         {
             Value = value;
@@ -70,8 +65,6 @@ namespace Xamarin.Forms
 
         public static GridLength Auto => new GridLength(1, GridUnitType.Auto);
         public static GridLength Star => new GridLength(1, GridUnitType.Star);
-
-        public static implicit operator GridLength(double absoluteValue) => new GridLength(absoluteValue);
     }
 
     public class RowDefinition
