@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using JALTERO.Business;
@@ -92,6 +94,28 @@ namespace JALTERO.Tests
             finally
             {
                 await server.StopAsync();
+            }
+        }
+
+        // The backend takes the connection and never answers: the pickers change before any tips are loaded
+        [Fact]
+        public void PickersChangedBeforeTipsLoaded()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                using (var app = new AppHarness(backendUrl: "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port))
+                {
+                    var page = app.WaitForPage<TipsPage>(1);
+                    AppHarness.Named<Picker>(page, "SortPicker").SelectedIndex = 0;
+                    AppHarness.Named<Picker>(page, "FilterPicker").SelectedIndex = (int)PainRegion.Knee + 1;
+                    Assert.Empty(Headers(page));
+                }
+            }
+            finally
+            {
+                silent.Stop();
             }
         }
 

@@ -12,8 +12,8 @@ namespace JALTERO.ControlPages
 	///TipsPage is a gui element which shows all available gui elements for tips, has api access and filtering mechanisms
 	public partial class TipsPage : ContentPage, ICloudServiceCaller
 	{
-		private List<TipsTestCsvComma> displayedTipsList;
-		private List<TipsTestCsvComma> downloadedTipsList;
+		private List<TipsTestCsvComma> displayedTipsList = new List<TipsTestCsvComma>();
+		private List<TipsTestCsvComma> downloadedTipsList = new List<TipsTestCsvComma>();
 
 		///Constructor of Tipspage
 		public TipsPage()
