@@ -111,6 +111,28 @@ namespace JALTERO.Tests
             }
         }
 
+        // A panel change arrives while the dashboard refreshes its pain panels
+        [Fact]
+        public async Task PanelSavedWhilePainPanelsRefreshIsShown()
+        {
+            using (var app = Dash.StartWithRows(() => Dash.SavePanel(DashboardPanelType.PainLogging, PainRegion.Knee)))
+            {
+                var knee = Dash.Panel(app, Dash.PainTitle(PainRegion.Knee));
+                AppHarness.WaitFor(() => Dash.Text(knee, "ValueLabel") == "0");
+                bool saved = false;
+                AppHarness.Named<Label>(knee, "ValueLabel").PropertyChanged += (s, e) =>
+                {
+                    if (saved) return;
+                    saved = true;
+                    Dash.SavePanel(DashboardPanelType.PainLogging, PainRegion.Hip).Wait();
+                };
+                await Dash.SavePain(PainRegion.Knee, 5, DateTime.Now);
+                Assert.True(saved);
+                Assert.Equal("1", Dash.Text(knee, "ValueLabel"));
+                Dash.Panel(app, Dash.PainTitle(PainRegion.Hip));
+            }
+        }
+
         [Fact]
         public async Task AddPainPanelStoresPanelAndPainAndShowsIt()
         {

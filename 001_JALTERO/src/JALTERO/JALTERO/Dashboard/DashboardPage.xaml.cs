@@ -269,7 +269,7 @@ namespace JALTERO.Dashboard
         /// </summary>
         private async Task LoadAllDeviceDataAndPopulatePanels()
         {
-            foreach (var panel in panels)
+            foreach (var panel in new List<DashboardItemGeneric>(panels))
             {
                 if (panel.panelType == DashboardPanelType.RelaxLegs
                     || panel.panelType == DashboardPanelType.ActivateKnee)
@@ -292,7 +292,7 @@ namespace JALTERO.Dashboard
         /// </summary>
         private async Task LoadAllPainDataAndPopulatePanels()
         {
-            foreach (var panel in panels)
+            foreach (var panel in new List<DashboardItemGeneric>(panels))
             {
                 if (panel.panelType == DashboardPanelType.PainLogging)
                 {
