@@ -136,6 +136,23 @@ namespace JALTERO.Tests
             }
         }
 
+        // A device tapped while the page's list of panels is not loaded (yet) is added all the same
+        [Fact]
+        public async Task AddDeviceBeforePanelListLoaded()
+        {
+            using (var app = new AppHarness())
+            {
+                var page = Dash.OpenAddPage(app);
+                WaitFor(() => Dev.Listed(page).Length == 4);
+                typeof(AddPanelPage).GetField("panelsList", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, null);
+                Named<Grid>(Descendants<AddPanelGenericItem>(page)
+                    .First(i => Dash.Text(i, "AddPanelGenericTitle") == "JALTERO Activate Knee"), "GenericItemGrid").SendTap();
+                app.WaitForPage<DashboardPage>();
+                Dash.Panel(app, AppResources.DashboardPanelActivateKneeTitle);
+                Assert.Equal(Dev.Knee, Assert.Single(await App.DeviceItemManager.GetItemsAsync()).PhysicalAddress);
+            }
+        }
+
         [Fact]
         public void AddPageWithBluetoothOffAsksToEnableAndScansAndDeniedPermissionShowsDialog()
         {

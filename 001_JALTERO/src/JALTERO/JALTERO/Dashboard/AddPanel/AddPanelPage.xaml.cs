@@ -106,6 +106,7 @@ namespace JALTERO.Dashboard.AddPanel
         {
             if (App.Adapter.IsBluetoothLeAvailable)
             { 
+                App.Adapter.DeviceDiscovered -= BluetoothDeviceDiscovered;
                 App.Adapter.DeviceDiscovered += BluetoothDeviceDiscovered;
                 if (!App.Adapter.IsBluetoothEnabled)
                 {
@@ -406,7 +407,7 @@ namespace JALTERO.Dashboard.AddPanel
         {
             // Add panel only if it does not exist
             var shouldAdd = true;
-            foreach (var panel in panelsList)
+            foreach (var panel in panelsList ?? new List<PanelSyncItem>())
             {
                 if (panel.DevicePhysicalAddress != null)
                 {
