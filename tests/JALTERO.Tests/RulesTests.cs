@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using JALTERO.ControlPages;
 using JALTERO.Model;
 using JALTERO.Utilities;
+using Xamarin.Forms;
 using Xunit;
 
 namespace JALTERO.Tests
@@ -61,6 +63,19 @@ namespace JALTERO.Tests
             Assert.Equal(660, data[8]);
             Assert.Equal(5, data[23]);
             Assert.Equal(22, data.Count(d => d == -1));
+        }
+
+        // Stacked bars: one bar per entry, as high as the sum of the entry's series
+        [Fact]
+        public void StackedBarsSumEachEntrysSeries()
+        {
+            Assert.NotNull(typeof(JALTERO.Droid.MainActivity)); // the Android head registers the chart control
+            var chart = DependencyService.Get<IBarChartControl>();
+            var grid = new Grid { HeightRequest = 100 };
+            double[][] data = { new double[] { 1, 2 }, new double[] { 3, 4 }, new double[] { 0, 5 } };
+            chart.GetType().GetMethod("SetBarChartData2d").Invoke(chart, new object[] { data, grid });
+            double[] heights = grid.Children.Select(b => b.HeightRequest).ToArray();
+            Assert.Equal(new[] { 3.0, 7, 5 }, heights.Select(h => Math.Round(h / heights[0] * 3, 9)));
         }
 
         [Theory]

@@ -135,12 +135,12 @@ namespace JALTERO.Droid
             for (int i = 0; i < data2d.GetLength(0); i++)
             {
                 totals[i] = 0;
-                for (int j = 0; j < data2d.Rank; j++)
-                    totals[i] += data2d[j][i];
+                for (int j = 0; j < data2d[i].Length; j++)
+                    totals[i] += data2d[i][j];
                 if (totals[i] > largestTotal)
                     largestTotal = totals[i];
             }
-            double maxData = data2d[0].Max();
+            double maxData = largestTotal;
             double scaleFactor = 0.7 * height / maxData;
             for (int i = 0; i < n; i++)
             {
