@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Microsoft.WindowsAzure.MobileServices.SQLiteStore
 {
-    public class MobileServiceSQLiteStore
+    public class MobileServiceSQLiteStore : System.IDisposable
     {
         readonly string connectionString;
         readonly List<string> tables = new List<string>();
@@ -19,6 +19,11 @@ namespace Microsoft.WindowsAzure.MobileServices.SQLiteStore
         public void DefineTable<T>()
         {
             tables.Add(typeof(T).Name);
+        }
+
+        // Each call opens and closes its own connection, so none is left open to close here.
+        public void Dispose()
+        {
         }
 
         internal void Initialize()

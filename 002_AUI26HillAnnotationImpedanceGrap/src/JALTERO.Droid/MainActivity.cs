@@ -239,7 +239,7 @@ namespace JALTERO.Droid
                                 {
                                     await panelItemManager.SaveItemAsync(panelItem, true);
                                 }
-                            });
+                            }).Unwrap();
                         }
                         break;
                     case ModelType.Pain:
@@ -252,7 +252,7 @@ namespace JALTERO.Droid
                                 {
                                     await painItemManager.SaveItemAsync(painItem, true);
                                 }
-                            });
+                            }).Unwrap();
                         }
                         break;
                     case ModelType.Device:
@@ -265,7 +265,7 @@ namespace JALTERO.Droid
                                 {
                                     await deviceItemManager.SaveItemAsync(item, true);
                                 }
-                            });
+                            }).Unwrap();
                         }
                         break;
                     case ModelType.Alert:
@@ -278,7 +278,7 @@ namespace JALTERO.Droid
                                 {
                                     await alertItemManager.SaveItemAsync(item, true);
                                 }
-                            });
+                            }).Unwrap();
                         }
                         break;
                     case ModelType.DeviceUse:
@@ -291,10 +291,11 @@ namespace JALTERO.Droid
                                 {
                                     await deviceUseManager.SaveItemAsync(item, true);
                                 }
-                            });
+                            }).Unwrap();
                         }
                         break;
                 }
+                tempStore.Dispose();
                 File.Delete(oldTablePath);
             } 
         }
