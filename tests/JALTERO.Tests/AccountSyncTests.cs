@@ -99,7 +99,7 @@ namespace JALTERO.Tests
                 Assert.Equal("alice", (string)panel["UserTokenAuth"]);
                 AppHarness.WaitFor(() => ServerRows(url, "DeviceUsageDbItem", "sid:alice").Count == 1); // the last manager's turn
                 Assert.DoesNotContain(await App.PainItemManager.GetItemsAsync(), p => p.Id == "bob-pain");
-                Assert.Equal("alice", AppHarness.Named<Label>(page, "NameLabel").Text);
+                AppHarness.WaitFor(() => AppHarness.Named<Label>(page, "NameLabel").Text == "alice"); // shown when the login has returned
                 Assert.True(App.AuthenticationProvider.IsAuthenticated);
 
                 // an entry made while signed in is pushed when the dashboard appears again
@@ -113,8 +113,8 @@ namespace JALTERO.Tests
             typeof(JALTERO.Authentication.AuthenticationProvider).GetProperty("User").SetValue(null, null); // a new process has none of the last one's state
             using (var app = new AppHarness(backendUrl: url, home: home))
             {
-                AppHarness.WaitFor(() => App.PainItemManager.GetItemsAsync().Result.Any(p => p.Id == "alice-later"));
-                Assert.True(App.AuthenticationProvider.IsAuthenticated);
+                AppHarness.WaitFor(() => App.AuthenticationProvider.IsAuthenticated);
+                Assert.Contains(await App.PainItemManager.GetItemsAsync(), p => p.Id == "alice-later"); // synced before the login returned
 
                 await App.AuthenticationProvider.LogoutAsync();
                 Assert.False(App.AuthenticationProvider.IsAuthenticated);
@@ -139,6 +139,8 @@ namespace JALTERO.Tests
                 await App.DeviceUseManager.SaveItemAsync(new DeviceUsageDbItem { DevicePhysicalAddress = "AA:BB:CC:DD:EE:02", TensUsageSec = 60 });
 
                 Assert.True(await App.AuthenticationProvider.LoginAsync(false));
+                Assert.NotNull(JALTERO.Authentication.AuthenticationProvider.User); // the backend login and sync are done when LoginAsync returns
+                Assert.Single(ServerRows(url, "DeviceUsageDbItem", "sid:carol"));
 
                 foreach (string table in new[] { "PainSyncItem", "DeviceDbItem", "MuscleActivityAlert", "DeviceUsageDbItem" })
                     AppHarness.WaitFor(() => ServerRows(url, table, "sid:carol").Count == 1);
@@ -163,6 +165,16 @@ namespace JALTERO.Tests
                 Assert.True(AppHarness.Named<Button>(page, "AccountLoginButton").IsVisible);
             }
         }
+
+        [Fact]
+        public Task LoginFailsWhenTheBackendLoginFails() => WithBackend("erin", async url =>
+        {
+            using (var app = new AppHarness()) // the app's backend address has no server
+            {
+                Assert.False(await App.AuthenticationProvider.LoginAsync(false));
+                Assert.False(App.AuthenticationProvider.IsAuthenticated);
+            }
+        });
 
         [Fact]
         public Task ARowChangedOnTheServerIsOverwrittenByTheAppsSyncHandler() => WithBackend("dave", async url =>

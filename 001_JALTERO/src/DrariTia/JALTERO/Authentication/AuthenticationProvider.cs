@@ -55,7 +55,7 @@ namespace JALTERO.Authentication
                     if (authResult != null && !string.IsNullOrWhiteSpace(authResult.Token))
                         payload["access_token"] = authResult.Token;
                     uniqueUserId = authResult.User.UniqueId;
-                    LoginCloudManagers(payload, uniqueUserId);
+                    await LoginCloudManagers(payload, uniqueUserId);
                     //users username and database used through the app
                     UserScreenName = authResult.User.Name;
                     Helpers.Settings.UserDisplayName = UserScreenName;
@@ -74,7 +74,7 @@ namespace JALTERO.Authentication
         }
 
         //saving login and cloud database credentials
-        private async void LoginCloudManagers(JObject payload, string uniqueUserId)
+        private async Task LoginCloudManagers(JObject payload, string uniqueUserId)
         {
             try
             {
@@ -139,7 +139,7 @@ namespace JALTERO.Authentication
                     await App.DeviceUseManager.SyncAsync();
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { User = null; throw; }
         }
 
        private async Task LogoutCloudManagers()
@@ -190,7 +190,7 @@ namespace JALTERO.Authentication
             try
             {
                 bool loggedOut = false;
-                if (User != null)
+                if (User != null || authenticated)
                 {
                     ActiveDirectoryB2CAuthenticationClient.UserTokenCache.Clear(AppConstants.ApplicationID);
                     User = null;
