@@ -108,15 +108,17 @@ namespace JALTERO.ServiceAccess
             {
                 await table.InsertAsync(item).ContinueWith(async (Task t) =>
                 {
+                    await t;
                     await caller.DatabasePanelSaveItemCompleteAsync(item.Id);
-                });
+                }).Unwrap();
             }
             else // The following method takes a new Panel object and updates corresponding existing object in the SQLite database using the UpdateAsync method defined on table:
             {
                 await table.UpdateAsync(item).ContinueWith(async (Task t) =>
                 {
+                    await t;
                     await caller.DatabasePanelSaveItemCompleteAsync(item.Id);
-                });
+                }).Unwrap();
             }
         }
 
@@ -151,7 +153,7 @@ namespace JALTERO.ServiceAccess
                     item.UserTokenAuth = "";
                     await SaveItemAsync(item, true);
                 }
-            });
+            }).Unwrap();
         }
 
         // this function syncs the panel stored in the sqlite database on the phone with the server database

@@ -110,11 +110,11 @@ namespace JALTERO.ServiceAccess
         {
             if (item.Id == null)
             {
-                await table.InsertAsync(item).ContinueWith(async t => { await caller.DatabasePanelSaveItemCompleteAsync(item.Id); });
+                await table.InsertAsync(item).ContinueWith(async t => { await t; await caller.DatabasePanelSaveItemCompleteAsync(item.Id); }).Unwrap();
             }
             else
             {
-                await table.UpdateAsync(item).ContinueWith(async t => { await caller.DatabasePanelSaveItemCompleteAsync(item.Id); });
+                await table.UpdateAsync(item).ContinueWith(async t => { await t; await caller.DatabasePanelSaveItemCompleteAsync(item.Id); }).Unwrap();
             }
         }
 
@@ -127,26 +127,28 @@ namespace JALTERO.ServiceAccess
 		    catch (MobileServiceInvalidOperationException msioe)
 		    {
 		        Debug.WriteLine(@"ERROR {0}", msioe.Message);
+		        throw;
 		    }
 		    catch (Exception e)
 		    {
 		        Debug.WriteLine(@"ERROR {0}", e.Message);
+		        throw;
 		    }
 		}
 
-        public void UserLoggedInUpdateDbAndSyncAsync()
+        public async Task UserLoggedInUpdateDbAndSyncAsync()
         {
-            new Task(async () =>
+            await Task.Run(async () =>
             {
-                await GetItemsAsync().ContinueWith(async t =>
+                await table.ReadAsync(table.CreateQuery().Where(r => r.UserToken == App.USER_NOT_AUTHENTICATED)).ContinueWith(async t =>
                 {
                     foreach (var item in t.Result)
                     {
                         item.UserToken = GetUserId();
                         await SaveItemAsync(item);
                     }
-                });
-            }).Start();
+                }).Unwrap();
+            });
         }
     }
 }

@@ -121,15 +121,17 @@ namespace JALTERO.ServiceAccess
             {
                 await painTable.InsertAsync(item).ContinueWith(async t =>
                 {
+                    await t;
                     await caller.DatabasePainSaveItemCompleteAsync();
-                });
+                }).Unwrap();
             }
             else
             {
                 await painTable.UpdateAsync(item).ContinueWith(async t =>
                 {
+                    await t;
                     await caller.DatabasePainSaveItemCompleteAsync();
-                });
+                }).Unwrap();
             }
         }
 

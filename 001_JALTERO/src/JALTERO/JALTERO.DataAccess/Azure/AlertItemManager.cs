@@ -72,9 +72,11 @@ namespace JALTERO.ServiceAccess
             }
             catch (MobileServiceInvalidOperationException msioe)
             {
+                throw;
             }
             catch (System.Exception e)
             {
+                throw;
             }
             return null;
         }
@@ -200,20 +202,22 @@ namespace JALTERO.ServiceAccess
         /// </summary>
         /// <param name="caller"></param>
         /// <param name="item"></param>
-        public async void SaveItemAsync(DataAccess.AlertDbQueryCaller caller, MuscleActivityAlert item)
+        public async Task SaveItemAsync(DataAccess.AlertDbQueryCaller caller, MuscleActivityAlert item)
         {
             /// Do an asynchronous save
+            item.UserTokenAuth = userActiveDirectoryB2CUniqueId;
             if (item.Id == null)
             {
-                item.UserTokenAuth = userActiveDirectoryB2CUniqueId;
-                await alertTable.InsertAsync(item).ContinueWith((t) =>
+                await alertTable.InsertAsync(item).ContinueWith(async (t) =>
                 {
-                    caller.DatabaseAlertSaveItemCompleteAsync(item.Id);
-                });
+                    await t;
+                    await caller.DatabaseAlertSaveItemCompleteAsync(item.Id);
+                }).Unwrap();
             }
             else
             {
                 await alertTable.UpdateAsync(item);
+                await caller.DatabaseAlertSaveItemCompleteAsync(item.Id);
             }
         }
         #endregion

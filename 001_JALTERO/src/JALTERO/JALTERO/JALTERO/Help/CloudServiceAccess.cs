@@ -1,6 +1,7 @@
 using JALTERO.Helpers;
 using JALTERO.Model;
 using Microsoft.WindowsAzure.MobileServices;
+using System.Threading.Tasks;
 
 namespace JALTERO.ServiceAccess
 {
@@ -10,7 +11,7 @@ namespace JALTERO.ServiceAccess
 		{
 		}
 
-        public async void LoadCloudTipsList(MobileServiceClient cloudService, ICloudServiceCaller caller)
+        public async Task LoadCloudTipsList(MobileServiceClient cloudService, ICloudServiceCaller caller)
         {
             try
             {

@@ -73,9 +73,11 @@ namespace JALTERO.ServiceAccess
 			}
 			catch (MobileServiceInvalidOperationException)
 			{
+				throw;
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 			return null;
 		}
@@ -135,7 +137,7 @@ namespace JALTERO.ServiceAccess
             bool existing= false;
             if(new List<DeviceDbItem>(it).Count > 0)
             {
-                existing = false;
+                existing = item.Id == null;
             }
             if (!existing)
             {
@@ -166,12 +168,12 @@ namespace JALTERO.ServiceAccess
             item.UserTokenAuth = userActiveDirectoryB2CUniqueId;
             if (item.Id == null)
             {
-                await deviceTable.InsertAsync(item).ContinueWith(t => { caller.DatabaseAlertSaveItemCompleteAsync(item.Id);});
+                await deviceTable.InsertAsync(item).ContinueWith(async t => { await t; await caller.DatabaseAlertSaveItemCompleteAsync(item.Id); }).Unwrap();
             }
             //its an edit
             else
             {
-                await deviceTable.UpdateAsync(item).ContinueWith(t => { caller.DatabaseAlertSaveItemCompleteAsync(item.Id); });
+                await deviceTable.UpdateAsync(item).ContinueWith(async t => { await t; await caller.DatabaseAlertSaveItemCompleteAsync(item.Id); }).Unwrap();
             }
 
         }
@@ -186,10 +188,12 @@ namespace JALTERO.ServiceAccess
             catch (MobileServiceInvalidOperationException msioe)
             {
                 Debug.WriteLine(@"Invalid sync operation: {0}", msioe.Message);
+                throw;
             }
             catch (Exception e)
             {
                 Debug.WriteLine(@"Sync error: {0}", e.Message);
+                throw;
             }
         }
 
