@@ -70,6 +70,7 @@ namespace JALTERO.ControlPages
             base.OnAppearing();
             if(UseDbStorage)
             {
+                App.DeviceUseManager.AddListener(this);
                 DatabaseDeviceUseChangedAsync();
             }
             if(bluetoothManager == null)
@@ -84,6 +85,8 @@ namespace JALTERO.ControlPages
             heatLevel = 0;
             tensIntensity = 0;
             tensProgram = 0;
+            CountUsageTime(false, ref startHeat, ref heatTimeSec);
+            CountUsageTime(false, ref startTens, ref tensTimeSec);
 
             App.DeviceUseManager.RemoveListener(this);
             new Task(()=>{
@@ -93,12 +96,13 @@ namespace JALTERO.ControlPages
                 }
             }).Start();
 
+            BluetoothDeviceManager manager = bluetoothManager;
+            bluetoothManager = null;
             new Task(()=>{
-                if(bluetoothManager != null)
+                if(manager != null)
                 {
-                    bluetoothManager.DisconnectFromDevice();
+                    manager.DisconnectFromDevice();
                 }
-                bluetoothManager = null;
             }).Start();
                 
             base.OnDisappearing();
@@ -133,6 +137,9 @@ namespace JALTERO.ControlPages
                 dbItem.HeatUsageSec = heatTimeSec;
                 dbItem.SeperateSession = seperateSession;
                 seperateSession = false;
+                tensTimeSec = 0;
+                heatTimeSec = 0;
+                startControl = DateTime.MinValue;
 
                 string userToken = App.USER_NOT_AUTHENTICATED;
                 if (App.DeviceUseManager.client.CurrentUser != null)
@@ -181,7 +188,7 @@ namespace JALTERO.ControlPages
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                if (seperateSession)
+                if (startControl == DateTime.MinValue)
                 {
                     startControl = DateTime.Now;
                 }
@@ -228,6 +235,8 @@ namespace JALTERO.ControlPages
                 heatLevel = 0;
                 tensIntensity = 0;
                 tensProgram = 0;
+                CountUsageTime(false, ref startHeat, ref heatTimeSec);
+                CountUsageTime(false, ref startTens, ref tensTimeSec);
 
                 HeatLevelLabel.Text = 0 + "";
                 TensIntensityValueLabel.Text = 0 + "";
@@ -358,6 +367,7 @@ namespace JALTERO.ControlPages
             {
                 helper.Write((byte)tensIntensity);
             }
+            CountUsageTime(tensIntensity != 0, ref startTens, ref tensTimeSec);
                 
             WriteCharacteristicValue(BluetoothDefinedUUID.Characteristic.ACTIVATE_KNEE_TENS_INTENSITY, stream.ToArray());
         }
@@ -379,8 +389,23 @@ namespace JALTERO.ControlPages
             {
                 helper.Write((byte)heatLevel);
             }
+            CountUsageTime(heatLevel != 0, ref startHeat, ref heatTimeSec);
 
             WriteCharacteristicValue(BluetoothDefinedUUID.Characteristic.ACTIVATE_KNEE_HEAT, stream.ToArray());
+        }
+
+        // Notes when heat or TENS goes on, and adds the time it was on to its total when it goes off.
+        private static void CountUsageTime(bool on, ref DateTime start, ref double seconds)
+        {
+            if (on && start == DateTime.MinValue)
+            {
+                start = DateTime.Now;
+            }
+            else if (!on && start != DateTime.MinValue)
+            {
+                seconds += DateTime.Now.Subtract(start).TotalSeconds;
+                start = DateTime.MinValue;
+            }
         }
 
         private void WriteCharacteristicValue(String characteristicUuidString, byte[] toWrite)
@@ -396,6 +421,7 @@ namespace JALTERO.ControlPages
         public void OnActivateKneeSettingsHeatUpdate(int heatSetting)
         {
             heatLevel = heatSetting;
+            CountUsageTime(heatLevel != 0, ref startHeat, ref heatTimeSec);
             Device.BeginInvokeOnMainThread(() =>
             {
                 HeatLevelLabel.Text = "" + heatLevel;
@@ -405,6 +431,7 @@ namespace JALTERO.ControlPages
         public void OnActivateKneeSettingsTensIntensityUpdate(int tensIntensitySetting)
         {
             tensIntensity = tensIntensitySetting;
+            CountUsageTime(tensIntensity != 0, ref startTens, ref tensTimeSec);
             Device.BeginInvokeOnMainThread(() =>
             {
                 TensIntensityValueLabel.Text = "" + tensIntensity;
@@ -501,7 +528,10 @@ namespace JALTERO.ControlPages
                 totalSeconds = 0;
                 foreach (DeviceUsageDbItem item in list)
                 {
-                    totalSeconds += item.SessionDurationSec;
+                    if (item.SessionStart >= startTimes[i] && item.SessionStart < endTimes[i])
+                    {
+                        totalSeconds += item.SessionDurationSec;
+                    }
                 }
                 string totalSessionString = Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)totalSeconds));
                 string totalDaysString = "{0:0.#}";
