@@ -117,6 +117,7 @@ namespace JALTERO.ControlPages
 
             if (this.UseDbStorage)
             {
+                App.DeviceUseManager.AddListener(this);
                 this.DatabaseDeviceUseChangedAsync();
             }
 
@@ -141,14 +142,15 @@ namespace JALTERO.ControlPages
                 }
             }).Start();
 
+            BluetoothDeviceManager manager = bluetoothManager;
+            bluetoothManager = null;
             new Task(() =>
             {
                 // stop trying to connect if we are connecting currently
-                if (bluetoothManager != null)
+                if (manager != null)
                 {
-                    bluetoothManager.DisconnectFromDevice();
+                    manager.DisconnectFromDevice();
                 }
-                bluetoothManager = null;
             }).Start();
 
             base.OnDisappearing();
@@ -198,7 +200,27 @@ namespace JALTERO.ControlPages
                 {
                     App.DeviceUseManager.SaveItemAsync(item, false);
                 }
-                startControl = DateTime.Now;
+                startControl = DateTime.MinValue;
+                this.heatTimeSec = 0;
+                this.tensTimeSec = 0;
+                this.massageTimeSec = 0;
+                this.startHeat = DateTime.MinValue;
+                this.startTens = DateTime.MinValue;
+                this.startMassage = DateTime.MinValue;
+            }
+        }
+
+        // Notes when massage, heat or TENS goes on, and adds the time it was on to its total when it goes off.
+        private static void CountUsageTime(bool on, ref DateTime start, ref double seconds)
+        {
+            if (on && start == DateTime.MinValue)
+            {
+                start = DateTime.Now;
+            }
+            else if (!on && start != DateTime.MinValue)
+            {
+                seconds += DateTime.Now.Subtract(start).TotalSeconds;
+                start = DateTime.MinValue;
             }
         }
         
@@ -333,7 +355,7 @@ namespace JALTERO.ControlPages
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                if(this.seperateSession)
+                if(this.startControl == DateTime.MinValue)
                 {
                     this.startControl = DateTime.Now;
                 }
@@ -364,6 +386,9 @@ namespace JALTERO.ControlPages
                 this.settingsReceived[1] = 0;
                 this.settingsReceived[2] = 0;
                 this.settingsReceived[3] = 0;
+                CountUsageTime(false, ref this.startMassage, ref this.massageTimeSec);
+                CountUsageTime(false, ref this.startHeat, ref this.heatTimeSec);
+                CountUsageTime(false, ref this.startTens, ref this.tensTimeSec);
                 this.UpdateUi();
                 this.writingData = false;
             });
@@ -664,6 +689,10 @@ namespace JALTERO.ControlPages
             {
                 this.CodeAndSendSettings(changedSetting);
             }
+            else
+            {
+                this.lastSettingChanged = changedSetting;
+            }
         }
 
         private void CodeAndSendSettings(SettingChange changedSetting)
@@ -708,6 +737,12 @@ namespace JALTERO.ControlPages
                     {
                         await Task.Delay(250);
                         this.writingData = false;
+                        // a change made meanwhile is sent now
+                        if (this.massageProgram != this.settingsSendt[0] || this.heatData != this.settingsSendt[1] ||
+                                this.tensIntensity != this.settingsSendt[2] || this.tensProgram != this.settingsSendt[3])
+                        {
+                            this.WriteSettingsChange(this.lastSettingChanged);
+                        }
                     }).Start();
                 }
             }
@@ -715,6 +750,9 @@ namespace JALTERO.ControlPages
 
         public void OnRelaxLegsSettingsUpdate(int massage, int heat, int tensIntensitySetting, int tensProgramSetting)
         {
+            CountUsageTime(massage > 0, ref this.startMassage, ref this.massageTimeSec);
+            CountUsageTime(heat > 0, ref this.startHeat, ref this.heatTimeSec);
+            CountUsageTime(tensIntensitySetting > 0, ref this.startTens, ref this.tensTimeSec);
             this.settingsReceived[0] = massage;
             this.settingsReceived[1] = heat;
             this.settingsReceived[2] = tensIntensitySetting;
@@ -853,7 +891,10 @@ namespace JALTERO.ControlPages
                 double otherSumTime = 0;
                 foreach (DeviceUsageDbItem dbItem in list)
                 {
-                    otherSumTime += dbItem.SessionDurationSec;
+                    if (dbItem.SessionStart >= monthStart[i] && dbItem.SessionStart < monthEnd[i])
+                    {
+                        otherSumTime += dbItem.SessionDurationSec;
+                    }
                 }
                 string totalOtherTimeString = Utilities.Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)otherSumTime));
                 string totalOtherSessionsString = String.Format("{0:0.#}", totalSessions);
