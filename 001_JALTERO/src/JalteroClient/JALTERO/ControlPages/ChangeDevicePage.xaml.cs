@@ -277,6 +277,7 @@ namespace JALTERO.ControlPages
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            App.AlertItemManager.AddListener(this);
             if (!isConnecting && bluetoothManager == null)
             {
                 bluetoothManager = new BluetoothDeviceManager(App.Adapter, this);
@@ -304,6 +305,7 @@ namespace JALTERO.ControlPages
 		protected override void OnDisappearing()
 		{
 			App.AlertItemManager.RemoveListener(this);
+			LiveMuscleActivityBoxView.GestureRecognizers.Clear();
 			if (bluetoothManager != null)
 			{
 				bluetoothManager.DisconnectFromDevice();
@@ -574,8 +576,7 @@ namespace JALTERO.ControlPages
 
 					if (waitCount < killWaitingForReading)
 					{
-						DecodeRawDataFromHistory();
-						if (bluetoothManager != null)
+						if (await DecodeRawDataFromHistory() && bluetoothManager != null)
 						{
 							bluetoothManager.SendChangeClearHistory();
 						}
@@ -658,15 +659,15 @@ namespace JALTERO.ControlPages
 			return data != null && start >= 0 && start <= end && end <= data.Length;
 		}
 
-		private void DecodeRawDataFromHistory()
+		private Task<bool> DecodeRawDataFromHistory()
 		{
-			new Task(async () =>
+			return Task.Run(async () =>
 			{
 
 				var meta = dataMeta;
 				if (meta == null || meta.Length < 10)
 				{
-					return;
+					return false;
 				}
 
 				var unixTimeByte0 = (dataMeta[0]) & 0xFF;
@@ -727,7 +728,7 @@ namespace JALTERO.ControlPages
 				}
 				if (!rangesInside || bytesToDecode < 0)
 				{
-					return;
+					return false;
 				}
 
 				byte[] dataArrayToParse = new byte[bytesToDecode];
@@ -825,8 +826,8 @@ namespace JALTERO.ControlPages
 						await App.AlertItemManager.SaveItemsAsync(alertList, false);
 					}
 				}
-
-			}).Start();
+				return true;
+			});
 		}
 
 		public void OnLoadHistoryClicked(Object sender, EventArgs args)
@@ -837,18 +838,18 @@ namespace JALTERO.ControlPages
 
 		async Task StartLoadingHistoryFromDatabase()
 		{
-			Device.BeginInvokeOnMainThread(() =>
-			{
-				IsBusy = true;
-				if (Device.OS != TargetPlatform.Android)
-				{
-					LoadingHistoryActivityIndicator.IsVisible = true;
-					LoadingHistoryActivityIndicator.IsRunning = true;
-				}
-			});
 			if (!loadingHistory)
 			{
 				loadingHistory = true;
+				Device.BeginInvokeOnMainThread(() =>
+				{
+					IsBusy = true;
+					if (Device.OS != TargetPlatform.Android)
+					{
+						LoadingHistoryActivityIndicator.IsVisible = true;
+						LoadingHistoryActivityIndicator.IsRunning = true;
+					}
+				});
 				var historyList = await App.AlertItemManager.GetItemsAsync(panelData.DevicePhysicalAddress);
 				GenerateBarChartsFromData(historyList);
 				loadingHistory = false;
@@ -965,13 +966,13 @@ namespace JALTERO.ControlPages
 						HistoryStackLayout.Children.Insert(0, item);
 						item.UpdateAllData();
 						item.AdjustFontSizeTextData();
-						IsBusy = false;
-						if (Device.OS != TargetPlatform.Android)
-						{
-							LoadingHistoryActivityIndicator.IsRunning = false;
-							LoadingHistoryActivityIndicator.IsVisible = false;
+					}
+					IsBusy = false;
+					if (Device.OS != TargetPlatform.Android)
+					{
+						LoadingHistoryActivityIndicator.IsRunning = false;
+						LoadingHistoryActivityIndicator.IsVisible = false;
 
-						}
 					}
 				});
 
