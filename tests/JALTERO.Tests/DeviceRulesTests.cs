@@ -1,9 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using JALTERO.Business;
 using JALTERO.ControlPages;
+using JALTERO.Model;
+using JALTERO.UiControls;
 using Newtonsoft.Json.Linq;
+using Xamarin.Forms;
 using Xunit;
 using static JALTERO.Tests.AppHarness;
 using UUID = JALTERO.Bluetooth.BluetoothDefinedUUID.Characteristic;
@@ -44,6 +48,73 @@ namespace JALTERO.Tests
                 Assert.InRange((alerts[1].AlertTime - DateTime.Now).TotalSeconds, 89, 100);
                 Assert.Equal(new[] { 58, 43 }, alerts.Select(a => (int)a.RestTime));
                 Assert.Equal(AppConstants.DEVICE_CHANGE_ARM_ALERT_TIME_LIMIT_SEC, alerts[0].AlertLimitSec);
+            }
+        }
+
+        // Metadata naming records past what the device's attribute holds, or none: nothing decoded, so the device's
+        // history is not cleared, and the busy indicator ends with no history to show.
+        [Theory]
+        [InlineData("00000000000000002000")]
+        [InlineData("00000000000000000000")]
+        public async Task ChangeHistoryNotDecodedStaysOnTheDevice(string meta)
+        {
+            string devices = Dev.Devices(f =>
+            {
+                Dev.Char(f, UUID.CHANGE_HISTORY_META)["value"] = meta;
+                Dev.Char(f, UUID.CHANGE_COMMAND)["properties"] = new JArray("read", "write");
+            });
+            using (var app = new AppHarness(devicesJson: devices))
+            {
+                var page = await Dev.Open<ChangeDevicePage>(app, DeviceType.ChangeNeck, Dev.Change);
+                WaitFor(() => Dev.Field<byte[]>(page, "dataMeta") != null && !Dev.Field<bool>(page, "readingHistory") && !page.IsBusy);
+                Assert.Equal("00", Dev.Stored(UUID.CHANGE_COMMAND));
+                Assert.Empty(await App.AlertItemManager.GetItemsAsync(Dev.Change));
+            }
+        }
+
+        static async Task<Page> OpenUsePage(AppHarness app, DeviceType type, string address) => type == DeviceType.RelaxLegs
+            ? await Dev.Open<RelaxLegsDevicePage>(app, type, address) : (Page)await Dev.Open<ActivateKneeDevicePage>(app, type, address);
+
+        // Each month's use chart totals its own sessions.
+        [Theory]
+        [InlineData(DeviceType.ActivateKnee, Dev.Knee)]
+        [InlineData(DeviceType.RelaxLegs, Dev.Legs)]
+        public async Task MonthlyUseChartsTotalTheirOwnMonth(DeviceType type, string address)
+        {
+            using (var app = new AppHarness())
+            {
+                DateTime last = DateTime.Now.AddMonths(-1), before = DateTime.Now.AddMonths(-2);
+                await App.DeviceUseManager.SaveItemAsync(new DeviceUsageDbItem { DevicePhysicalAddress = address, SessionStart = last, SessionDurationSec = 600 });
+                await App.DeviceUseManager.SaveItemAsync(new DeviceUsageDbItem { DevicePhysicalAddress = address, SessionStart = before, SessionDurationSec = 1200 });
+                var page = await OpenUsePage(app, type, address);
+                var totals = WaitFor(() => Descendants<BarChartItemUi>(page).Select(c => Dash.Text(c, "HeaderLabel") + " " + Dash.Text(c, "StatisticRightLabel"))
+                    .OrderBy(t => t).ToArray() is var t && t.Length == 2 ? t : null);
+                Assert.Equal(new[] { last.ToString("MMMM yyyy") + " 0:10:00", before.ToString("MMMM yyyy") + " 0:20:00" }.OrderBy(t => t), totals);
+            }
+        }
+
+        // Leaving for another tab stores the session; the one after coming back starts when the device connects
+        // again and counts only its own heat time.
+        [Theory]
+        [InlineData(DeviceType.ActivateKnee, Dev.Knee)]
+        [InlineData(DeviceType.RelaxLegs, Dev.Legs)]
+        public async Task SessionAfterComingBackStartsWhenTheDeviceConnectsAgain(DeviceType type, string address)
+        {
+            using (var app = new AppHarness())
+            {
+                var page = await OpenUsePage(app, type, address);
+                Func<bool> connected = () => Named<Image>(page, "BluetoothIconImage").IsVisible;
+                WaitFor(connected);
+                Thread.Sleep(1500);
+                app.Tabs.CurrentPage = app.Tabs.Children[1];
+                WaitFor(() => App.DeviceUseManager.GetItemsForDeviceAsync(address).Result.Count == 1 && App.Adapter.ConnectedDevices.Count == 0);
+                DateTime back = DateTime.Now;
+                app.Tabs.CurrentPage = app.Tabs.Children[0];
+                WaitFor(connected);
+                await page.Navigation.PopAsync();
+                var sessions = WaitFor(() => App.DeviceUseManager.GetItemsForDeviceAsync(address).Result.OrderBy(s => s.SessionStart).ToArray() is var l && l.Length == 2 ? l : null);
+                Assert.True(sessions[0].HeatUsageSec > 0);
+                Assert.True(sessions[1].SessionStart >= back && sessions[1].HeatUsageSec < 1);
             }
         }
 

@@ -225,7 +225,9 @@ namespace JALTERO.Tests
 
                 InfoAndLanguageTests.AssertInfo(page, AppResources.InfoDialogMessageActivateKneeControl);
                 await page.Navigation.PopAsync();
-                Assert.Equal((int)DeviceType.ActivateKnee, Dev.TodaysSession(Dev.Knee).DeviceType);
+                var session = Dev.TodaysSession(Dev.Knee);
+                Assert.Equal((int)DeviceType.ActivateKnee, session.DeviceType);
+                Assert.True(session.HeatUsageSec > 0 && session.TensUsageSec > 0);
                 WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
             }
         }
@@ -252,11 +254,17 @@ namespace JALTERO.Tests
                 Dev.DeviceSets(UUID.RELAX_LEGS_CONTROL_6, "0003013207");
                 Dev.WaitText(page, "TensIntensityValueLabel", "50");
                 Assert.Equal((3, "1", 6), (massage.SelectedIndex, Dash.Text(page, "HeatFootLevelLabel"), program.SelectedIndex));
+                Dev.Idle(page);
+                Dev.Press(page, "-10");
+                Dev.Press(page, "-1", 1);   // within 250 ms of the last packet: sent after it
+                Dev.WaitStored(UUID.RELAX_LEGS_CONTROL_6, "0303012707");
 
                 InfoAndLanguageTests.AssertInfo(page, AppResources.InfoDialogMessageRelaxLegsControl);
                 await page.Navigation.PopAsync();
                 WaitFor(() => App.Adapter.ConnectedDevices.Count == 0);
-                Assert.Equal((int)DeviceType.RelaxLegs, Dev.TodaysSession(Dev.Legs).DeviceType);
+                var session = Dev.TodaysSession(Dev.Legs);
+                Assert.Equal((int)DeviceType.RelaxLegs, session.DeviceType);
+                Assert.True(session.MassageUsageSec > 0 && session.HeatUsageSec > 0 && session.TensUsageSec > 0);
             }
         }
     }
