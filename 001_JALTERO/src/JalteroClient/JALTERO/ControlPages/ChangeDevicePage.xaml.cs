@@ -311,6 +311,7 @@ namespace JALTERO.ControlPages
 				bluetoothManager.DisconnectFromDevice();
 			}
 			bluetoothManager = null;
+			isConnecting = false;
 			base.OnDisappearing();
 		}
 
