@@ -64,6 +64,20 @@ namespace JALTERO.Utilities
             return data;
         }
 
+        // Notes when a therapy (heat, TENS, massage) goes on, and adds the time it was on to its total when it goes off.
+        public static void COUNT_USAGE_TIME(bool on, ref DateTime start, ref double seconds)
+        {
+            if (on && start == DateTime.MinValue)
+            {
+                start = DateTime.Now;
+            }
+            else if (!on && start != DateTime.MinValue)
+            {
+                seconds += DateTime.Now.Subtract(start).TotalSeconds;
+                start = DateTime.MinValue;
+            }
+        }
+
         public static string CREATE_STRING_FROM_TIME_SPAN(TimeSpan span)
         {
             return string.Format("{0}:{1:00}:{2:00}", (int)span.TotalHours, span.Minutes, span.Seconds);

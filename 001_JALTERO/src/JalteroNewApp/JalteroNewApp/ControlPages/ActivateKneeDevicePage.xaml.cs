@@ -85,8 +85,8 @@ namespace JALTERO.ControlPages
             heatLevel = 0;
             tensIntensity = 0;
             tensProgram = 0;
-            CountUsageTime(false, ref startHeat, ref heatTimeSec);
-            CountUsageTime(false, ref startTens, ref tensTimeSec);
+            Utility.COUNT_USAGE_TIME(false, ref startHeat, ref heatTimeSec);
+            Utility.COUNT_USAGE_TIME(false, ref startTens, ref tensTimeSec);
 
             App.DeviceUseManager.RemoveListener(this);
             new Task(()=>{
@@ -235,8 +235,8 @@ namespace JALTERO.ControlPages
                 heatLevel = 0;
                 tensIntensity = 0;
                 tensProgram = 0;
-                CountUsageTime(false, ref startHeat, ref heatTimeSec);
-                CountUsageTime(false, ref startTens, ref tensTimeSec);
+                Utility.COUNT_USAGE_TIME(false, ref startHeat, ref heatTimeSec);
+                Utility.COUNT_USAGE_TIME(false, ref startTens, ref tensTimeSec);
 
                 HeatLevelLabel.Text = 0 + "";
                 TensIntensityValueLabel.Text = 0 + "";
@@ -367,7 +367,7 @@ namespace JALTERO.ControlPages
             {
                 helper.Write((byte)tensIntensity);
             }
-            CountUsageTime(tensIntensity != 0, ref startTens, ref tensTimeSec);
+            Utility.COUNT_USAGE_TIME(tensIntensity != 0, ref startTens, ref tensTimeSec);
                 
             WriteCharacteristicValue(BluetoothDefinedUUID.Characteristic.ACTIVATE_KNEE_TENS_INTENSITY, stream.ToArray());
         }
@@ -389,23 +389,9 @@ namespace JALTERO.ControlPages
             {
                 helper.Write((byte)heatLevel);
             }
-            CountUsageTime(heatLevel != 0, ref startHeat, ref heatTimeSec);
+            Utility.COUNT_USAGE_TIME(heatLevel != 0, ref startHeat, ref heatTimeSec);
 
             WriteCharacteristicValue(BluetoothDefinedUUID.Characteristic.ACTIVATE_KNEE_HEAT, stream.ToArray());
-        }
-
-        // Notes when heat or TENS goes on, and adds the time it was on to its total when it goes off.
-        private static void CountUsageTime(bool on, ref DateTime start, ref double seconds)
-        {
-            if (on && start == DateTime.MinValue)
-            {
-                start = DateTime.Now;
-            }
-            else if (!on && start != DateTime.MinValue)
-            {
-                seconds += DateTime.Now.Subtract(start).TotalSeconds;
-                start = DateTime.MinValue;
-            }
         }
 
         private void WriteCharacteristicValue(String characteristicUuidString, byte[] toWrite)
@@ -421,7 +407,7 @@ namespace JALTERO.ControlPages
         public void OnActivateKneeSettingsHeatUpdate(int heatSetting)
         {
             heatLevel = heatSetting;
-            CountUsageTime(heatLevel != 0, ref startHeat, ref heatTimeSec);
+            Utility.COUNT_USAGE_TIME(heatLevel != 0, ref startHeat, ref heatTimeSec);
             Device.BeginInvokeOnMainThread(() =>
             {
                 HeatLevelLabel.Text = "" + heatLevel;
@@ -431,7 +417,7 @@ namespace JALTERO.ControlPages
         public void OnActivateKneeSettingsTensIntensityUpdate(int tensIntensitySetting)
         {
             tensIntensity = tensIntensitySetting;
-            CountUsageTime(tensIntensity != 0, ref startTens, ref tensTimeSec);
+            Utility.COUNT_USAGE_TIME(tensIntensity != 0, ref startTens, ref tensTimeSec);
             Device.BeginInvokeOnMainThread(() =>
             {
                 TensIntensityValueLabel.Text = "" + tensIntensity;

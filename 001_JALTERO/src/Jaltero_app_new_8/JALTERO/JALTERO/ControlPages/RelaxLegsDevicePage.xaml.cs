@@ -210,19 +210,6 @@ namespace JALTERO.ControlPages
             }
         }
 
-        // Notes when massage, heat or TENS goes on, and adds the time it was on to its total when it goes off.
-        private static void CountUsageTime(bool on, ref DateTime start, ref double seconds)
-        {
-            if (on && start == DateTime.MinValue)
-            {
-                start = DateTime.Now;
-            }
-            else if (!on && start != DateTime.MinValue)
-            {
-                seconds += DateTime.Now.Subtract(start).TotalSeconds;
-                start = DateTime.MinValue;
-            }
-        }
         
         /****************************************/
         /** load sync data from background task */
@@ -386,9 +373,9 @@ namespace JALTERO.ControlPages
                 this.settingsReceived[1] = 0;
                 this.settingsReceived[2] = 0;
                 this.settingsReceived[3] = 0;
-                CountUsageTime(false, ref this.startMassage, ref this.massageTimeSec);
-                CountUsageTime(false, ref this.startHeat, ref this.heatTimeSec);
-                CountUsageTime(false, ref this.startTens, ref this.tensTimeSec);
+                Utilities.Utility.COUNT_USAGE_TIME(false, ref this.startMassage, ref this.massageTimeSec);
+                Utilities.Utility.COUNT_USAGE_TIME(false, ref this.startHeat, ref this.heatTimeSec);
+                Utilities.Utility.COUNT_USAGE_TIME(false, ref this.startTens, ref this.tensTimeSec);
                 this.UpdateUi();
                 this.writingData = false;
             });
@@ -750,9 +737,9 @@ namespace JALTERO.ControlPages
 
         public void OnRelaxLegsSettingsUpdate(int massage, int heat, int tensIntensitySetting, int tensProgramSetting)
         {
-            CountUsageTime(massage > 0, ref this.startMassage, ref this.massageTimeSec);
-            CountUsageTime(heat > 0, ref this.startHeat, ref this.heatTimeSec);
-            CountUsageTime(tensIntensitySetting > 0, ref this.startTens, ref this.tensTimeSec);
+            Utilities.Utility.COUNT_USAGE_TIME(massage > 0, ref this.startMassage, ref this.massageTimeSec);
+            Utilities.Utility.COUNT_USAGE_TIME(heat > 0, ref this.startHeat, ref this.heatTimeSec);
+            Utilities.Utility.COUNT_USAGE_TIME(tensIntensitySetting > 0, ref this.startTens, ref this.tensTimeSec);
             this.settingsReceived[0] = massage;
             this.settingsReceived[1] = heat;
             this.settingsReceived[2] = tensIntensitySetting;
