@@ -69,6 +69,27 @@ namespace JALTERO.Tests
             }
         }
 
+        // The link drops and the page connects again: the first settings and the user's go to the new connection.
+        // (The stream does not notify here, so no time tick shares the settings characteristic.)
+        [Fact]
+        public async Task ChangeSettingsReachTheDeviceAfterItReconnects()
+        {
+            using (var app = new AppHarness(devicesJson: Dev.Devices(f => Dev.Char(f, UUID.CHANGE_STREAM)["properties"] = new JArray("read"))))
+            {
+                var page = await Dev.Open<ChangeDevicePage>(app, DeviceType.ChangeNeck, Dev.Change);
+                Dev.WaitStored(UUID.CHANGE_SETTINGS, "0430750000");   // 30 s in ms
+                Named<Xamarin.Forms.Editor>(page, "AlertTimeSecEditor").Text = "45";
+                Dev.Press(page, "Send");
+                Dev.WaitStored(UUID.CHANGE_SETTINGS, "04C8AF0000");
+                var first = App.Adapter.ConnectedDevices.Single();
+                App.Adapter.DisconnectDevice(first);
+                WaitFor(() => App.Adapter.ConnectedDevices.Any(d => d != first));
+                Dev.WaitStored(UUID.CHANGE_SETTINGS, "0430750000");
+                Dev.Press(page, "Send");
+                Dev.WaitStored(UUID.CHANGE_SETTINGS, "04C8AF0000");
+            }
+        }
+
         // No echo: the packet stays unconfirmed; a differing report then gets the page's settings sent again
         // and holds the controls until the device reports them back.
         [Fact]

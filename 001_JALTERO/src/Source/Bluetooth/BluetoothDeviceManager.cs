@@ -280,11 +280,26 @@ namespace JALTERO.Bluetooth
 				mActivityCharacteristic = null;
 			}
 
+			mSettingsCharacteristic = null;
+			mCommandCharacteristic = null;
+
 			if (mChangeHistoryMeta != null)
 			{
 				mChangeHistoryMeta.ValueUpdated -= OnCharacteristicValueUpdated;
 				mChangeHistoryMeta.StopUpdates();
 				mChangeHistoryMeta = null;
+			}
+
+			if (mChangeHistoryAtt0 != null)
+			{
+				mChangeHistoryAtt0.ValueUpdated -= OnCharacteristicValueUpdated;
+				mChangeHistoryAtt0 = null;
+			}
+
+			if (mChangeHistoryAtt1 != null)
+			{
+				mChangeHistoryAtt1.ValueUpdated -= OnCharacteristicValueUpdated;
+				mChangeHistoryAtt1 = null;
 			}
 
 			if (mActivateKneeHeatCharacteristic != null)
@@ -306,6 +321,13 @@ namespace JALTERO.Bluetooth
 				mActivateKneeTensProgramCharacteristic.ValueUpdated -= OnCharacteristicValueUpdated;
 				mActivateKneeTensProgramCharacteristic.StopUpdates();
 				mActivateKneeTensProgramCharacteristic = null;
+			}
+
+			if (relaxLegsSettingsCharacteristic != null)
+			{
+				relaxLegsSettingsCharacteristic.ValueUpdated -= OnCharacteristicValueUpdated;
+				relaxLegsSettingsCharacteristic.StopUpdates();
+				relaxLegsSettingsCharacteristic = null;
 			}
 
 			mBattEnabled = false;
