@@ -15,19 +15,19 @@ namespace JALTERO.Droid.Bluetooth
 
         public event EventHandler<CharacteristicReadEventArgs> ValueUpdated = delegate { };
 
-        private readonly BluetoothGatt gatt;
+        private readonly Device device;
         private volatile TaskCompletionSource<IBluetoothCharacteristic> read;
 
         public Characteristic(BluetoothGattCharacteristic nativeCharacteristic, Device device)
         {
             NativeCharacteristic = nativeCharacteristic;
-            gatt = device.Gatt;
+            this.device = device;
             Uuid = Guid.Parse(nativeCharacteristic.Uuid.ToString());
-            device.CharacteristicUpdated += (current, wasRead) =>
+            device.CharacteristicUpdated += (current, wasRead, status) =>
             {
                 if (current.Uuid == Uuid)
                 {
-                    OnValueUpdated(current, wasRead);
+                    OnValueUpdated(current, wasRead, status);
                 }
             };
         }
@@ -52,19 +52,19 @@ namespace JALTERO.Droid.Bluetooth
 
         private void SetNotification(bool enable, IList<byte> descriptorValue)
         {
-            gatt.SetCharacteristicNotification(NativeCharacteristic, enable);
+            device.Gatt.SetCharacteristicNotification(NativeCharacteristic, enable);
             BluetoothGattDescriptor descriptor = NativeCharacteristic.GetDescriptor(CLIENT_CHARACTERISTIC_CONFIG);
             if (descriptor != null)
             {
                 descriptor.SetValue(descriptorValue.ToArray());
-                gatt.WriteDescriptor(descriptor);
+                device.Gatt.WriteDescriptor(descriptor);
             }
         }
 
         public void Write(byte[] data)
         {
             NativeCharacteristic.SetValue(data);
-            gatt.WriteCharacteristic(NativeCharacteristic);
+            device.Gatt.WriteCharacteristic(NativeCharacteristic);
         }
 
         /// <summary>
@@ -74,15 +74,20 @@ namespace JALTERO.Droid.Bluetooth
         {
             var pending = new TaskCompletionSource<IBluetoothCharacteristic>(TaskCreationOptions.RunContinuationsAsynchronously);
             read = pending;
-            if (!gatt.ReadCharacteristic(NativeCharacteristic))
+            if (!device.Gatt.ReadCharacteristic(NativeCharacteristic))
             {
                 pending.TrySetException(new InvalidOperationException("Characteristic " + Uuid + " could not be read."));
             }
             return pending.Task;
         }
 
-        private void OnValueUpdated(Characteristic current, bool wasRead)
+        private void OnValueUpdated(Characteristic current, bool wasRead, GattStatus status)
         {
+            if (status != GattStatus.Success)
+            {
+                read?.TrySetException(new InvalidOperationException("Characteristic " + Uuid + " could not be read."));
+                return;
+            }
             ValueUpdated(this, new CharacteristicReadEventArgs { Characteristic = current });
             if (wasRead)
             {

@@ -14,7 +14,7 @@ namespace JALTERO.Droid.Bluetooth
         public event EventHandler ServicesDiscovered = delegate { };
         public event EventHandler<DeviceGattChangedEventArgs> GattStateChange = delegate { };
 
-        internal event Action<Characteristic, bool> CharacteristicUpdated = delegate { };
+        internal event Action<Characteristic, bool, GattStatus> CharacteristicUpdated = delegate { };
 
         private readonly Adapter adapter;
 
@@ -73,23 +73,23 @@ namespace JALTERO.Droid.Bluetooth
 
         public override void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
         {
-            OnCharacteristicUpdated(characteristic, true);
+            OnCharacteristicUpdated(characteristic, true, status);
         }
 
         public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic)
         {
-            OnCharacteristicUpdated(characteristic, false);
+            OnCharacteristicUpdated(characteristic, false, GattStatus.Success);
         }
 
         // Android hands over the characteristic of the latest service discovery; characteristics
         // kept from an earlier discovery hear of it by UUID.
-        private void OnCharacteristicUpdated(BluetoothGattCharacteristic nativeCharacteristic, bool wasRead)
+        private void OnCharacteristicUpdated(BluetoothGattCharacteristic nativeCharacteristic, bool wasRead, GattStatus status)
         {
             Characteristic current = Services.SelectMany(s => s.Characteristics).Cast<Characteristic>()
                 .FirstOrDefault(c => c.NativeCharacteristic == nativeCharacteristic);
             if (current != null)
             {
-                CharacteristicUpdated(current, wasRead);
+                CharacteristicUpdated(current, wasRead, status);
             }
         }
     }
