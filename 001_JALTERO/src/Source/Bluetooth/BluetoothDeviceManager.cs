@@ -127,6 +127,7 @@ namespace JALTERO.Bluetooth
 				UnregisterCharacteristics ();
 				UnregisterServices ();
 				adapter.DeviceDisconnected -= BluetoothDeviceDisconnected;
+				device.GattStateChange -= BluetoothGattStateChanged;
 				adapter.DisconnectDevice (device);
 
 				mStreamEnabled = false;
@@ -226,9 +227,11 @@ namespace JALTERO.Bluetooth
 			changeDeviceNotifyStarted = false;
 			activateKneeDeviceNotifyStarted = false;
 			relaxLegsDeviceNotifyStarted = false;
+			changeDeviceTimeSet = false;
 			device = e.Device;
 			isConnectedToDevice = true;
 			adapter.DeviceConnected -= BluetoothDeviceConnected;
+			adapter.DeviceDisconnected -= BluetoothDeviceDisconnected;
 			adapter.DeviceDisconnected += BluetoothDeviceDisconnected;
 			device.ServicesDiscovered += OnBluetoothServicesDiscoveredNew;
 			device.DiscoverServices();
@@ -242,6 +245,7 @@ namespace JALTERO.Bluetooth
 				connecting = false;
 				isConnectedToDevice = false;
 				device.ServicesDiscovered -= OnBluetoothServicesDiscoveredNew;
+				device.GattStateChange -= BluetoothGattStateChanged;
 				adapter.DeviceDisconnected -= BluetoothDeviceDisconnected;
 				UnregisterServices();
 				UnregisterCharacteristics();
@@ -528,6 +532,10 @@ namespace JALTERO.Bluetooth
 					await Task.Delay(100);
 					while (relaxLegsSettingsCharacteristic == null)
 					{
+						if (!isConnectedToDevice)
+						{
+							return;
+						}
 						await Task.Delay(100);
 					}
 					Device.BeginInvokeOnMainThread(() => {
@@ -560,6 +568,10 @@ namespace JALTERO.Bluetooth
 					await Task.Delay(100);
 					while(mStreamCharacteristic == null || mBattCharacteristic == null || mActivityCharacteristic == null || mChangeHistoryMeta == null)
 					{
+						if (!isConnectedToDevice)
+						{
+							return;
+						}
 						await Task.Delay(100);
 					}
 					Device.BeginInvokeOnMainThread(() => {
@@ -613,9 +625,14 @@ namespace JALTERO.Bluetooth
 					await Task.Delay(100);
 					while (mActivateKneeHeatCharacteristic == null || mActivateKneeTensIntensityCharacteristic == null || mActivateKneeTensProgramCharacteristic == null || mBattCharacteristic == null)
 					{
+						if (!isConnectedToDevice)
+						{
+							return;
+						}
 						await Task.Delay(100);
 					}
 					Device.BeginInvokeOnMainThread(() => {
+						mBattCharacteristic.ValueUpdated -= OnCharacteristicValueUpdated;
 						mBattCharacteristic.ValueUpdated += OnCharacteristicValueUpdated;
 						mActivateKneeTensIntensityCharacteristic.ValueUpdated += OnCharacteristicValueUpdated;
 						mActivateKneeHeatCharacteristic.ValueUpdated += OnCharacteristicValueUpdated;
