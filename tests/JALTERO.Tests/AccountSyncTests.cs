@@ -132,7 +132,7 @@ namespace JALTERO.Tests
         {
             using (var app = new AppHarness(backendUrl: url))
             {
-                // FistPainLoggingPage marks pain items of a region that has a panel with this spelling.
+                // FirstPainLoggingPage marks pain items of a region that has a panel with this spelling.
                 await App.PainItemManager.SaveItemAsync(new PainSyncItem { RegionCode = 3, UserToken = "USER_NOT_AUTHENTICADED" });
                 await App.DeviceItemManager.SaveItemAsync(new DeviceDbItem { PhysicalAddress = "AA:BB:CC:DD:EE:01", UserToken = App.USER_NOT_AUTHENTICATED });
                 await App.AlertItemManager.SaveItemAsync(new MuscleActivityAlert { DevicePhysicalAddress = "AA:BB:CC:DD:EE:01", RestTime = 12 });

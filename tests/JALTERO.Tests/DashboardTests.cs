@@ -58,14 +58,14 @@ namespace JALTERO.Tests
         }
 
         // ... -> the add page scanning -> tap "Pain Logging" -> the first pain page, its list of pain panels loaded.
-        public static FistPainLoggingPage OpenFirstPain(AppHarness app, int existingPanels = 0, AddPanelPage addPage = null)
+        public static FirstPainLoggingPage OpenFirstPain(AppHarness app, int existingPanels = 0, AddPanelPage addPage = null)
         {
             addPage = addPage ?? OpenAddPage(app);
             AppHarness.WaitFor(() => AppHarness.Named<Label>(addPage, "ScanningLabel").IsVisible);
             AppHarness.Descendants<AddPanelGenericItem>(addPage)
                 .First(i => Text(i, "AddPanelGenericTitle") == "Pain Logging").SendTap();
-            var page = app.WaitForPage<FistPainLoggingPage>();
-            var field = typeof(FistPainLoggingPage).GetField("existingPanels", BindingFlags.NonPublic | BindingFlags.Instance);
+            var page = app.WaitForPage<FirstPainLoggingPage>();
+            var field = typeof(FirstPainLoggingPage).GetField("existingPanels", BindingFlags.NonPublic | BindingFlags.Instance);
             AppHarness.WaitFor(() => ((IList)field.GetValue(page)).Count == existingPanels);
             return page;
         }

@@ -51,7 +51,7 @@ namespace JALTERO.Dashboard.AddPanel
                     {
                         App.Adapter.StopScanningForDevices();
                     }
-                    Navigation.PushAsync(new FistPainLoggingPage());
+                    Navigation.PushAsync(new FirstPainLoggingPage());
                     Navigation.RemovePage(this);
                 }
                 else

@@ -15,12 +15,12 @@ using Microsoft.WindowsAzure.MobileServices;
 
 namespace JALTERO.Dashboard.AddPanel
 {
-	public partial class FistPainLoggingPage : ContentPage, PanelDbQueryCaller, PainDbQueryCaller
+	public partial class FirstPainLoggingPage : ContentPage, PanelDbQueryCaller, PainDbQueryCaller
 	{
 		List<PanelSyncItem> existingPanels = new List<PanelSyncItem>();
 		Color[] painColors = AppConstants.PAIN_BACKGROUND_COLORS;
 
-		public FistPainLoggingPage ()
+		public FirstPainLoggingPage ()
 		{
 			InitializeComponent ();
 
