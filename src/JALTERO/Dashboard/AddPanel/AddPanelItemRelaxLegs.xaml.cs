@@ -4,9 +4,9 @@ using Xamarin.Forms.Xaml;
 
 namespace JALTERO.Dashboard.AddPanel
 {
-    public partial class AddPaneltemRelaxLegs : ContentView
+    public partial class AddPanelItemRelaxLegs : ContentView
     {
-        public AddPaneltemRelaxLegs()
+        public AddPanelItemRelaxLegs()
         {
             InitializeComponent();
         }

@@ -2,10 +2,10 @@ using Xamarin.Forms;
 
 namespace JALTERO.Dashboard.AddPanel
 {
-    public partial class AddPaneltemTips : ContentView
+    public partial class AddPanelItemTips : ContentView
     {
 
-        public AddPaneltemTips()
+        public AddPanelItemTips()
         {
             InitializeComponent();
 
