@@ -1,26 +1,11 @@
-using JALTERO.Resx;
 namespace JALTERO.Business
 {
-	///extensions for devicetypes
-    public static class DeviceTypeExtension
+    ///JALTERO devices; each value equals the DashboardPanelType of the same device
+    public enum DeviceType
     {
-        ///returns a user friendly string
-        public static string ToFriendlyString(this DeviceType type)
-        {
-            switch (type)
-            {
-                case DeviceType.ChangeNeck:
-                    return AppResources.DeviceTypeFriendlyStringChangeNeck;
-                case DeviceType.ChangeArm:
-                    return AppResources.DeviceTypeFriendlyStringChangeArm;
-                case DeviceType.RelaxLegs:
-                    return AppResources.DeviceTypeFriendlyStringRelaxLegs;
-                case DeviceType.ActivateKnee:
-					return AppResources.DeviceTypeFriendlyStringActivateKnee;
-                default:
-                    return "Other";
-            }
-        }
-
+        ChangeNeck = (int)DashboardPanelType.ChangeNeck,
+        ChangeArm = (int)DashboardPanelType.ChangeArm,
+        RelaxLegs = (int)DashboardPanelType.RelaxLegs,
+        ActivateKnee = (int)DashboardPanelType.ActivateKnee
     }
 }
