@@ -176,9 +176,9 @@ namespace JALTERO.ControlPages
         {
             tensProgram = TensProgramPicker.SelectedIndex;
             MemoryStream stream = new MemoryStream();
-            using (BinaryWriter helper = new BinaryWriter(stream))
+            using (BinaryWriter writer = new BinaryWriter(stream))
             {
-                helper.Write((byte)tensProgram);
+                writer.Write((byte)tensProgram);
             }
 
             WriteCharacteristicValue(BluetoothDefinedUUID.Characteristic.ACTIVATE_KNEE_TENS_PROGRAM, stream.ToArray());
@@ -363,9 +363,9 @@ namespace JALTERO.ControlPages
         private void WriteTensIntensity()
         {
             MemoryStream stream = new MemoryStream();
-            using (BinaryWriter helper = new BinaryWriter(stream))
+            using (BinaryWriter writer = new BinaryWriter(stream))
             {
-                helper.Write((byte)tensIntensity);
+                writer.Write((byte)tensIntensity);
             }
             Utility.COUNT_USAGE_TIME(tensIntensity != 0, ref startTens, ref tensTimeSec);
                 
@@ -375,9 +375,9 @@ namespace JALTERO.ControlPages
         private void WriteTensProgram()
         {
             MemoryStream stream = new MemoryStream();
-            using (BinaryWriter helper = new BinaryWriter(stream))
+            using (BinaryWriter writer = new BinaryWriter(stream))
             {
-                helper.Write((byte)tensProgram);
+                writer.Write((byte)tensProgram);
             }
             WriteCharacteristicValue(BluetoothDefinedUUID.Characteristic.ACTIVATE_KNEE_TENS_PROGRAM, stream.ToArray());
         }
@@ -385,9 +385,9 @@ namespace JALTERO.ControlPages
         private void WriteHeatIntensity()
         {
             MemoryStream stream = new MemoryStream();
-            using (BinaryWriter helper = new BinaryWriter(stream))
+            using (BinaryWriter writer = new BinaryWriter(stream))
             {
-                helper.Write((byte)heatLevel);
+                writer.Write((byte)heatLevel);
             }
             Utility.COUNT_USAGE_TIME(heatLevel != 0, ref startHeat, ref heatTimeSec);
 
@@ -476,15 +476,15 @@ namespace JALTERO.ControlPages
                 }
                 else
                 {
-                    bool needToAdd = false;
+                    bool inList = false;
                     for(int i = 0; i< startTimes.Count; i++)
                     {
                         if(time >= startTimes[i] && time < endTimes[i])
                         {
-                            needToAdd = true;
+                            inList = true;
                         }
                     }
-                    if(!needToAdd)
+                    if(!inList)
                     {
                         startTimes.Add(Utility.FIND_START_TIME_IN_MONTH(time));
                         endTimes.Add(Utility.FIND_END_TIME_IN_MONTH(time));
@@ -522,14 +522,14 @@ namespace JALTERO.ControlPages
                 string totalSessionString = Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)totalSeconds));
                 string totalDaysString = "{0:0.#}";
 
-                String[] bottomTextsEnglish = {
+                String[] statistics = {
                     totalTimeString,
                     string.Format(totalDaysString, totalDays),
                     totalSessionString
                 };
 
                 barChart.SetDataItems(barChartData);
-                barChart.SetStatistics(bottomTextsEnglish);
+                barChart.SetStatistics(statistics);
                 barChart.SetStatisticsDescriptors(DESCRIPTION_STRINGS);
                 barChart.SetHeader(titleStrings[i]);
 

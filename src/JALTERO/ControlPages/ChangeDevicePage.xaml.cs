@@ -55,14 +55,14 @@ namespace JALTERO.ControlPages
 
             SizeChanged += OnSizeChanged;
 
-            var infoTapGestureRecognizer = new ToolbarItem("?", null, () =>
+            var infoToolbarItem = new ToolbarItem("?", null, () =>
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     InfoDialog.DisplayInfoDialog(this, PageTypeEnum.ChangeControl);
                 });
             }, ToolbarItemOrder.Default, 0);
-            ToolbarItems.Add(infoTapGestureRecognizer);
+            ToolbarItems.Add(infoToolbarItem);
             ToolbarItems.Add(new ToolbarItem("Settings", null, OnToggleSettingsClicked, ToolbarItemOrder.Default, 1));
 
             if (SHOW_ACTIVITY_INDICATOR_AND_BATTERY)
@@ -884,16 +884,16 @@ namespace JALTERO.ControlPages
 						}
 						else
 						{
-							bool addNewFlag = false;
+							bool inList = false;
 							for (int j = 0; j < dateStartTimePeriods.Count; j++)
 							{
 								if ((alertDay >= dateStartTimePeriods[j]) && (alertDay < dateEndTimePeriods[j]))
 								{
-									addNewFlag = true;
+									inList = true;
 									break;
 								}
 							}
-							if (!addNewFlag)
+							if (!inList)
 							{
 								dateStartTimePeriods.Add(Utility.FIND_START_TIME_IN_DAY(alertDay));
 								dateEndTimePeriods.Add(Utility.FIND_END_TIME_IN_DAY(alertDay));
@@ -930,7 +930,7 @@ namespace JALTERO.ControlPages
 								totalSeconds += (int)data[k];
 							}
 						}
-						double averageRestTime = 0;
+						double totalRestTime = 0;
 
 						int numberOfItemsInDay = 0;
 						foreach (var item in list)
@@ -938,17 +938,17 @@ namespace JALTERO.ControlPages
 							DateTime alertDay = item.AlertTime;
 							if ((alertDay >= dateStartTimePeriods[j]) && (alertDay < dateEndTimePeriods[j]))
 							{
-								averageRestTime += item.RestTime;
+								totalRestTime += item.RestTime;
 								numberOfItemsInDay++;
 							}
 						}
 
-						double averageRestTimeInt = averageRestTime / numberOfItemsInDay;
+						double averageRestTime = totalRestTime / numberOfItemsInDay;
 
 						var formatString = "{0:0.#}";
 						string text1 = string.Format(formatString, totalAvgTimePeriod);
 						string text2 = string.Format(formatString, totalSeconds);
-						string text3 = string.Format(formatString, averageRestTimeInt);
+						string text3 = string.Format(formatString, averageRestTime);
 
 						var useStrings = new string[] { text1, text2, text3 };
 						bch.SetScaling(true);

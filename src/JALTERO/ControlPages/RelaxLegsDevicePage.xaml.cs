@@ -864,28 +864,28 @@ namespace JALTERO.ControlPages
                 double[] sessionDurations = Utilities.Utility.FIND_DATA_IN_TIME_PERIOD(monthStart[i], monthEnd[i], list);
 
                 double totalTime = 0;
-                int totalSessions = 0;
+                int totalDays = 0;
                 foreach (double data in sessionDurations)
                 {
                     if (data >= 0)
                     {
-                        totalSessions++;
+                        totalDays++;
                         totalTime += data;
                     }
                 }
                 string totalTimeString = Utilities.Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)totalTime));
 
-                double otherSumTime = 0;
+                double totalSessionTime = 0;
                 foreach (DeviceUsageDbItem dbItem in list)
                 {
                     if (dbItem.SessionStart >= monthStart[i] && dbItem.SessionStart < monthEnd[i])
                     {
-                        otherSumTime += dbItem.SessionDurationSec;
+                        totalSessionTime += dbItem.SessionDurationSec;
                     }
                 }
-                string totalOtherTimeString = Utilities.Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)otherSumTime));
-                string totalOtherSessionsString = String.Format("{0:0.#}", totalSessions);
-                string[] statistics = { "" + totalTimeString, "" + totalOtherSessionsString, "" + totalOtherTimeString };
+                string totalSessionString = Utilities.Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)totalSessionTime));
+                string totalDaysString = String.Format("{0:0.#}", totalDays);
+                string[] statistics = { "" + totalTimeString, "" + totalDaysString, "" + totalSessionString };
 
                 item.SetDataItems(sessionDurations);
                 item.SetStatistics(statistics);
