@@ -28,8 +28,8 @@ namespace JALTERO.ControlPages
 			{
 				SortPicker.Items.Add(sorting);
 			}
-			CloudServiceAccess tipsUiUtility = new CloudServiceAccess();
-			tipsUiUtility.LoadCloudTipsList(App.CommonServiceClient, this);
+			CloudServiceAccess cloudServiceAccess = new CloudServiceAccess();
+			cloudServiceAccess.LoadCloudTipsList(App.CommonServiceClient, this);
 		}
 
 		///Callback function from iCloudservicecaller interface, called when cloud service access is done
@@ -93,13 +93,13 @@ namespace JALTERO.ControlPages
 
 			tipsToFilterList = downloadedTipsList;
 
-			PainRegion paintRegion = (PainRegion)(((Picker)sender).SelectedIndex - 1);
+			PainRegion painRegion = (PainRegion)(((Picker)sender).SelectedIndex - 1);
 
 			TipsListStackLayout.Children.Clear();
 			List<TipsTestCsvComma> filteredTips = new List<TipsTestCsvComma>();
 			foreach (TipsTestCsvComma item in tipsToFilterList)
 			{
-				if (((Picker)sender).SelectedIndex == 0 || item.PainRegion.Equals(paintRegion.ToString()))
+				if (((Picker)sender).SelectedIndex == 0 || item.PainRegion.Equals(painRegion.ToString()))
 				{
 					filteredTips.Add(item);
 				}

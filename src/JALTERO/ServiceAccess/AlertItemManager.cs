@@ -97,10 +97,10 @@ namespace JALTERO.ServiceAccess
         /// </summary>
         public async Task<List<MuscleActivityAlert>> GetItemsAsync(string devicePhysicalAddress)
         {
-            List<MuscleActivityAlert> myList = new List<MuscleActivityAlert>(await alertTable.ToListAsync());
+            List<MuscleActivityAlert> allAlerts = new List<MuscleActivityAlert>(await alertTable.ToListAsync());
             /// Filter
             List<MuscleActivityAlert> filteredList = new List<MuscleActivityAlert>();
-            foreach (MuscleActivityAlert alert in myList)
+            foreach (MuscleActivityAlert alert in allAlerts)
             {
                 if (alert.DevicePhysicalAddress.Equals(devicePhysicalAddress))
                 {

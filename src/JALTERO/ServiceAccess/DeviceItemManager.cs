@@ -243,12 +243,12 @@ namespace JALTERO.ServiceAccess
                 return;
             }
             
-			List<DeviceDbItem> item = new List<DeviceDbItem>(await GetItemsAsync());
-			foreach (DeviceDbItem it in item)
+			List<DeviceDbItem> items = new List<DeviceDbItem>(await GetItemsAsync());
+			foreach (DeviceDbItem device in items)
 			{
-				it.UserToken = GetUserId();
-                it.UserTokenAuth = userActiveDirectoryB2CUniqueId;
-				await SaveItemAsync(it, true);
+				device.UserToken = GetUserId();
+                device.UserTokenAuth = userActiveDirectoryB2CUniqueId;
+				await SaveItemAsync(device, true);
 			}
 
         }

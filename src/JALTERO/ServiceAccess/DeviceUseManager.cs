@@ -155,10 +155,10 @@ namespace JALTERO.ServiceAccess
         public async Task UserLoggedInUpdateDbAndSyncAsync()
         {
             List<DeviceUsageDbItem> deviceUsesList = await GetItemsAsync();
-            foreach (DeviceUsageDbItem device in deviceUsesList)
+            foreach (DeviceUsageDbItem deviceUse in deviceUsesList)
             {
-                device.UserToken = GetUserId();
-                await SaveItemAsync(device, true);
+                deviceUse.UserToken = GetUserId();
+                await SaveItemAsync(deviceUse, true);
             }
         }
     }

@@ -67,9 +67,9 @@ namespace JALTERO.ServiceAccess
         public async Task<List<PanelSyncItem>> GetItemsAsync(DashboardPanelType panelType)
         {
             int dashBoardPanelCodeValue = (int)panelType;
-            List<PanelSyncItem> fullListTest = new List<PanelSyncItem>(await table.ToListAsync());
+            List<PanelSyncItem> fullList = new List<PanelSyncItem>(await table.ToListAsync());
             List<PanelSyncItem> filteredList = new List<PanelSyncItem>();
-            foreach (PanelSyncItem record in fullListTest)
+            foreach (PanelSyncItem record in fullList)
             {
                 if (record.DashboardPanelCode == dashBoardPanelCodeValue)
                 {

@@ -422,17 +422,17 @@ namespace JALTERO.Dashboard.AddPanel
             {
                 var user = App.PanelItemManager.client.CurrentUser;
 
-                var panelPhysicalAddress = App.USER_NOT_AUTHENTICATED;
+                var userToken = App.USER_NOT_AUTHENTICATED;
 
                 if (user != null)
-                    panelPhysicalAddress = user.UserId;
+                    userToken = user.UserId;
 
                 // Save physicl device and panel
 
                 var _device = new DeviceDbItem();
 
                 _device.PhysicalAddress = App.Adapter.GetDevicePhysicalAddress(device);
-                _device.UserToken = panelPhysicalAddress;
+                _device.UserToken = userToken;
                 _device.Type = (int)type;
                 
                 App.DeviceItemManager.SaveItemAsync(_device,false);
@@ -441,7 +441,7 @@ namespace JALTERO.Dashboard.AddPanel
                 panel.DashboardPanelCode = (int) type;
                 panel.DeviceTypeCode = (int) type;
                 panel.DevicePhysicalAddress = App.Adapter.GetDevicePhysicalAddress(device);
-                panel.UserToken = panelPhysicalAddress;
+                panel.UserToken = userToken;
 
                 App.PanelItemManager.SaveItemAsync(panel, false);
             }
