@@ -129,7 +129,6 @@ namespace JALTERO.Droid
             List<View> boxes = new List<View>();
             
             double height = grid.Height;
-            int dataRowNum = data2d.Rank;
             double[] totals = new double[data2d.GetLength(0)];
             double largestTotal = 0;
             for (int i = 0; i < data2d.GetLength(0); i++)
@@ -140,8 +139,7 @@ namespace JALTERO.Droid
                 if (totals[i] > largestTotal)
                     largestTotal = totals[i];
             }
-            double maxData = largestTotal;
-            double scaleFactor = 0.7 * height / maxData;
+            double scaleFactor = 0.7 * height / largestTotal;
             for (int i = 0; i < n; i++)
             {
                 BoxView boxView = new BoxView()

@@ -105,16 +105,12 @@ namespace JALTERO.Droid
 
         public string GetUserId()
         {
-            string userId = App.USER_NOT_AUTHENTICATED;
-            userId = Android.App.Application.Context.GetSharedPreferences(App.AppName, Android.Content.FileCreationMode.Private).GetString("UserId", userId);
-            return userId;
+            return Android.App.Application.Context.GetSharedPreferences(App.AppName, Android.Content.FileCreationMode.Private).GetString("UserId", App.USER_NOT_AUTHENTICATED);
         }
 
         public string GetServiceAuthToken()
         {
-            string locToken = App.USER_NOT_AUTHENTICATED;
-            locToken = Android.App.Application.Context.GetSharedPreferences(App.AppName, Android.Content.FileCreationMode.Private).GetString("MobileServiceAuthenticationToken", locToken);
-            return locToken;
+            return Android.App.Application.Context.GetSharedPreferences(App.AppName, Android.Content.FileCreationMode.Private).GetString("MobileServiceAuthenticationToken", App.USER_NOT_AUTHENTICATED);
         }
 
         protected override async void OnCreate(Bundle bundle)

@@ -29,7 +29,7 @@ namespace JALTERO.Authentication
         public void Initialize(IPlatformParameters parameters)
         {
             //app-wide platform parameters required for azure authentication
-            ((PublicClientApplication)ActiveDirectoryB2CAuthenticationClient).PlatformParameters = parameters;
+            ActiveDirectoryB2CAuthenticationClient.PlatformParameters = parameters;
         }
 
          public async Task<bool> LoginAsync(bool useSilent = false)

@@ -984,7 +984,6 @@ namespace JALTERO.Bluetooth
 
 		private void ReadChangeHistoryAtt0(Task<IBluetoothCharacteristic> res)
 		{
-			byte[] data = res.Result.Value;
 			OnCharacteristicValueUpdated(mChangeHistoryAtt0, new CharacteristicReadEventArgs
 			{
 				Characteristic = res.Result,
@@ -993,7 +992,6 @@ namespace JALTERO.Bluetooth
 
 		private void ReadChangeHistoryAtt1(Task<IBluetoothCharacteristic> res)
 		{
-			byte[] data = res.Result.Value;
 			OnCharacteristicValueUpdated(mChangeHistoryAtt1, new CharacteristicReadEventArgs
 			{
 				Characteristic = res.Result,

@@ -167,7 +167,7 @@ namespace JALTERO.ControlPages
         {
             if(bluetoothManager != null && panelData.DevicePhysicalAddress != null)
             {
-                bluetoothManager.SetDeviceType((Business.DeviceType)Enum.ToObject(typeof(Business.DeviceType), panelData.DeviceTypeCode));
+                bluetoothManager.SetDeviceType((Business.DeviceType)panelData.DeviceTypeCode);
                 bluetoothManager.ConnectToKnownDevice(panelData.DevicePhysicalAddress);
             }
         }
@@ -520,11 +520,10 @@ namespace JALTERO.ControlPages
                     }
                 }
                 string totalSessionString = Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)totalSeconds));
-                string totalDaysString = "{0:0.#}";
 
                 String[] statistics = {
                     totalTimeString,
-                    string.Format(totalDaysString, totalDays),
+                    string.Format("{0:0.#}", totalDays),
                     totalSessionString
                 };
 

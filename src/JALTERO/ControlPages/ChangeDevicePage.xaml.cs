@@ -387,10 +387,10 @@ namespace JALTERO.ControlPages
 				{
 
 
-					var percentageActivity = (double)value / (LIVE_MUSCLE_ACTIVITY_MAX - min);
+					var percentageActivity = value / (LIVE_MUSCLE_ACTIVITY_MAX - min);
 					var procPosition = boxViewInitialWidth * percentageActivity;
 
-					string percentageText = string.Format("{0:0.}", (percentageActivity * 100)) + "";
+					string percentageText = string.Format("{0:0.}", (percentageActivity * 100));
 
 					LiveMuscleActivityLevel.IsEnabled = true;
 					LiveMuscleActivityLevel.Text = percentageText;
@@ -403,7 +403,7 @@ namespace JALTERO.ControlPages
 			{
 				Device.BeginInvokeOnMainThread(() =>
 				{
-					var percentageActivity = (double)value / (double)alertTime;
+					var percentageActivity = value / alertTime;
 					var procPosition = boxViewInitialWidth * percentageActivity;
 					string formatedString = string.Format("{0:0.}", value) + " sec";
 					MuscleLoadLabel.Text = formatedString;

@@ -885,7 +885,7 @@ namespace JALTERO.ControlPages
                 }
                 string totalSessionString = Utilities.Utility.CREATE_STRING_FROM_TIME_SPAN(new TimeSpan(0, 0, (int)totalSessionTime));
                 string totalDaysString = String.Format("{0:0.#}", totalDays);
-                string[] statistics = { "" + totalTimeString, "" + totalDaysString, "" + totalSessionString };
+                string[] statistics = { totalTimeString, totalDaysString, totalSessionString };
 
                 item.SetDataItems(sessionDurations);
                 item.SetStatistics(statistics);

@@ -67,8 +67,7 @@ namespace JALTERO.ServiceAccess
         {
             try
             {
-                MuscleActivityAlert item = await alertTable.LookupAsync(id);
-                return item;
+                return await alertTable.LookupAsync(id);
             }
             catch (MobileServiceInvalidOperationException msioe)
             {

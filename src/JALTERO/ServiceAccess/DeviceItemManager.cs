@@ -47,10 +47,8 @@ namespace JALTERO.ServiceAccess
             try
             {
 
-                var item = await deviceTable
+                return await deviceTable
                     .LookupAsync(id);
-
-                return item;
             }
             catch (MobileServiceInvalidOperationException msioe)
             {

@@ -52,8 +52,7 @@ namespace JALTERO.ServiceAccess
         #region Read Methods
         public async Task<PainSyncItem> GetAsyncTask(string id)
         {
-            var result = await painTable.LookupAsync(id);
-            return result;
+            return await painTable.LookupAsync(id);
         }
 
         public async Task<List<PainSyncItem>> GetItemsAsync()

@@ -56,8 +56,6 @@ namespace JALTERO.Dashboard.AddPanel
                 }
                 else
                 {
-                    var device = new DeviceDbItem();
-
                     PanelSyncItem panel;
 
                     switch (type)
@@ -70,12 +68,7 @@ namespace JALTERO.Dashboard.AddPanel
                         default:                        panel = new PanelSyncItem(); break;
                     }
 
-                    var id = panel.Id;
-
-                    await App.PanelItemManager.SaveItemAsync(panel).ContinueWith(t => 
-                    {
-                        var id2 = panel.Id;
-                    });
+                    await App.PanelItemManager.SaveItemAsync(panel).ContinueWith(t => { });
                 }
             };
             v.GestureRecognizers.Add(tapGestureRecognizer);
