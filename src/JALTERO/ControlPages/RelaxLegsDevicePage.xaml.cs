@@ -241,7 +241,7 @@ namespace JALTERO.ControlPages
             {
                 switch (this.heatData)
                 {
-                    case 1:
+                    case AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW:
                         this.heatLevelCalf = AppConstants.RELAX_LEGS_HEAT_LEVEL_OFF;
                         this.heatLevelFoot = AppConstants.RELAX_LEGS_HEAT_LEVEL_OFF;
                         this.heatData = AppConstants.RELAX_LEGS_HEAT_LEVEL_OFF;
@@ -249,7 +249,7 @@ namespace JALTERO.ControlPages
                         this.heatChange = true;
                         this.WriteSettingsChange(SettingChange.Heat);
                         break;
-                    case 2:
+                    case AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW + 1:
                         this.heatLevelCalf = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW;
                         this.heatLevelFoot = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW;
                         this.heatData = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW;
@@ -257,7 +257,7 @@ namespace JALTERO.ControlPages
                         this.heatChange = true;
                         this.WriteSettingsChange(SettingChange.Heat);
                         break;
-                    case 3:
+                    case AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW + 2:
                         this.heatLevelCalf = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW;
                         this.heatLevelFoot = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW;
                         this.heatData = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW + 1;
@@ -311,7 +311,7 @@ namespace JALTERO.ControlPages
             if (!this.waitForUpdatedData)
             {
                 this.massageProgram = MassageProgramPicker.SelectedIndex;
-                if(this.massageProgram == 1 && this.heatData != 2)
+                if(this.massageProgram == 1 && this.heatData != AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW + 1)
                 {
                     this.settingsSendt[1] = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW + 1;
                     this.settingsReceived[1] = AppConstants.RELAX_LEGS_HEAT_LEVEL_LOW + 1;
